@@ -1,0 +1,51 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+
+namespace NORNEZA.Infrastructure.Core.Extensions
+{
+    public static class QueryableExtensions
+    {
+        /// <summary>
+        /// Sorts by a property named in text. An empty name or one that does not match a property
+        /// of T throws.
+        /// </summary>
+        public static IQueryable<T> OrderByName<T>(this IQueryable<T> queryable, string propertyName, bool desc = false)
+        {
+            return QueryableHelper<T>.OrderBy(queryable, propertyName, desc);
+        }
+
+        private static class QueryableHelper<T>
+        {
+            /// <summary>
+            /// Built lambdas are cached per T and keyed by the property name, so each name is
+            /// reflected only once per entity type. The plain Dictionary is not synchronized, so
+            /// concurrent first calls may race on it.
+            /// </summary>
+            private static Dictionary<string, LambdaExpression> cache = new Dictionary<string, LambdaExpression>();
+            public static IQueryable<T> OrderBy(IQueryable<T> queryable, string propertyName, bool desc)
+            {
+                // Held as dynamic so that Queryable.OrderBy binds at runtime to the property's
+                // real type. A typed overload would need TKey to be known at compile time.
+                dynamic keySelector = GetLambdaExpression(propertyName);
+                return desc
+                    ? Queryable.OrderByDescending(queryable, keySelector)
+                    : Queryable.OrderBy(queryable, keySelector);
+            }
+
+            static LambdaExpression GetLambdaExpression(string propertyName)
+            {
+                if (cache.ContainsKey(propertyName))
+                    return cache[propertyName];
+                //<T, TProperty>((T p) => p.{propertyName})
+                ParameterExpression paramterExpression = Expression.Parameter(typeof(T));
+                // Expression.Property throws ArgumentException when T has no property of this
+                // name, so unknown sort fields fail here before anything is cached.
+                var propertyOrFieldExpression = Expression.Property(paramterExpression, propertyName);
+                LambdaExpression lambdaExpression = Expression.Lambda(propertyOrFieldExpression, paramterExpression);
+                cache[propertyName] = lambdaExpression;
+                return lambdaExpression;
+            }
+        }
+    }
+}

@@ -1,0 +1,36 @@
+using NORNEZA.Infrastructure.Api;
+using NORNEZA.Infrastructure.Core;
+using Microsoft.Extensions.Configuration;
+using System;
+#nullable enable
+namespace NORNEZA.Infrastructure.EF
+{
+   public static  class DataBaseTypeExtension
+    {
+        public static DataBaseType DBType(this EfDbContext dbcontext)
+        {
+            var dbtype = DataBaseType.Oracle;
+            IConfiguration configuration = ConfigurationManager.AppSettings;
+            var _databasetype = configuration["DataBaseType"]?.Trim().ToLower();
+            switch (_databasetype)
+            {
+                case "mysql":
+                    dbtype = DataBaseType.MySql;
+                    break;
+                case "sqlserver":
+                    dbtype = DataBaseType.SqlServer;
+                    break;
+                case "postgresql":
+                    dbtype = DataBaseType.PgSql;
+                    break;
+                default:
+                    dbtype = DataBaseType.Oracle;
+                    break;
+            }
+           
+            return dbtype;
+
+
+        }
+    }
+}

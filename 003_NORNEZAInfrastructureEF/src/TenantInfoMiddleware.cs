@@ -1,0 +1,95 @@
+using NORNEZA.Infrastructure.Api;
+using NORNEZA.Infrastructure.Api.Redis;
+using NORNEZA.Infrastructure.Core;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Primitives;
+using System;
+using System.Threading.Tasks;
+
+
+namespace NORNEZA.Infrastructure.EF
+{
+    public class TenantInfoMiddleware
+    {
+        private readonly RequestDelegate _next;
+
+        public TenantInfoMiddleware(RequestDelegate next)
+        {
+            _next = next;
+        }
+
+        public async Task InvokeAsync(HttpContext context)
+        {
+            var tenantInfo = context.RequestServices.GetRequiredService<TenantInfo>();
+            StringValues tenantName = context.Request.Headers["Tenant"];
+            Api.AppContext.CurrentSession.RootOrgId = null;
+            if (string.IsNullOrEmpty(tenantName) || tenantName == "null")
+            {
+                tenantInfo.Name = tenantName;
+                tenantInfo.Conn = ConfigurationManager.ConnectionStrings["default"];
+            }
+            else
+            {
+                if (tenantInfo.Name != tenantName)
+                {
+                    tenantInfo.Conn = GetDbConn(tenantName);
+                }
+            }
+
+            await _next(context);
+        }
+        public static string GetDbConn(string tenantName)
+        {
+            //读取加密key
+            string con_key = ConfigurationManager.AppSettings["ConnDataKey"];
+            string redisTenantKey = ConfigurationManager.AppSettings["TenantConnKey"];
+            string env = ConfigurationManager.AppSettings["Env"];
+            if (string.IsNullOrEmpty(con_key)) con_key = "CHANGE-ME-16CHAR";
+            if (string.IsNullOrEmpty(redisTenantKey)) redisTenantKey = "solvoria";
+
+           
+            var key = redisTenantKey + tenantName + "_" + env;
+            if (CsRedisManager.KeyExists(key))
+            {
+                var tconn = CsRedisManager.StringGet(key); //用户的连接串
+                var conn = tconn == "null" ? null : EncryptHelper.AesDecrypt(tconn, con_key);
+                return conn;
+            }
+            else
+            {
+                //ConnApiUrl
+                string connapiurl = ConfigurationManager.AppSettings["ConnApiUrl"];
+                //最后连接字符串
+                if (!string.IsNullOrEmpty(connapiurl))
+                {
+                    connapiurl = connapiurl + "?code=" + tenantName + "&deskey=" + con_key + "&tenantKey=" + redisTenantKey;
+                    var econn = WebUtils.Get(connapiurl, "", "");
+                   return EncryptHelper.AesDecrypt(econn, con_key);
+                }
+                else
+                {
+                    string conn = ConfigurationManager.ConnectionStrings["default"];
+                    return conn;
+                }
+                
+
+            }
+        }
+        public static string DesDbConn(string conn)
+        {
+            string con_key = ConfigurationManager.AppSettings["ConnDataKey"];
+            if (string.IsNullOrEmpty(con_key)) con_key = "CHANGE-ME-16CHAR";
+            return EncryptHelper.AesDecrypt(conn, con_key); ;
+        }
+        public static string EnDbConn(string conn)
+        {
+            //读取加密key
+            string con_key = ConfigurationManager.AppSettings["ConnDataKey"];
+            if (string.IsNullOrEmpty(con_key)) con_key = "CHANGE-ME-16CHAR";
+            return EncryptHelper.AesEncrypt(conn, con_key);
+
+        }
+    }
+}
