@@ -11,7 +11,7 @@ namespace NORNEZA.Infrastructure.Core
             return obj.ToString();        
         }
 
-        public static int ToInt(object obj)
+        public static int ToInt(this object obj)
         {
             if (obj == null || obj == DBNull.Value)
                 return 0;

@@ -195,7 +195,7 @@ namespace NORNEZA.Infrastructure.Core
         /// <param name="selectField">查询的字段</param>
         /// <param name="paths">查询实体之外的导航属性</param>
         /// <returns>满足查询条件的实体</returns>
-        T GetEntity<T>(Expression<Func<T, bool>> expression, string[] selectField = null, params string[] paths) where T : class;
+        T GetEntity<T>(Expression<Func<T, bool>> expression, string[] selectField, params string[] paths) where T : class;
         /// <summary>
         /// 根据条件查询实体
         /// </summary>
@@ -228,7 +228,7 @@ namespace NORNEZA.Infrastructure.Core
         /// <param name="expression">查询条件</param>
         /// <param name="paths">查询实体之外的导航属性</param>
         /// <returns>满足查询条件的实体列表</returns>
-        IEnumerable<T> GetEntities<T>(Expression<Func<T, bool>> expression, string[] selectField = null, params string[] paths) where T : class;
+        IEnumerable<T> GetEntities<T>(Expression<Func<T, bool>> expression, string[] selectField, params string[] paths) where T : class;
         /// <summary>
         /// 根据条件查询实体
         /// </summary>

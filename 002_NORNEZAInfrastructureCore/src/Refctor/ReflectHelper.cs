@@ -15,7 +15,7 @@ namespace NORNEZA.Infrastructure.Core.Refctor
          /// </summary>
          /// <param name="typeName">A string represents the name of the class</param>
          /// <returns>A EntityType</returns>
-        public static Type FindTypeInCurrentDomain(string typeName)
+        public static Type FindTypeInCurrentDomain(this string typeName)
         {
             // Search order: Type.GetType, entry assembly, each loaded assembly by full name, then
             // any type whose simple name matches.
