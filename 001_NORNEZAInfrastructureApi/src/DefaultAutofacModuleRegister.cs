@@ -30,7 +30,7 @@ namespace NORNEZA.Infrastructure.Api
 
             #region default register
             //只载入框架关键的dll
-            var libAssemblyNames = Directory.GetFiles(AppContext.BaseDirectory, "NORNEZA.*.dll")
+            var libAssemblyNames = Directory.GetFiles(System.AppContext.BaseDirectory, "NORNEZA.*.dll")
                              .Select(m => Assembly.LoadFrom(m)).ToArray();
 
             // Every matching type is exposed under all its interfaces with one instance per

@@ -385,13 +385,13 @@ namespace NORNEZA.Infrastructure.Api
 			var start = (pageIndex - 1) * pageLimit;
 			var end = (pageIndex) * pageLimit;
 
-			if (dataBaseType == DataBaseType.ORACLE)
+			if (dataBaseType == DataBaseType.Oracle)
 			{
 				// Oracle wraps the query and filters on ROWNUM, because it has no LIMIT here. {1}
 				// and {2} are start and end.
 				sql = string.Format("SELECT* FROM(SELECT A.*, ROWNUM RN FROM({0}) A WHERE ROWNUM <= {2}) WHERE RN >= {1}", sql, start, end);
 			}
-			else if (dataBaseType == DataBaseType.POSTGRESQL)
+			else if (dataBaseType == DataBaseType.Postgresql)
 			{
 				sql = string.Format("{0} LIMIT {1} OFFSET {2}", sql, pageLimit, start);
 			}
@@ -450,12 +450,12 @@ namespace NORNEZA.Infrastructure.Api
 			var start = (pageIndex - 1) * pageLimit;
 			var end = (pageIndex) * pageLimit;
 
-			if (dataBaseType == DataBaseType.ORACLE)
+			if (dataBaseType == DataBaseType.Oracle)
 			{
 				if (pageIndex <= 0) pageIndex = 1;
 				sql = string.Format("SELECT* FROM(SELECT A.*, ROWNUM RN FROM({0}) A WHERE ROWNUM <= {2}) WHERE RN >= {1}", sql, start, end);
 			}
-			else if (dataBaseType == DataBaseType.POSTGRESQL)
+			else if (dataBaseType == DataBaseType.Postgresql)
 			{
 				sql = string.Format("{0} LIMIT {1} OFFSET {2}", sql, pageLimit, start);
 			}
@@ -505,11 +505,11 @@ namespace NORNEZA.Infrastructure.Api
 		{
 
 
-			if (dataBaseType == DataBaseType.ORACLE)
+			if (dataBaseType == DataBaseType.Oracle)
 			{
 				sql = string.Format("SELECT Max(RN) As SQLCOUNT FROM(SELECT A.*, ROWNUM RN FROM({0}) A )", sql);
 			}
-			else if (dataBaseType == DataBaseType.POSTGRESQL)
+			else if (dataBaseType == DataBaseType.Postgresql)
 			{
 				sql = "SELECT COUNT(1) FROM(" + sql + ") A";
 			}
@@ -586,17 +586,17 @@ namespace NORNEZA.Infrastructure.Api
 			{
 				switch (dataBaseType)
 				{
-					case DataBaseType.ORACLE:
+					case DataBaseType.Oracle:
 						// The id is written as the hex of Guid.ToByteArray, which follows .NET's
 						// byte order and not the text form. Oracle receives this raw-bytes form.
 						orgIds = BitConverter.ToString(param.OrgId.Value.ToByteArray()).Replace("-", "");
 						queryRules = RuleCode_ORACLE_SQL;
 						break;
-					case DataBaseType.MYSQL:
+					case DataBaseType.MySQL:
 						queryRules = RuleCode_MYSQL_SQL;
 						orgIds = param.OrgId.Value.ToString().ToLower();
 						break;
-					case DataBaseType.POSTGRESQL:
+					case DataBaseType.Postgresql:
 						queryRules = RuleCode_POSTGRESQL_SQL;
 						orgIds = param.OrgId.Value.ToString().ToLower();
 						break;
@@ -675,7 +675,7 @@ namespace NORNEZA.Infrastructure.Api
 					List<RuleCodeInfo> updateInfos = new List<RuleCodeInfo>();
 
 
-					if (dataBaseType == DataBaseType.POSTGRESQL)
+					if (dataBaseType == DataBaseType.Postgresql)
 					{
 
 						// Builds the VALUES list " ('id1',3), ('id2',5)," and then drops the
@@ -699,14 +699,14 @@ namespace NORNEZA.Infrastructure.Api
 						// when that is 0. For example, 0 gives now+20 and 15 gives now+15. This
 						// value applies to every row in the batch.
 						DateTime timeOut = DateTime.Now.AddMinutes(first.TaskTimeMin == 0 ? 20 : first.TaskTimeMin);
-						var timeString = dataBaseType == DataBaseType.ORACLE ? "to_date('" + timeNow.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeNow.ToString("yyyy-MM-dd HH:mm:ss") + "'";
-						var timeOutString = dataBaseType == DataBaseType.ORACLE ? "to_date('" + timeOut.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeOut.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+						var timeString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeNow.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeNow.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+						var timeOutString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeOut.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeOut.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 						// {4} is a double quote on PostgreSQL, so the upper-case names keep their
 						// case. STATUS='0' in the filter leaves rows already taken by another
 						// caller untouched.
-						updateSqls.Add(string.Format("Update {4}T_PF_CODE_RULE_SERIAL{4} set {4}STATUS{4}='{0}',{4}TAKE_TIME{4}={1},\r\n{4}ROW_VERSION{4}={4}ROW_VERSION{4}+1,\r\n\t\t\t\t\t\t{4}RELEASE_TIME{4}={2}  where  exists (select 1 from \"T_PF_CODE_RULE_SERIAL_TEMP\" a where a.\"ID\"= \"T_PF_CODE_RULE_SERIAL\".\"ID\" \r\n and a.\"ROW_VERSION\"=\"T_PF_CODE_RULE_SERIAL\".\"ROW_VERSION\")   and  {4}STATUS{4}='0';", 1, timeString, timeOutString, string.Empty, dataBaseType == DataBaseType.POSTGRESQL ? "\"" : string.Empty));
+						updateSqls.Add(string.Format("Update {4}T_PF_CODE_RULE_SERIAL{4} set {4}STATUS{4}='{0}',{4}TAKE_TIME{4}={1},\r\n{4}ROW_VERSION{4}={4}ROW_VERSION{4}+1,\r\n\t\t\t\t\t\t{4}RELEASE_TIME{4}={2}  where  exists (select 1 from \"T_PF_CODE_RULE_SERIAL_TEMP\" a where a.\"ID\"= \"T_PF_CODE_RULE_SERIAL\".\"ID\" \r\n and a.\"ROW_VERSION\"=\"T_PF_CODE_RULE_SERIAL\".\"ROW_VERSION\")   and  {4}STATUS{4}='0';", 1, timeString, timeOutString, string.Empty, dataBaseType == DataBaseType.Postgresql ? "\"" : string.Empty));
 					}
-					else if (dataBaseType == DataBaseType.ORACLE)
+					else if (dataBaseType == DataBaseType.Oracle)
 					{
 						var idxsb = new StringBuilder();
 						foreach (var info in list)
@@ -718,8 +718,8 @@ namespace NORNEZA.Infrastructure.Api
 						var first = list.FirstOrDefault();
 						DateTime timeNow = DateTime.Now;
 						DateTime timeOut = DateTime.Now.AddMinutes(first.TaskTimeMin == 0 ? 20 : first.TaskTimeMin);
-						var timeString = dataBaseType == DataBaseType.ORACLE ? "to_date('" + timeNow.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeNow.ToString("yyyy-MM-dd HH:mm:ss") + "'";
-						var timeOutString = dataBaseType == DataBaseType.ORACLE ? "to_date('" + timeOut.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeOut.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+						var timeString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeNow.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeNow.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+						var timeOutString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeOut.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeOut.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 
 						// Only rows whose id and ROW_VERSION still match the temp table, and which
 						// are still free, are set to taken. Their version is also incremented.
@@ -749,13 +749,13 @@ namespace NORNEZA.Infrastructure.Api
 					var sb = new StringBuilder();
 					// Non-PostgreSQL statements are wrapped in begin/end so they run as one batch.
 					// PostgreSQL takes the semicolon-separated script as it is.
-					if (dataBaseType != DataBaseType.POSTGRESQL) sb.AppendLine("begin");
+					if (dataBaseType != DataBaseType.Postgresql) sb.AppendLine("begin");
 					foreach (var item in updateSqls)
 					{
 						sb.AppendLine(item);
 					}
 
-					if (dataBaseType != DataBaseType.POSTGRESQL) sb.AppendLine("end;");
+					if (dataBaseType != DataBaseType.Postgresql) sb.AppendLine("end;");
 					ExecuteNonQueryByConn(dataBaseType, conn, CommandType.Text, sb.ToString(), null, false);
 				}
 
@@ -789,9 +789,9 @@ namespace NORNEZA.Infrastructure.Api
 			DateTime timeNow = DateTime.Now;
 			DateTime timeOut = DateTime.Now.AddMinutes(first.TaskTimeMin == 0 ? 20 : first.TaskTimeMin);
 			// Oracle gets a to_date call. The others get a quoted 'yyyy-MM-dd HH:mm:ss' literal.
-			var timeString = dataBaseType == DataBaseType.ORACLE ? "to_date('" + timeNow.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeNow.ToString("yyyy-MM-dd HH:mm:ss") + "'";
-			var timeOutString = dataBaseType == DataBaseType.ORACLE ? "to_date('" + timeOut.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeOut.ToString("yyyy-MM-dd HH:mm:ss") + "'";
-			updateSqls.Add(string.Format("Update {4}T_PF_CODE_RULE_SERIAL{4} set {4}STATUS{4}='{0}',{4}TAKE_TIME{4}={1},\r\n{4}ROW_VERSION{4}={4}ROW_VERSION{4}+1,\r\n\t\t\t\t\t\t{4}RELEASE_TIME{4}={2}  where {4}ID{4} in ({3})  and  {4}STATUS{4}='0';", 1, timeString, timeOutString, ids.ToString(), dataBaseType == DataBaseType.POSTGRESQL ? "\"" : string.Empty));
+			var timeString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeNow.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeNow.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+			var timeOutString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeOut.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeOut.ToString("yyyy-MM-dd HH:mm:ss") + "'";
+			updateSqls.Add(string.Format("Update {4}T_PF_CODE_RULE_SERIAL{4} set {4}STATUS{4}='{0}',{4}TAKE_TIME{4}={1},\r\n{4}ROW_VERSION{4}={4}ROW_VERSION{4}+1,\r\n\t\t\t\t\t\t{4}RELEASE_TIME{4}={2}  where {4}ID{4} in ({3})  and  {4}STATUS{4}='0';", 1, timeString, timeOutString, ids.ToString(), dataBaseType == DataBaseType.Postgresql ? "\"" : string.Empty));
 
 		}
 
@@ -829,12 +829,12 @@ namespace NORNEZA.Infrastructure.Api
 			DbCommand command = null;
 			switch (dataBaseType)
 			{
-				case DataBaseType.ORACLE:
+				case DataBaseType.Oracle:
 					break;
-				case DataBaseType.SQLSERVER:
+				case DataBaseType.SQL:
 					command = new Microsoft.Data.SqlClient.SqlCommand(sql, conn as Microsoft.Data.SqlClient.SqlConnection);
 					break;
-				case DataBaseType.POSTGRESQL:
+				case DataBaseType.Postgresql:
 					break;
 			}
 

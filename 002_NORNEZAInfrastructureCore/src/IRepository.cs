@@ -48,6 +48,8 @@ namespace NORNEZA.Infrastructure.Core
         /// </summary>
         bool UpdateEntity<T>(T entity, bool isSave = true, params string[] updateField) where T : MesEntityBase, new();
 
+        bool UpdateEntity<T>(T entity, params string[] updateField) where T : MesEntityBase, new();
+
         void UpdateEntities<T>(IEnumerable<T> entities, bool isSave = true, params string[] updateField)
           where T : MesEntityBase, new();
 
@@ -107,6 +109,9 @@ namespace NORNEZA.Infrastructure.Core
         /// </summary>
         Task<List<T>> GetEntitiesByGroupRedis<T>(BaseFilter filter, string groupValue) where T : MesEntityBase, new();
 
+        IEnumerable<T> GetEntities<T>(Expression<Func<T, bool>> expression, bool isTracking = true,
+            params string[] paths) where T : MesEntityBase, new();
+
         IEnumerable<T> GetEntities<T>(Expression<Func<T, bool>> expression, BaseFilter filter,
             params string[] paths) where T : MesEntityBase, new();
 
@@ -132,6 +137,9 @@ namespace NORNEZA.Infrastructure.Core
             Dictionary<string, string> orders,
             Action<IOrderable<T>>? orderBy,
             bool isTracking = true, params string[] paths) where T : MesEntityBase, new();
+
+        IEnumerable<T> GetOrderEntities<T>(Expression<Func<T, bool>> expression, BaseFilter filter,
+            Action<IOrderable<T>> orderBy, bool isTracking = true, params string[] paths) where T : MesEntityBase, new();
 
         /// <summary>
         /// Returns one page plus paging information, as set by pageFilter.
@@ -204,6 +212,10 @@ namespace NORNEZA.Infrastructure.Core
         Task<PagedResultDto<T>> GetOrderPageEntitiesSync<T>(Expression<Func<T, bool>> expression,
                                                               BasePageFilter pageFilter, Dictionary<string, string> orders, int pageSize, int startIndex,
                                                               Action<IOrderable<T>>? orderBy, bool isTracking = true, params string[] paths) where T : MesEntityBase, new();
+
+        Task<PagedResultDto<T>> GetOrderPageEntitiesSync<T>(Expression<Func<T, bool>> expression,
+                                                              BasePageFilter pageFilter, Action<IOrderable<T>> orderBy, bool isTracking = true,
+                                                              params string[] paths) where T : MesEntityBase, new();
 
         /// <summary>
         /// Counts the entities that match both expression and filter.
