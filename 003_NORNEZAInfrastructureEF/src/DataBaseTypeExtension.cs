@@ -15,13 +15,13 @@ namespace NORNEZA.Infrastructure.EF
             switch (_databasetype)
             {
                 case "mysql":
-                    dbtype = DataBaseType.MySql;
+                    dbtype = DataBaseType.MySQL;
                     break;
                 case "sqlserver":
-                    dbtype = DataBaseType.SqlServer;
+                    dbtype = DataBaseType.SQL;
                     break;
                 case "postgresql":
-                    dbtype = DataBaseType.PgSql;
+                    dbtype = DataBaseType.Postgresql;
                     break;
                 default:
                     dbtype = DataBaseType.Oracle;

@@ -370,7 +370,7 @@ namespace NORNEZA.Infrastructure.EF
         {
             if (!string.IsNullOrEmpty(filter.Sort))
             {
-                if (filter.Order == DbOrder.Ascending)
+                if (filter.Order == DbOrder.ASC)
                     parentData =
                         parentData.AsQueryable().OrderBy(filter.Sort + " asc").ToList();
                 else
@@ -387,7 +387,7 @@ namespace NORNEZA.Infrastructure.EF
                         // Builds a Dynamic LINQ ordering string. For example, NAME ascending and
                         // CODE descending give "NAME asc,CODE desc," before the trailing comma is
                         // trimmed.
-                        orderBy = $"{orderBy}{item.Field}{(item.Order == DbOrder.Ascending ? " asc," : " desc,")}";
+                        orderBy = $"{orderBy}{item.Field}{(item.Order == DbOrder.ASC ? " asc," : " desc,")}";
                     }
                     orderBy = orderBy.TrimEnd(',');
                     parentData =
@@ -403,7 +403,7 @@ namespace NORNEZA.Infrastructure.EF
         {
             if (!string.IsNullOrEmpty(filter.Sort))
             {
-                if (filter.Order == DbOrder.Ascending)
+                if (filter.Order == DbOrder.ASC)
                 {
                     // Tree nodes wrap the entity, so sort keys are given the "Node." prefix for
                     // Dynamic LINQ to reach the entity property.
@@ -427,7 +427,7 @@ namespace NORNEZA.Infrastructure.EF
                     var orderBy = "";
                     foreach (var item in filter.Orders)
                     {
-                        orderBy = $"{orderBy}{"Node." + item.Field}{(item.Order == DbOrder.Ascending ? " asc," : " desc,")}";
+                        orderBy = $"{orderBy}{"Node." + item.Field}{(item.Order == DbOrder.ASC ? " asc," : " desc,")}";
                     }
                     orderBy = orderBy.TrimEnd(',');
                     var newList = treeNodes.AsQueryable().OrderBy(orderBy).ToList();
@@ -573,7 +573,7 @@ namespace NORNEZA.Infrastructure.EF
             // The entity must expose an ID property, because it is read by reflection to tag the
             // message.
             var id = data.GetType().GetProperty("ID").GetValue(data); // main data's ID
-            if (dbType == DataBaseType.SqlServer)
+            if (dbType == DataBaseType.SQL)
             {
                 var dbEx = ex.GetBaseException() as SqlException;
                 if (dbEx != null)
@@ -1003,7 +1003,7 @@ namespace NORNEZA.Infrastructure.EF
         {
             // Orders by ID so that FirstOrDefault returns the same row each time when several rows
             // match.
-            var orders = new Dictionary<string, DbOrder> { { "ID", DbOrder.Ascending } };
+            var orders = new Dictionary<string, DbOrder> { { "ID", DbOrder.ASC } };
             return GetEntity(expression, orders, selectField, isTracking, paths);
         }
 
@@ -1030,7 +1030,7 @@ namespace NORNEZA.Infrastructure.EF
             // The caller's dictionary gets the ID entry added, because it is used directly and not
             // copied.
             if (!orders.Any())//防止有分页，但是没有排序字段的情况
-                orders.TryAdd("ID", DbOrder.Ascending);
+                orders.TryAdd("ID", DbOrder.ASC);
 
             if (orders != null && orders.Any())
             {
@@ -1059,6 +1059,14 @@ namespace NORNEZA.Infrastructure.EF
         {
             var queryTable = DoGetQuerTable<T>(expression);
             return queryTable.Count();
+        }
+
+        /// <summary>
+        /// 根据表达式获取所有数据（跟踪）
+        /// </summary>
+        public IEnumerable<T> GetEntities<T>(Expression<Func<T, bool>> expression) where T : class
+        {
+            return GetEntities(expression, null, true);
         }
 
         /// <summary>
@@ -1422,8 +1430,8 @@ namespace NORNEZA.Infrastructure.EF
             // Entity configurations are loaded from every *.Data.dll in the base directory plus
             // this assembly. A configuration placed in an assembly that does not match these names
             // is never applied.
-            var allAssemblyFiles = Directory.GetFiles(AppContext.BaseDirectory, "*.Data.dll").ToList();
-            var apiAssemblyFiles = Directory.GetFiles(AppContext.BaseDirectory, "*NORNEZA.Infrastructure.EF.dll").ToList();
+            var allAssemblyFiles = Directory.GetFiles(System.AppContext.BaseDirectory, "*.Data.dll").ToList();
+            var apiAssemblyFiles = Directory.GetFiles(System.AppContext.BaseDirectory, "*NORNEZA.Infrastructure.EF.dll").ToList();
             allAssemblyFiles.AddRange(apiAssemblyFiles);
             if (allAssemblyFiles.Count > 0)
             {
@@ -1440,7 +1448,7 @@ namespace NORNEZA.Infrastructure.EF
             base.OnModelCreating(modelBuilder);
             // The metadata snapshot is static and shared by all context instances. It is rebuilt
             // whenever a model is created.
-            GetEfModelByModel(modelBuilder.Model);
+            GetEfModelByModel((IModel)modelBuilder.Model);
         }
 
         private void GetEfModelByModel(IModel model)
@@ -1527,7 +1535,7 @@ namespace NORNEZA.Infrastructure.EF
             if (!string.IsNullOrWhiteSpace(namedConnection))
             {
                 var dbType = this.DBType();
-                if (dbType == DataBaseType.SqlServer)
+                if (dbType == DataBaseType.SQL)
                 {
                     optionsBuilder.UseLazyLoadingProxies(false).UseSqlServer(ConnectionString);
                 }

@@ -1,5 +1,6 @@
 using NORNEZA.Infrastructure.Api;
 using Microsoft.Extensions.Configuration;
+using NORNEZA.Infrastructure.EF.Configuration;
 
 namespace NORNEZA.Infrastructure.EF
 {

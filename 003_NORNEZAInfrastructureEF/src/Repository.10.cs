@@ -144,7 +144,7 @@ namespace NORNEZA.Infrastructure.EF
                         // Entity key form is "{TypeName}_<property value>_<ORG_ID>", for example
                         // "{Foo}_42_<org>".
                         var key = classKey + "_" + defVal + "_" + entity.ORG_ID.ToString();
-                        if (handdle == RedisHanddle.Insert || handdle == RedisHanddle.Update)
+                        if (handdle == RedisHanddle.Add || handdle == RedisHanddle.Update)
                         {
                             // Insert, Update and any other handle besides Delete overwrite the
                             // cached entity. The .Wait() keeps the write finished before the list

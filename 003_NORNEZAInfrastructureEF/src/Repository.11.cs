@@ -436,12 +436,12 @@ namespace NORNEZA.Infrastructure.EF
             {
                 foreach (KeyValuePair<string, string> keyValue in orders)
                 {
-                    DbOrder order = DbOrder.Asc;
+                    DbOrder order = DbOrder.ASC;
                     // Only the exact upper-case "DESC" gives descending; any other value,
                     // including "desc", sorts ascending.
                     if (keyValue.Value == "DESC")
                     {
-                        order = DbOrder.Desc;
+                        order = DbOrder.DESC;
                     }
                     realOrders[keyValue.Key] = order;
                 }

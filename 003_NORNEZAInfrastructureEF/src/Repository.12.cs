@@ -49,6 +49,11 @@ namespace NORNEZA.Infrastructure.EF
             return expression;
         }
 
+        private void CheckUnique<T>(IEnumerable<T> entities) where T : MesEntityBase, new()
+        {
+            CheckUnique(entities, null);
+        }
+
         private void CheckUnique<T>(IEnumerable<T> entities, IEnumerable<T> deleteEntities) where T : MesEntityBase, new()
         {
             if (entities == null || !entities.Any()) return;

@@ -11,13 +11,8 @@ using AppContext = NORNEZA.Infrastructure.Api.AppContext;
 
 namespace NORNEZA.Infrastructure.EF
 {
-    public class Repository : IRepository, IDependInject
+    public partial class Repository : IRepository, IDependInject
     {
-        public IUnitOfWork UnitOfWork
-        {
-            get;
-        }
-
         /// <summary>
         /// 删除实体(支持租户)
         /// </summary>
@@ -63,7 +58,7 @@ namespace NORNEZA.Infrastructure.EF
                 // SetRedis with Del runs only after SaveChanges has succeeded, because an
                 // exception skips this loop.
                 foreach (var en in entities)
-                    SetRedis(en, RedisHanddle.Del);
+                    SetRedis(en, RedisHanddle.Delete);
             }
             else
             {
@@ -385,7 +380,12 @@ namespace NORNEZA.Infrastructure.EF
 
             // When isSave is false this still runs although nothing has been saved yet.
             foreach (var en in entities)
-                SetRedis(en, RedisHanddle.Del);
+                SetRedis(en, RedisHanddle.Delete);
+        }
+
+        public bool UpdateEntity<T>(T entity, params string[] updateField) where T : MesEntityBase, new()
+        {
+            return UpdateEntity(entity, true, updateField);
         }
 
         /// <summary>

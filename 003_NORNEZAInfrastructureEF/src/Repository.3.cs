@@ -170,7 +170,7 @@ namespace NORNEZA.Infrastructure.EF
                 //取得下一级数据
                 var dataIds = dataLists[dataLists.Count - 1].Select(i => i.ID).ToList();
                 var expression2 = expression.And(i => dataIds.Contains(i.PARENT_ID ?? Guid.Empty));
-                var data2 = GetOrderEntities<T>(expression2, filter, null, filter?.IsNoTranking != true, paths).ToList();
+                var data2 = GetOrderEntities<T>(expression2, filter, (Dictionary<string, string>)null, filter?.IsNoTranking != true, paths).ToList();
                 if (data2.Any())
                 {
                     InitDownTree(expression, filter, paths, data2, dataLists);
@@ -184,13 +184,20 @@ namespace NORNEZA.Infrastructure.EF
          params string[] paths)
          where T : MesEntityBase, new()
         {
-            return GetOrderEntities(expression, filter, null, isTracking, paths);
+            return GetOrderEntities(expression, filter, (Dictionary<string, string>)null, isTracking, paths);
         }
         public IEnumerable<T> GetOrderEntities<T>(Expression<Func<T, bool>> expression, BaseFilter filter, Dictionary<string, string> orders,
           bool isTracking = true, params string[] paths)
           where T : MesEntityBase, new()
         {
             return GetOrderEntities<T>(expression, filter, orders, null, isTracking, paths);
+        }
+
+        public IEnumerable<T> GetOrderEntities<T>(Expression<Func<T, bool>> expression, BaseFilter filter, Action<IOrderable<T>> orderBy,
+            bool isTracking = true, params string[] paths)
+            where T : MesEntityBase, new()
+        {
+            return GetOrderEntities<T>(expression, filter, null, orderBy, isTracking, paths);
         }
 
         public IEnumerable<T> GetOrderEntities<T>(Expression<Func<T, bool>> expression, BaseFilter filter, Dictionary<string, string> orders, Action<IOrderable<T>> orderBy,

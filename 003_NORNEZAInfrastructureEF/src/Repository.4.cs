@@ -10,8 +10,6 @@ namespace NORNEZA.Infrastructure.EF
 {
     public partial class Repository : IRepository, IDependInject
     {
-        public IUnitOfWork UnitOfWork { get; }
-
         /// <summary>
         /// Pages rows from the default unit of work, a chosen tenant database, or all tenant
         /// databases. In the multiple-database case the pages of each database are merged and

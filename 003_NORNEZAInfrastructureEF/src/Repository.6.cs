@@ -116,6 +116,16 @@ namespace NORNEZA.Infrastructure.EF
         {
             return await GetOrderPageEntitiesSync<T>(expression, pageFilter, orders, pageSize, startIndex, null, isTracking, paths);
         }
+        public async Task<PagedResultDto<T>> GetOrderPageEntitiesSync<T>(Expression<Func<T, bool>> expression,
+            BasePageFilter pageFilter,
+            Action<IOrderable<T>> orderBy,
+            bool isTracking = true,
+         params string[] paths)
+        where T : MesEntityBase, new()
+        {
+            return await GetOrderPageEntitiesSync<T>(expression, pageFilter, null, 0, 0, orderBy, isTracking, paths);
+        }
+
         /// <summary>
         /// 获取排序分页数据
         ///     1.依据 实体 + 过滤条件+排序字段 获取排序分页数据

@@ -9,7 +9,6 @@ using NORNEZA.Infrastructure.Core;
 using NORNEZA.Infrastructure.Core.Extensions;
 using NORNEZA.Infrastructure.Core.Refctor;
 using NORNEZA.Infrastructure.Utility;
-using NORNEZA.Infrastructure.Utility.Redis;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections;
@@ -189,7 +188,7 @@ namespace NORNEZA.Infrastructure.EF
             if (!string.IsNullOrEmpty(filter.Sort))
             {
                 // Sorts by property name, ascending for Asc and descending for any other order.
-                if (filter.Order == DbOrder.Asc)
+                if (filter.Order == DbOrder.ASC)
                 {
                     var query = list.AsQueryable().OrderByName(filter.Sort, false);
                     list = query.ToList();

@@ -1,6 +1,5 @@
 using NORNEZA.Infrastructure.Api;
 using NORNEZA.Infrastructure.Core;
-using NORNEZA.Infrastructure.Core.Authorize;
 using NORNEZA.Infrastructure.Core.Extensions;
 using NORNEZA.Infrastructure.Core.Refctor;
 using NORNEZA.Infrastructure.Utility;
@@ -57,7 +56,7 @@ namespace NORNEZA.Infrastructure.EF
                 if (!string.IsNullOrEmpty(groupValue))
                 {
 
-                    filter.FilterGroup.Rules.Add(new FilterRule() { Field = groupId, Operate = FilterOperate.equal, Value = groupValue });
+                    filter.FilterGroup.Rules.Add(new FilterRule() { Field = groupId, Operate = FilterOperate.Equal, Value = groupValue });
 
                 }
 
@@ -287,7 +286,7 @@ namespace NORNEZA.Infrastructure.EF
                 if (!string.IsNullOrEmpty(filter.Sort))
                 {
 
-                    if (filter.Order == DbOrder.Desc)
+                    if (filter.Order == DbOrder.DESC)
                     {
                         var query = list.AsQueryable().OrderByName(filter.Sort, false);
 

@@ -19,7 +19,7 @@ namespace NORNEZA.Infrastructure.EF
     public partial class Repository : IRepository, IDependInject
     {
         private readonly IUnitOfWork _unitOfWork;
-        private DataBaseType _dataBaseType = DataBaseType.MsSqlServer;
+        private DataBaseType _dataBaseType = DataBaseType.SQL;
         private const string dbsRedisKey = "DbConn_RedisKey";
 
         public Repository(IUnitOfWork unitOfWork)
@@ -129,7 +129,7 @@ namespace NORNEZA.Infrastructure.EF
 
             // The cache entry is written after the save, so an exception during the save leaves
             // the cache untouched.
-            SetRedis(entity, RedisHanddle.add);
+            SetRedis(entity, RedisHanddle.Add);
 
             return result;
         }
@@ -297,7 +297,7 @@ namespace NORNEZA.Infrastructure.EF
                 {
                     // Cache entries are removed before the tracked deletion is queued. If the
                     // caller never commits, the cache lacks rows that still exist in the database.
-                    SetRedis(entity, RedisHanddle.delete);
+                    SetRedis(entity, RedisHanddle.Delete);
                 }
                 DeleteEntitiesNoCommit(entities);
 
@@ -422,7 +422,7 @@ namespace NORNEZA.Infrastructure.EF
             {
                 foreach (T entity in entities)
                 {
-                    SetRedis(entity, RedisHanddle.delete);
+                    SetRedis(entity, RedisHanddle.Delete);
                 }
                 DeleteEntitiesByConn(entities, conn);
             }
@@ -495,7 +495,7 @@ namespace NORNEZA.Infrastructure.EF
                         throw ex;
                 }
                 foreach (T entity in entities)
-                    SetRedis(entity, RedisHanddle.delete);
+                    SetRedis(entity, RedisHanddle.Delete);
 
             }
             else
@@ -572,7 +572,7 @@ namespace NORNEZA.Infrastructure.EF
 
             foreach (T entity in entities)
             {
-                SetRedis(entity, RedisHanddle.add);
+                SetRedis(entity, RedisHanddle.Add);
             }
 
             // The group cache is cleared using the first entity's ORG_ID and assumes the batch
@@ -742,7 +742,7 @@ namespace NORNEZA.Infrastructure.EF
                 {
                     // Cache entries are removed before the database delete, so a failed delete
                     // leaves the cache missing rows.
-                    SetRedis(entity, RedisHanddle.delete);
+                    SetRedis(entity, RedisHanddle.Delete);
                 }
                 DeleteEntitiesByTenant(entities, tenant);
             }

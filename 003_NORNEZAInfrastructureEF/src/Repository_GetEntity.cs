@@ -138,6 +138,12 @@ namespace NORNEZA.Infrastructure.EF
             return GetEntities(expression, filter, filter?.IsNoTranking == true ? false : true, paths);
         }
 
+        public IEnumerable<T> GetEntities<T>(Expression<Func<T, bool>> expression, bool isTracking = true,
+                            params string[] paths) where T : MesEntityBase, new()
+        {
+            return GetEntities(expression, (BaseFilter)null, isTracking, paths);
+        }
+
         private IEnumerable<T> GetEntities<T>(BaseFilter filter) where T : MesEntityBase, new()
         {
             return GetEntities((Expression<Func<T, bool>>)null, filter);
@@ -252,7 +258,7 @@ namespace NORNEZA.Infrastructure.EF
         public IEnumerable<T> GetOrderEntities<T>(Expression<Func<T, bool>> expression, BaseFilter filter,
                             params string[] paths) where T : MesEntityBase, new()
         {
-            return GetOrderEntities(expression, filter, null, filter?.IsNoTranking == true ? false : true, paths);
+            return GetOrderEntities(expression, filter, (Dictionary<string, string>)null, filter?.IsNoTranking == true ? false : true, paths);
         }
 
         #region GetTree
