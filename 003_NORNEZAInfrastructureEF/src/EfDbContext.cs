@@ -42,6 +42,15 @@ namespace NORNEZA.Infrastructure.EF
             namedConnection = nameOrConnectionString;
         }
 
+        /// <summary>
+        /// The entities hold local times (DateTime.Now), so on PostgreSQL a DateTime is stored as
+        /// timestamp without time zone, which takes a DateTime of any kind.
+        /// </summary>
+        static EfDbContext()
+        {
+            System.AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+        }
+
         private const string dbsRedisKey = "DbConn_RedisKey";
 
         private static IConnectionResolver _connectionResolver;

@@ -7,8 +7,7 @@ namespace NORNEZA.Infrastructure.EF
     {
         public static IApplicationBuilder UseTenantDb(this IApplicationBuilder app)
         {
-          
-            return app;
+            return app.UseMiddleware<TenantInfoMiddleware>();
         }
     }
 }
