@@ -813,30 +813,30 @@ namespace NORNEZA.Infrastructure.Api
 
 
 		/// <summary>
-		/// Every database type gets a SqlClient connection here. The type argument is not
-		/// consulted.
+		/// The connection of the provider that the database type names: Npgsql, Oracle's managed
+		/// driver, MySqlConnector, and SqlClient for SQL Server and any other type.
 		/// </summary>
 		DbConnection GetDbConnection(DataBaseType dataBaseType, string connString)
 		{
+			switch (dataBaseType)
+			{
+				case DataBaseType.Oracle:
+					return new Oracle.ManagedDataAccess.Client.OracleConnection(connString);
+				case DataBaseType.Postgresql:
+					return new Npgsql.NpgsqlConnection(connString);
+				case DataBaseType.MySQL:
+					return new MySqlConnector.MySqlConnection(connString);
+			}
 			return new Microsoft.Data.SqlClient.SqlConnection(connString);
 		}
 
 		/// <summary>
-		/// Only SQLSERVER produces a command here. The other cases leave command null.
+		/// The command is made by the connection itself, so it is of the connection's provider.
 		/// </summary>
 		DbCommand GetDbCommand(DataBaseType dataBaseType, DbConnection conn, string sql, DbParameter[] dbParameters)
 		{
-			DbCommand command = null;
-			switch (dataBaseType)
-			{
-				case DataBaseType.Oracle:
-					break;
-				case DataBaseType.SQL:
-					command = new Microsoft.Data.SqlClient.SqlCommand(sql, conn as Microsoft.Data.SqlClient.SqlConnection);
-					break;
-				case DataBaseType.Postgresql:
-					break;
-			}
+			DbCommand command = conn.CreateCommand();
+			command.CommandText = sql;
 
 			if (dbParameters != null && dbParameters.Length > 0)
 			{

@@ -92,9 +92,10 @@ namespace NORNEZA.Infrastructure.EF
 
         /// <summary>
         /// A name found in the configured connection strings resolves to that entry. Any other
-        /// value is used as the connection string itself.
+        /// value is used as the connection string itself. A context made from options gives the
+        /// connection string of its database.
         /// </summary>
-        public string ConnectionString => ConfigurationManager.ConnectionStrings[namedConnection] ?? namedConnection;
+        public string ConnectionString => namedConnection == null ? Database.GetConnectionString() : ConfigurationManager.ConnectionStrings[namedConnection] ?? namedConnection;
 
         public int ExecuteSqlCommand(string sql, params object[] parameters)
         {
@@ -118,7 +119,6 @@ namespace NORNEZA.Infrastructure.EF
 
         public void ExecuteReader(CommandType commandType, string sql, ReaderColumn[] readerColumns, DbParameter[] parameters, Action<DbDataReader> readerAction)
         {
-            RelationalDataReader reader = null;
             var concurrencyDetector = this.Database.GetService<IConcurrencyDetector>();
             // Marks the context as busy while the raw command runs, so concurrent use of the same
             // instance is detected.
@@ -133,10 +133,13 @@ namespace NORNEZA.Infrastructure.EF
                        readerColumns,
                        this,
                        null);
-                reader = relationCommd.ExecuteReader(commandParamObj);
-                // The reader is handed to the callback while the critical section is still held.
-                if (reader != null && readerAction != null)
-                    readerAction(reader.DbDataReader);
+                // The reader is handed to the callback while the critical section is still held,
+                // and disposed after it, which frees the connection for the next command.
+                using (var reader = relationCommd.ExecuteReader(commandParamObj))
+                {
+                    if (reader != null && readerAction != null)
+                        readerAction(reader.DbDataReader);
+                }
             }
         }
 
@@ -181,7 +184,7 @@ namespace NORNEZA.Infrastructure.EF
         }
 
         /// <summary>
-        /// 执行Sql返回结果
+        /// 执行Sql返回结果：每行一个 elementType 对象。简单类型取第一列，其他类型按列名给同名属性赋值
         /// </summary>
         /// <param name="elementType">返回值类型</param>
         /// <param name="sql">sql</param>
@@ -202,9 +205,33 @@ namespace NORNEZA.Infrastructure.EF
                        readCloums,
                        this,
                        null);
-                RelationalDataReader reader = command.ExecuteReader(commandParamObj);
-                return reader.DbDataReader;
+                using (RelationalDataReader reader = command.ExecuteReader(commandParamObj))
+                {
+                    var rows = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elementType));
+                    var dbReader = reader.DbDataReader;
+                    while (dbReader.Read())
+                        rows.Add(ReadRow(elementType, dbReader));
+                    return rows;
+                }
             }
+        }
+
+        private static object ReadRow(Type elementType, DbDataReader reader)
+        {
+            var valueType = elementType.GetUnNullableType();
+            if (Type.GetTypeCode(valueType) != TypeCode.Object || valueType == typeof(Guid))
+                return reader.IsDBNull(0) ? null : Convert.ChangeType(reader.GetValue(0), valueType);
+            var row = Activator.CreateInstance(elementType);
+            for (var i = 0; i < reader.FieldCount; i++)
+            {
+                var property = elementType.GetProperty(reader.GetName(i), BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                if (property == null || reader.IsDBNull(i))
+                    continue;
+                var value = reader.GetValue(i);
+                var propertyType = property.PropertyType.GetUnNullableType();
+                property.SetValue(row, propertyType.IsInstanceOfType(value) ? value : Convert.ChangeType(value, propertyType));
+            }
+            return row;
         }
 
         public IEnumerable<TreeNode<T>> GetTreeOrderEntities<T>(Expression<Func<T, bool>> expression,
@@ -1540,13 +1567,18 @@ namespace NORNEZA.Infrastructure.EF
             }
 
             // The provider is configured here only for contexts built from a name or connection
-            // string. Contexts built from injected options rely on those options.
+            // string, on SQL Server or PostgreSQL. Contexts built from injected options rely on
+            // those options.
             if (!string.IsNullOrWhiteSpace(namedConnection))
             {
                 var dbType = this.DBType();
                 if (dbType == DataBaseType.SQL)
                 {
                     optionsBuilder.UseLazyLoadingProxies(false).UseSqlServer(ConnectionString);
+                }
+                else if (dbType == DataBaseType.Postgresql)
+                {
+                    optionsBuilder.UseLazyLoadingProxies(false).UseNpgsql(ConnectionString);
                 }
             }
         }
