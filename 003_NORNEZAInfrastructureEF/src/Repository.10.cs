@@ -181,9 +181,9 @@ namespace NORNEZA.Infrastructure.EF
                         string keys = "sort_" + redisClass.ClassName + "_" + entity.ORG_ID.ToString();
                         string orgkeys = "opt_list_" + entity.ORG_ID.ToString();
                         if (CsRedisManager.KeyExists(keys)) CsRedisManager.KeyDeleteAsync(keys).Wait();
-                        if (CsRedisManager.GetClient().HExists(orgkeys, classKey))
+                        if (CsRedisManager.GetClient().HExists(orgkeys, type.Name))
                         {
-                            CsRedisManager.GetClient().HDelAsync(orgkeys, classKey).Wait();
+                            CsRedisManager.GetClient().HDelAsync(orgkeys, type.Name).Wait();
                         }
                     }
                 }
@@ -270,9 +270,9 @@ namespace NORNEZA.Infrastructure.EF
                         string keys = "sort_" + redisClass.ClassName + "_" + orgid;
                         string orgkeys = "opt_list_" + orgid;
                         if (CsRedisManager.KeyExists(keys)) CsRedisManager.KeyDeleteAsync(keys).Wait();
-                        if (CsRedisManager.GetClient().HExists(orgkeys, classKey))
+                        if (CsRedisManager.GetClient().HExists(orgkeys, type.Name))
                         {
-                            CsRedisManager.GetClient().HDelAsync(orgkeys, classKey).Wait();
+                            CsRedisManager.GetClient().HDelAsync(orgkeys, type.Name).Wait();
                         }
                     }
                 }

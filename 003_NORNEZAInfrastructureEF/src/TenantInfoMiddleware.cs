@@ -34,6 +34,7 @@ namespace NORNEZA.Infrastructure.EF
             {
                 if (tenantInfo.Name != tenantName)
                 {
+                    tenantInfo.Name = tenantName;
                     tenantInfo.Conn = GetDbConn(tenantName);
                 }
             }
