@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Confluent.Kafka;
+using Confluent.Kafka.Admin;
+using NORNEZA.Infrastructure.Utility;
+using Xunit;
+
+namespace NORNEZA.Infrastructure.Tests
+{
+    /// <summary>
+    /// Runs against the Kafka stand-in (stubs/kafka-broker), which .ci/run starts on
+    /// 127.0.0.1:19092, or at KAFKA_BROKER.
+    /// </summary>
+    public class KafkaTests
+    {
+        private static readonly string Broker = Environment.GetEnvironmentVariable("KAFKA_BROKER") ?? "127.0.0.1:19092";
+
+        private static async Task<string> NewTopic()
+        {
+            var topic = "topic-" + Guid.NewGuid().ToString("N");
+            await KafkaHelper.CreateTopicAsync(Broker, topic);
+            return topic;
+        }
+
+        private static async Task Produce(string topic, params string[] values)
+        {
+            foreach (var value in values)
+                await KafkaHelper.Produce(Broker, topic, "k-" + value, value);
+        }
+
+        [Fact]
+        public async Task CreateTopicMakesOnePartitionOnce()
+        {
+            var topic = await NewTopic();
+            using (var admin = new AdminClientBuilder(new AdminClientConfig { BootstrapServers = Broker }).Build())
+                Assert.Single(admin.GetMetadata(topic, TimeSpan.FromSeconds(10)).Topics.Single().Partitions);
+            var error = await Assert.ThrowsAsync<CreateTopicsException>(() => KafkaHelper.CreateTopicAsync(Broker, topic));
+            Assert.Equal(ErrorCode.TopicAlreadyExists, error.Results.Single().Error.Code);
+        }
+
+        [Fact]
+        public async Task ProduceDeliversKeyedMessages()
+        {
+            var topic = await NewTopic();
+            await Produce(topic, "a", "b");
+            var error = await Assert.ThrowsAsync<Exception>(() => KafkaHelper.Produce(Broker, topic, "k", null));
+            Assert.Equal("内容不可为空", error.Message);
+
+            var config = new ConsumerConfig { BootstrapServers = Broker, GroupId = "check-" + topic, AutoOffsetReset = AutoOffsetReset.Earliest };
+            using (var consumer = new ConsumerBuilder<string, string>(config).Build())
+            {
+                consumer.Subscribe(topic);
+                var first = consumer.Consume(TimeSpan.FromSeconds(20));
+                var second = consumer.Consume(TimeSpan.FromSeconds(20));
+                Assert.Equal(new[] { "k-a:a", "k-b:b" }, new[] { first, second }.Select(r => r.Message.Key + ":" + r.Message.Value));
+                consumer.Close();
+            }
+        }
+
+        [Fact]
+        public async Task ConsumeHandsOrderedBatchesAndCommits()
+        {
+            var topic = await NewTopic();
+            var group = "group-" + topic;
+            await Produce(topic, "m1", "m2", "m3", "m4", "m5");
+            var batches = new List<string[]>();
+            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
+            {
+                await KafkaHelper.Consume(Broker, topic, cts, list => batches.Add(list.ToArray()), 2, group);
+                Assert.Equal(new[] { "m1,m2" }, batches.Select(b => string.Join(",", b)));
+
+                batches.Clear();
+                await KafkaHelper.Consume(Broker, topic, cts, list => batches.Add(list.ToArray()), 5, group);
+                Assert.Equal(new[] { "m3,m4,m5" }, batches.Select(b => string.Join(",", b)));
+            }
+        }
+
+        [Fact]
+        public async Task ConsumeContinuesUntilCancelled()
+        {
+            var topic = await NewTopic();
+            await Produce(topic, "c1", "c2", "c3");
+            var batches = new List<string>();
+            var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            var seen = new TaskCompletionSource<bool>();
+            var running = Task.Run(() => KafkaHelper.Consume(Broker, topic, cts, list =>
+            {
+                batches.Add(string.Join(",", list));
+                if (batches.Count == 2) seen.TrySetResult(true);
+            }, 2, "group-" + topic, true));
+            await seen.Task.WaitAsync(TimeSpan.FromSeconds(60));
+            Assert.Equal(new[] { "c1,c2", "c3" }, batches);
+            cts.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+
+        [Fact]
+        public async Task ConsumeParallelCommitsOneOrderedBatch()
+        {
+            var topic = await NewTopic();
+            var group = "group-" + topic;
+            await Produce(topic, "p1", "p2", "p3", "p4");
+            var batches = new List<string>();
+            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
+            {
+                await KafkaHelper.ConsumeParallel(Broker, topic, cts, list => batches.Add(string.Join(",", list)), 3, group);
+                await KafkaHelper.ConsumeParallel(Broker, topic, cts, list => batches.Add(string.Join(",", list)), 1, group);
+            }
+            Assert.Equal(new[] { "p1,p2,p3", "p4" }, batches);
+        }
+    }
+}
