@@ -50,14 +50,12 @@ namespace NORNEZA.Infrastructure.Core
         /// </summary>
         public static void Stop()
         {
-            // After this flag is set the loop returns on its next pass over non-empty work.
+            // After this flag is set the loop returns on its next pass. The thread is not
+            // aborted: .NET has no Thread.Abort, and the loop ends on the flag.
             lock (_mainThreadLockObj)
             {
                 _isStop = true;
             }
-            if (_mainThread != null)
-                _mainThread.Abort();
-
         }
 
         /// <summary>
@@ -106,7 +104,7 @@ namespace NORNEZA.Infrastructure.Core
         /// </summary>
         private static void DoThreadWork()
         {
-            while (true)
+            while (!_isStop)
             {
                 try
                 {
@@ -171,8 +169,8 @@ namespace NORNEZA.Infrastructure.Core
                                 }
 
                             }
-                            // Stop is observed only here, inside a cycle with work; an idle loop
-                            // waits for the Abort.
+                            // Stop is observed here, inside a cycle with work, and by an idle loop
+                            // when it wakes.
                             if (_isStop)
                                 return;
                         }

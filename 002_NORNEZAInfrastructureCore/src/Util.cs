@@ -44,7 +44,7 @@ namespace NORNEZA.Infrastructure.Core
             byte[] byStr = System.Text.Encoding.UTF8.GetBytes(str);
             for (int i = 0; i < byStr.Length; i++)
             {
-                sb.Append(@"%" + Convert.ToString(byStr[i], 16));
+                sb.Append(@"%" + Convert.ToString(byStr[i], 16).PadLeft(2, '0'));
             }
 
             return (sb.ToString());

@@ -166,6 +166,8 @@ namespace NORNEZA.Infrastructure.Tests
             public Expression<Func<T, bool>> Query<T>() => GetExpressionFromQueryString<T>();
         }
 
+        public JsonActionResult<T> SafeExecuteOf<T>(Func<T> action) => new TestController().Run(action);
+
         [Fact]
         public void SafeExecuteMapsExceptionsToResults()
         {
