@@ -166,6 +166,26 @@ namespace NORNEZA.Infrastructure.EF
 
         private void DoCheckUnique<T>(PropertyInfo item, CUniqueAttribute cUniqueAttr, BaseFilter filter, bool checkSelf, Guid? orgId, IEnumerable<T> temps, IEnumerable<T> entities, List<Guid> delIds) where T : MesEntityBase, new()
         {
+            // A stored row of another ID with one of the values clashes, within the organisation
+            // when the attribute checks by organisation. Rows deleted in the same save do not.
+            filter.IsNoTranking = true;
+            filter.IgnoreOrgRule = true;
+            filter.IgnoreDataRule = true;
+            if (cUniqueAttr.IsCheckOrg)
+                filter.FilterGroup.Rules.Add(new FilterRule("ORG_ID", orgId, FilterOperate.Equal));
+            var exist = GetEntities<T>(null, filter).FirstOrDefault(t => !delIds.Contains(t.ID));
+            object value = exist == null ? null : item.GetValue(exist, null) ?? string.Empty;
+
+            // Two entities of the same save with one value clash too.
+            if (exist == null && checkSelf)
+            {
+                value = (cUniqueAttr.IsCheckOrg ? temps : entities)
+                    .GroupBy(t => LibUtils.ToString(item.GetValue(t, null)))
+                    .FirstOrDefault(g => g.Count() > 1 && (cUniqueAttr.IsCheckEmpty || g.Key.Length > 0))?.Key;
+            }
+
+            if (value != null)
+                throw new Exception("字段【" + (string.IsNullOrEmpty(cUniqueAttr.DisplayName) ? item.Name : cUniqueAttr.DisplayName) + "】的值[" + value + "]已存在");
         }
 
         /// <summary>
@@ -238,11 +258,12 @@ namespace NORNEZA.Infrastructure.EF
             List<T> exists = null;
 
             // Stored rows are loaded only for updates, where old and new serials must be compared.
+            // They are read untracked, so the caller's entities can still be attached for the update.
             if (updateType == 1)
             {
                 var ids = entities.Select(t => t.ID).ToList();
 
-                exists = UnitOfWork.GetEntities<T>(t => ids.Contains(t.ID)).ToList();
+                exists = UnitOfWork.GetEntities<T>(t => ids.Contains(t.ID), null, false).ToList();
             }
 
             var properties = type.GetProperties();

@@ -50,8 +50,9 @@ namespace NORNEZA.Infrastructure.EF
                 return;
 
             var ids = entities.Select(t => t.ID).ToList();
-            // All stored rows are fetched in one query by ID, not one query per entity.
-            exsits = UnitOfWork.GetEntities<T>(t => ids.Contains(t.ID)).ToList();
+            // All stored rows are fetched in one query by ID, not one query per entity, untracked so
+            // the caller's entities can still be attached for the update.
+            exsits = UnitOfWork.GetEntities<T>(t => ids.Contains(t.ID), null, false).ToList();
 
             //判断行版本号是否一致,如果不一致,则表明数据表被人修改过
             foreach (T item in entities)

@@ -1,0 +1,36 @@
+using System.ComponentModel;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using NORNEZA.Infrastructure.Core;
+using NORNEZA.Infrastructure.EF.Map;
+
+namespace NORNEZA.Test.Data
+{
+    /// <summary>
+    /// An entity carrying the Core save-rule attributes, as an application declares one.
+    /// </summary>
+    [Description("测试资料")]
+    public class T_TEST_ITEM : MesEntityBase
+    {
+        public const int CodeType = 424242;
+
+        [CUnique("编码")]
+        [CodeRule(CodeType)]
+        public string CODE { get; set; }
+
+        [AcronymField(nameof(NAME_ACRONYM))]
+        public string NAME { get; set; }
+
+        public string NAME_ACRONYM { get; set; }
+    }
+
+    public class TestItemMap : NORNEZAEntityBaseMap<T_TEST_ITEM>
+    {
+        public override void Configure(EntityTypeBuilder<T_TEST_ITEM> builder)
+        {
+            base.Configure(builder);
+            builder.Property(t => t.CODE).HasMaxLength(50);
+            builder.Property(t => t.NAME).HasMaxLength(50);
+            builder.Property(t => t.NAME_ACRONYM).HasMaxLength(200);
+        }
+    }
+}
