@@ -87,8 +87,13 @@ namespace NORNEZA.Infrastructure.Tests
             var channel = Key("channel");
             var received = new TaskCompletionSource<string>();
             CsRedisManager.Sub(channel, msg => received.TrySetResult(msg));
-            Assert.True(SpinWait.SpinUntil(() => { CsRedisManager.GetClient().Publish(channel, "hello"); return received.Task.IsCompleted; }, TimeSpan.FromSeconds(10)));
-            Assert.Equal("hello", await received.Task);
+            // Published until the subscription, which starts in the background, receives it.
+            for (var i = 0; i < 100 && !received.Task.IsCompleted; i++)
+            {
+                CsRedisManager.GetClient().Publish(channel, "hello");
+                await Task.WhenAny(received.Task, Task.Delay(100));
+            }
+            Assert.Equal("hello", await received.Task.WaitAsync(TimeSpan.FromSeconds(1)));
         }
 
         [Fact]
