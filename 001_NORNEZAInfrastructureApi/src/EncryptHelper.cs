@@ -20,6 +20,8 @@ namespace NORNEZA.Infrastructure.Api
 
         public static string AesDecrypt(string cipherText, string key)
         {
+            if (string.IsNullOrEmpty(cipherText))
+                return string.Empty;
             using (var aes = Create(key))
             {
                 var bytes = Convert.FromBase64String(cipherText);

@@ -105,9 +105,9 @@ namespace NORNEZA.Infrastructure.EF
                 return;
 
             var ids = entities.Select(t => t.ID).ToList();
-            // Stored rows are read through the given context, so the check sees that context's
-            // view of the data.
-            exsits = contex.GetEntities<T>(t1 => ids.Contains(t1.ID)).ToList();
+            // Stored rows are read through the given context, untracked so the caller's entities
+            // can still be attached to it for the update.
+            exsits = contex.GetEntities<T>(t1 => ids.Contains(t1.ID), null, false).ToList();
 
             //判断行版本号是否一致,如果不一致,则表明数据表被人修改过
             foreach (T item in entities)

@@ -164,5 +164,40 @@ namespace NORNEZA.Infrastructure.Tests
                     Assert.Empty(db.GetEntities<T_FM_ORGANIZATION>(t => t.ID == tid));
             }
         }
+
+        [Fact]
+        public void RowVersionedUpdateByConnectionSavesAndBumpsTheVersion()
+        {
+            using (var scope = ExampleHost.Scope())
+            {
+                var service = scope.Service();
+                var conn = TenantInfoMiddleware.EnDbConn(TestSettings.DefaultConn);
+                var org = service.NewOrg("rowversion");
+                var serial = new T_PF_CODE_RULE_SERIAL { ID = Guid.NewGuid(), ORG_ID = org.ID, CODE_TYPE = 1, NUM = 1, SERIAL = "V1", DATE_VALUE = "20260101" };
+                service.AddEntityByConn(serial, conn);
+
+                service.UpdateEntityByConn(new T_PF_CODE_RULE_SERIAL { ID = serial.ID, ORG_ID = org.ID, CODE_TYPE = 1, NUM = 1, SERIAL = "V2", DATE_VALUE = "20260101" }, conn);
+                using (var db = new EfDbContext(TestSettings.DefaultConn))
+                {
+                    var row = db.GetEntities<T_PF_CODE_RULE_SERIAL>(t => t.ID == serial.ID).Single();
+                    Assert.Equal("V2", row.SERIAL);
+                    Assert.Equal(1, row.ROW_VERSION);
+                }
+                Assert.Throws<RowVersionException>(() => service.UpdateEntityByConn(new T_PF_CODE_RULE_SERIAL { ID = serial.ID, ORG_ID = org.ID, SERIAL = "V3" }, conn));
+            }
+        }
+
+        [Fact]
+        public void DeleteByExpressionWithAnEmptyConnectionUsesTheDefaultDatabase()
+        {
+            using (var scope = ExampleHost.Scope())
+            {
+                var service = scope.Service();
+                var org = service.NewOrg("emptyconn");
+                service.DeleteEntityByConn<T_FM_ORGANIZATION>(t => t.ID == org.ID, "");
+                using (var db = new EfDbContext(TestSettings.DefaultConn))
+                    Assert.Empty(db.GetEntities<T_FM_ORGANIZATION>(t => t.ID == org.ID));
+            }
+        }
     }
 }
