@@ -344,7 +344,7 @@ namespace NORNEZA.Infrastructure.Utility
                     if (valueList.Any())
                     {
                         //kafka消费者提交最后的偏移量
-                        consumer.Commit(consumeResultList.LastOrDefault());
+                        consumer.Commit(consumeResultList.LastOrDefault(i => i.Message != null));
 
                         Action(valueList);
                     }

@@ -108,8 +108,13 @@ namespace NORNEZA.Infrastructure.Tests
             {
                 await KafkaHelper.ConsumeParallel(Broker, topic, cts, list => batches.Add(string.Join(",", list)), 3, group);
                 await KafkaHelper.ConsumeParallel(Broker, topic, cts, list => batches.Add(string.Join(",", list)), 1, group);
+
+                // One more than the waiting messages: the last result is the end of the partition.
+                await Produce(topic, "p5", "p6");
+                await KafkaHelper.ConsumeParallel(Broker, topic, cts, list => batches.Add(string.Join(",", list)), 3, group);
+                await KafkaHelper.ConsumeParallel(Broker, topic, cts, list => batches.Add(string.Join(",", list)), 1, group);
             }
-            Assert.Equal(new[] { "p1,p2,p3", "p4" }, batches);
+            Assert.Equal(new[] { "p1,p2,p3", "p4", "p5,p6" }, batches);
         }
     }
 }
