@@ -21,6 +21,7 @@ namespace NORNEZA.Infrastructure.Core
             Include = new List<string>();
             Orders = new List<DataOrder>();
             SelectField = new List<string>();
+            DataRule = new List<string>();
             OrgRule = new List<Guid>();
             OrgType = orgType;
             Level = -1;

@@ -61,7 +61,7 @@ namespace NORNEZA.Infrastructure.Core
         /// Gives "Name:TypeName" when Name is set, and the type name "EFModelField" when it is
         /// empty.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             if (string.IsNullOrEmpty(Name))
                 return "EFModelField";

@@ -16,7 +16,7 @@ namespace NORNEZA.Infrastructure.Core
         public static string GetMD5(byte[] bytes)
         {
             StringBuilder sb = new StringBuilder();
-            MD5 md5 = new MD5CryptoServiceProvider();
+            using MD5 md5 = new MD5CryptoServiceProvider();
 
             bytes = md5.ComputeHash(bytes);
 

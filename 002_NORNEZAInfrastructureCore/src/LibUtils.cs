@@ -113,7 +113,7 @@ namespace NORNEZA.Infrastructure.Core
                         string qty6 = strQty[1].PadRight(6, '0'); //补足为6位数
                         qty = Convert.ToDecimal(strQty[0] + "." + qty6.Substring(0, len));
 
-                        if (qty6[len]!='0')
+                        if (qty6.Substring(len).Trim('0').Length > 0)
                             qty += 1 / (decimal)Math.Pow(10.00, len);
                     }
                 }

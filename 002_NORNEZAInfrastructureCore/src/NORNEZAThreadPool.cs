@@ -204,8 +204,8 @@ namespace NORNEZA.Infrastructure.Core
                 //获取下次运行时间
                 if (work.NextRunTime(ref lastRunTm))
                 {
-                    work.ThreadState = ThreadState.Wait;
                     work.RunTime =lastRunTm;
+                    work.ThreadState = ThreadState.Wait;
                 }
                 else
                 {

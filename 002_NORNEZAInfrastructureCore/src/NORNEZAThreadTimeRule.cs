@@ -77,7 +77,7 @@ namespace NORNEZA.Infrastructure.Core
                         nextTime = nextTime.AddDays(Param.InternalTime <= 0 ? DefaultInternal : Param.InternalTime);
                     else if (Param.Type == ThreadTimeRuleLoopType.Month)
                         nextTime = nextTime.AddMonths(Param.InternalTime <= 0 ? DefaultInternal : Param.InternalTime);
-                    else if (Param.Type == ThreadTimeRuleLoopType.Month)
+                    else if (Param.Type == ThreadTimeRuleLoopType.Year)
                         nextTime = nextTime.AddYears(Param.InternalTime <= 0 ? DefaultInternal : Param.InternalTime);
                     time = nextTime;
                     isExeute = true;
@@ -104,28 +104,30 @@ namespace NORNEZA.Infrastructure.Core
                     }
                     else if (Param.Type == ThreadTimeRuleLoopType.Month)
                     {  //每月
-                        // Steps back to the last day of the previous month, then adds months; the
-                        // day is added below.
+                        // Steps back to the first day of this month, then adds months; the day is
+                        // added below.
                         int day = nextTime.Day;
-                        nextTime = nextTime.Date.AddDays(-day);
+                        nextTime = nextTime.Date.AddDays(1 - day);
                         nextTime = nextTime.AddMonths(Param.FiexedMonth < 0 ? 1 : Param.FiexedMonth);
-                        // The month limit is read from the day-0 anchor, i.e. the previous month.
-                        // Example: from 15 Mar, month 1 gives anchor 28 Mar, and days 1–31 are
-                        // allowed.
-                        nextTime = nextTime.AddDays((Param.FiexedDay < 1 || Param.FiexedDay > MaxDay(nextTime.Year, nextTime.Month)) ? 1 : Param.FiexedDay);
+                        // The day limit is the target month's length. Example: from 15 Mar, month
+                        // 1 and day 1 give 1 Apr; day 31 falls back to day 1.
+                        nextTime = nextTime.AddDays((Param.FiexedDay < 1 || Param.FiexedDay > MaxDay(nextTime.Year, nextTime.Month)) ? 0 : Param.FiexedDay - 1);
                         nextTime = nextTime.AddHours(Param.FiexedHour < 1 || Param.FiexedHour >= 24 ? 12 : Param.FiexedHour);
                         nextTime = nextTime.AddMinutes(Param.FiexedMinute < 0 || Param.FiexedMinute >= 60 ? 0 : Param.FiexedMinute);
                         nextTime = nextTime.AddSeconds(Param.FiexedSecond < 0 || Param.FiexedSecond >= 60 ? 0 : Param.FiexedSecond);
                     }
-                    else if (Param.Type == ThreadTimeRuleLoopType.Month)
+                    else if (Param.Type == ThreadTimeRuleLoopType.Year)
                     { //指定年
+                        // From 1 January of this year, add the years and then the months to the
+                        // first day of the target month. Example: from 15 Mar 2026, year 1, month 1
+                        // and day 1 give 1 Jan 2027.
                         int day = nextTime.Day;
                         int month = nextTime.Month;
-                        nextTime = nextTime.Date.AddMonths(-month);
-                        nextTime = nextTime.AddDays(-day);
+                        nextTime = nextTime.Date.AddMonths(1 - month);
+                        nextTime = nextTime.AddDays(1 - day);
                         nextTime = nextTime.AddYears(Param.FiexedYear < 0 ? 1 : Param.FiexedYear);
-                        nextTime = nextTime.AddMonths(Param.FiexedMonth < 1 || Param.FiexedMonth > 12 ? 1 : Param.FiexedMonth);
-                        nextTime = nextTime.AddDays((Param.FiexedDay < 1 || Param.FiexedDay > MaxDay(nextTime.Year, nextTime.Month)) ? 1 : Param.FiexedDay);
+                        nextTime = nextTime.AddMonths((Param.FiexedMonth < 1 || Param.FiexedMonth > 12 ? 1 : Param.FiexedMonth) - 1);
+                        nextTime = nextTime.AddDays((Param.FiexedDay < 1 || Param.FiexedDay > MaxDay(nextTime.Year, nextTime.Month)) ? 0 : Param.FiexedDay - 1);
                         nextTime = nextTime.AddHours(Param.FiexedHour < 1 || Param.FiexedHour >= 24 ? 12 : Param.FiexedHour);
                         nextTime = nextTime.AddMinutes(Param.FiexedMinute < 0 || Param.FiexedMinute >= 60 ? 0 : Param.FiexedMinute);
                         nextTime = nextTime.AddSeconds(Param.FiexedSecond < 0 || Param.FiexedSecond >= 60 ? 0 : Param.FiexedSecond);

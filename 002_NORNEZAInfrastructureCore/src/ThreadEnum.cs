@@ -46,7 +46,7 @@ namespace NORNEZA.Infrastructure.Core
         /// <summary>
         /// 年
         /// </summary>
-        Year = 4
+        Year
     }
     /// <summary>
     /// 定时任务执行规则

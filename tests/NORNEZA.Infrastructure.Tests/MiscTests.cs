@@ -182,23 +182,26 @@ namespace NORNEZA.Infrastructure.Tests
         [InlineData(ThreadTimeRuleType.EveryDayLoopByTime, ThreadTimeRuleLoopType.Hour, 2, "2026-01-05 10:00:00", "2026-01-05 12:00:00")]
         [InlineData(ThreadTimeRuleType.EveryDayLoopByTime, ThreadTimeRuleLoopType.Day, 3, "2026-01-05 10:00:00", "2026-01-08 10:00:00")]
         [InlineData(ThreadTimeRuleType.EveryDayLoopByTime, ThreadTimeRuleLoopType.Month, 1, "2026-01-31 10:00:00", "2026-02-28 10:00:00")]
+        [InlineData(ThreadTimeRuleType.EveryDayLoopByTime, ThreadTimeRuleLoopType.Year, 1, "2026-01-05 10:00:00", "2027-01-05 10:00:00")]
         [InlineData(ThreadTimeRuleType.EveryDayFiexedTime, ThreadTimeRuleLoopType.Day, 1, "2026-01-05 10:00:00", "2026-01-06 08:30:00")]
         [InlineData(ThreadTimeRuleType.EveryDayFiexedTime, ThreadTimeRuleLoopType.Day, 0, "2026-01-05 10:00:00", null)]
         [InlineData(ThreadTimeRuleType.EveryDayFiexedTime, ThreadTimeRuleLoopType.Hour, 1, "2026-01-05 10:40:00", "2026-01-05 11:05:00")]
-        [InlineData(ThreadTimeRuleType.EveryDayFiexedTime, ThreadTimeRuleLoopType.Month, 1, "2026-03-15 10:00:00", "2026-03-29 08:00:00")]
+        [InlineData(ThreadTimeRuleType.EveryDayFiexedTime, ThreadTimeRuleLoopType.Month, 1, "2026-03-15 10:00:00", "2026-04-01 08:00:00")]
+        [InlineData(ThreadTimeRuleType.EveryDayFiexedTime, ThreadTimeRuleLoopType.Year, 1, "2026-03-15 10:00:00", "2027-01-01 08:00:00")]
         [InlineData(ThreadTimeRuleType.FiexedTime, ThreadTimeRuleLoopType.Day, 0, "2026-01-05 10:00:00", "2026-01-05 10:00:00")]
         [InlineData(ThreadTimeRuleType.FiexedTime, ThreadTimeRuleLoopType.Day, 0, "2026-02-05 10:00:00", null)]
         [InlineData(ThreadTimeRuleType.Always, ThreadTimeRuleLoopType.Day, 0, "2026-01-05 10:00:00", "2026-01-05 10:00:00")]
         [InlineData(ThreadTimeRuleType.ExecuteOne, ThreadTimeRuleLoopType.Day, 0, "2026-01-05 10:00:00", null)]
         public void NextRuleTimeFollowsItsRule(ThreadTimeRuleType type, ThreadTimeRuleLoopType loop, int amount, string from, string expected)
         {
-            // Fixed-time rules use amount for each field: day (or month) n, hour 8 for days, then
-            // minute 30 for days and minute 5 for hours; the fixed time is 2026-02-01.
+            // Fixed-time rules use amount for each field: day (or year and month) n, hour 8 for
+            // days, then minute 30 for days and minute 5 for hours; the fixed time is 2026-02-01.
             var param = new NORNEZAThreadTimeRuleParam(loop)
             {
                 InternalTime = amount,
                 FiexedDay = loop == ThreadTimeRuleLoopType.Month ? 1 : amount,
                 FiexedMonth = amount,
+                FiexedYear = amount,
                 FiexedHour = loop == ThreadTimeRuleLoopType.Hour ? amount : 8,
                 FiexedMinute = loop == ThreadTimeRuleLoopType.Day ? 30 : loop == ThreadTimeRuleLoopType.Hour ? 5 : 0,
                 FiexedTime = new DateTime(2026, 2, 1),
@@ -213,6 +216,8 @@ namespace NORNEZA.Infrastructure.Tests
         [Theory]
         [InlineData(1.231, 2, LibRoundTypeEnum.向上进位, 1.24)]
         [InlineData(1.230, 2, LibRoundTypeEnum.向上进位, 1.23)]
+        [InlineData(1.2301, 2, LibRoundTypeEnum.向上进位, 1.24)]
+        [InlineData(1.123456, 6, LibRoundTypeEnum.向上进位, 1.123456)]
         [InlineData(1.2, 0, LibRoundTypeEnum.向上进位, 2)]
         [InlineData(1.239, 2, LibRoundTypeEnum.向下舍弃, 1.23)]
         [InlineData(-1.5, 0, LibRoundTypeEnum.向下舍弃, -2)]

@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -19,10 +19,10 @@ namespace NORNEZA.Infrastructure.Core.Extensions
         {
             /// <summary>
             /// Built lambdas are cached per T and keyed by the property name, so each name is
-            /// reflected only once per entity type. The plain Dictionary is not synchronized, so
-            /// concurrent first calls may race on it.
+            /// reflected only once per entity type. Concurrent first calls may build the same
+            /// lambda twice; the dictionary stays consistent.
             /// </summary>
-            private static Dictionary<string, LambdaExpression> cache = new Dictionary<string, LambdaExpression>();
+            private static ConcurrentDictionary<string, LambdaExpression> cache = new ConcurrentDictionary<string, LambdaExpression>();
             public static IQueryable<T> OrderBy(IQueryable<T> queryable, string propertyName, bool desc)
             {
                 // Held as dynamic so that Queryable.OrderBy binds at runtime to the property's

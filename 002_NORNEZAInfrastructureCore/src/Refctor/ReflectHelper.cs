@@ -60,9 +60,16 @@ namespace NORNEZA.Infrastructure.Core.Refctor
             //循环遍历程序集中的类
             for (int i = 0; i < length; i++)
             {
-                // GetTypes can throw ReflectionTypeLoadException for assemblies with unloadable
-                // types, ending the search with an exception.
-                Type[] types = Assemblys[i].GetTypes();
+                // An assembly with unloadable types still gives the types that did load.
+                Type[] types;
+                try
+                {
+                    types = Assemblys[i].GetTypes();
+                }
+                catch (ReflectionTypeLoadException ex)
+                {
+                    types = ex.Types.Where(t => t != null).ToArray();
+                }
 
                 for (int j = types.Length, index = 0; index < j; index++)
                 {
