@@ -9,10 +9,15 @@ namespace NORNEZA.Infrastructure.EF
         private static Lazy<Random> random = new Lazy<Random>();
         private readonly IConfiguration configuration;
         public string TenantKey => "";
-        public String defaultstr = "User ID=postgres;Password=<password>;Host=192.168.2.98;Port=5432;Database=tenant_db;CommandTimeout=1024;";
+        /// <summary>
+        /// The connection of a tenant without its own: the default connection string of the
+        /// configuration.
+        /// </summary>
+        public String defaultstr;
         public CombindedConnectionGenerator(IConfiguration configuration)
         {
             this.configuration = configuration;
+            defaultstr = configuration?.GetConnectionString("default");
         }
 
         public string GetConnection(TenantOption option, TenantInfo tenantInfo)

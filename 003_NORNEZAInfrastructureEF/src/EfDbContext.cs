@@ -262,9 +262,9 @@ namespace NORNEZA.Infrastructure.EF
                         if (!selectFields.Contains(item.Field)) selectFields = selectFields.Append(item.Field).ToList();
                     }
                 }
-                // ORG_ID is always added to the selected fields, matching DynamicSelect. Append
+                // ORG_ID is always among the selected fields, matching DynamicSelect. Append
                 // plus ToList builds a new list, so filter.SelectField itself stays unchanged.
-                selectFields = selectFields.Append("ORG_ID").ToList();
+                if (!selectFields.Contains("ORG_ID")) selectFields = selectFields.Append("ORG_ID").ToList();
             }
             if (filter.IsParentData)
             {
@@ -504,8 +504,7 @@ namespace NORNEZA.Infrastructure.EF
                 }
                 catch (ValidationException dbEx)
                 {
-                    var errorBuilder = new StringBuilder();
-                    errorBuilder.AppendLine(dbEx.Message);
+                    validationErrors.Add(dbEx);
                 }
                 if (validationErrors.Count > 0)
                 {
@@ -629,6 +628,7 @@ namespace NORNEZA.Infrastructure.EF
                             errorMsg = CustomErrorFormatter(dbEx);
                             break;
                         default:
+                            errorMsg = dbEx.Message;
                             break;
                     }
                     // Every SQL Server error message ends with the failing row's ID, for example
@@ -821,8 +821,7 @@ namespace NORNEZA.Infrastructure.EF
                 }
                 catch (ValidationException dbEx)
                 {
-                    var errorBuilder = new StringBuilder();
-                    errorBuilder.AppendLine(dbEx.Message);
+                    dbExceptions.Add(dbEx);
                 }
                 if (dbExceptions.Count > 0)
                 {
@@ -1336,9 +1335,22 @@ namespace NORNEZA.Infrastructure.EF
 
             //Dynamic LINQ Order By (结果分组)
             var orderOb = new Orderable<T>(queryTable);
+            var haveOrderBy = false;
             if (orderBy != null)
                 orderBy(orderOb);
             queryTable = orderOb.Queryable;
+            if (orders != null && orders.Any())
+            {
+                foreach (var order in orders)
+                {
+                    queryTable = queryTable.SetQueryableOrder(order.Key, order.Value.GetDescription(), haveOrderBy);
+                    haveOrderBy = true;
+                }
+            }
+            if (selectField != null && selectField.Any())
+            {
+                queryTable = DynamicSelect(selectField, queryTable);
+            }
 
             var resultDto = new PagedResultDto<T>();
             resultDto.TotalCount = queryTable.Count();
@@ -1551,6 +1563,11 @@ namespace NORNEZA.Infrastructure.EF
             return fk;
         }
 
+        /// <summary>
+        /// The logger factory that SQL logging has already added its provider to.
+        /// </summary>
+        private static ILoggerFactory sqlLogFactory;
+
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             var isSqlLog = LibUtils.ToBoolean(ConfigurationManager.AppSettings["isSqlLog"]);
@@ -1562,7 +1579,9 @@ namespace NORNEZA.Infrastructure.EF
             // both logger services are registered.
             if (isSqlLog && loggerFactory != null && loggerProvider != null)
             {
-                loggerFactory.AddProvider(loggerProvider);
+                // The provider is added once per factory, not on every context.
+                if (Interlocked.Exchange(ref sqlLogFactory, loggerFactory) != loggerFactory)
+                    loggerFactory.AddProvider(loggerProvider);
                 optionsBuilder.EnableSensitiveDataLogging(true).UseLoggerFactory(loggerFactory);
             }
 

@@ -166,7 +166,7 @@ namespace NORNEZA.Infrastructure.EF
                     {
                         // Any change to one entity drops the sort key and the whole group hash, so
                         // the next read rebuilds every group list of that type and organisation.
-                        string keys = "sort_" + redisClass.ClassName + "_" + groupId + "_" + entity.ORG_ID.ToString();
+                        string keys = "sort_" + redisClass.ClassName + "_" + type.GetProperty(groupId)?.GetValue(entity) + "_" + entity.ORG_ID.ToString();
                         //开始清短缓存
                         if (CsRedisManager.KeyExists(keys)) CsRedisManager.KeyDelete(keys);
                         //清除互联互系

@@ -390,7 +390,7 @@ namespace NORNEZA.Infrastructure.EF
                 // Without a filter, results are scoped to the session's root organisation;
                 // orgExpression receives the same condition so callers can reuse the organisation
                 // scope alone.
-                if (AppContext.CurrentSession.RootOrgId != null)
+                if (AppContext.CurrentSession?.RootOrgId != null)
                 {
                     parameter = Expression.Parameter(typeof(T), "t");
                     expression = expression.And(Expression.Lambda<Func<T, bool>>(Expression.Equal(Expression.Property(parameter, typeof(EntityBase<Guid>).GetMethod("get_ORG_ID")), Expression.Property(Expression.Property(null, typeof(AppContext).GetMethod("get_CurrentSession")), typeof(ISession).GetMethod("get_RootOrgId")), false, typeof(Guid).GetMethod("op_Equality")), new ParameterExpression[]

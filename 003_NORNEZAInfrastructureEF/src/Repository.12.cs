@@ -33,7 +33,7 @@ namespace NORNEZA.Infrastructure.EF
             {
                 // The org is chosen in this order: the session's root org, then the filter's
                 // OrgId, then the session's own org.
-                var curUserOrgId = NORNEZA.Infrastructure.Api.AppContext.CurrentSession.RootOrgId ?? (filter.OrgId ?? NORNEZA.Infrastructure.Api.AppContext.CurrentSession.OrgId);
+                var curUserOrgId = NORNEZA.Infrastructure.Api.AppContext.CurrentSession?.RootOrgId ?? (filter.OrgId ?? NORNEZA.Infrastructure.Api.AppContext.CurrentSession?.OrgId);
 
                 // This starts from false so only the listed orgs pass. If OrgRule is empty and no
                 // current org is found, the filter matches no rows.
@@ -284,7 +284,7 @@ namespace NORNEZA.Infrastructure.EF
 
                     // The label comes from the CUnique attribute's DisplayName first. The
                     // Description attribute is used only when that label is empty.
-                    displayName = "字段【" + cUniqueAttr.DisplayName + "】";
+                    if (!string.IsNullOrWhiteSpace(cUniqueAttr.DisplayName)) displayName = "字段【" + cUniqueAttr.DisplayName + "】";
                 }
 
                 if (string.IsNullOrWhiteSpace(displayName))

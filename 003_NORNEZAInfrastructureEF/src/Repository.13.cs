@@ -231,10 +231,10 @@ namespace NORNEZA.Infrastructure.EF
         /// <typeparam name="T"></typeparam>
         /// <param name="entities"></param>
         /// <param name="updateField"></param>
-        private void FillAcronymFieldData<T>(IEnumerable<T> entities, params string[] updateField) where T : MesEntityBase, new()
+        private string[] FillAcronymFieldData<T>(IEnumerable<T> entities, params string[] updateField) where T : MesEntityBase, new()
         {
             if (entities == null || !entities.Any())
-                return;
+                return updateField;
 
             Type type = typeof(T);
 
@@ -261,7 +261,9 @@ namespace NORNEZA.Infrastructure.EF
                     continue;
                 }
 
-                updateField.Append(property.Name);
+                // A partial update also writes the acronym field, so the filled value is saved.
+                if (updateField != null && updateField.Any())
+                    updateField = updateField.Append(acronymFieldProp.Name).ToArray();
                 //End of 处理首字母
 
                 foreach (T item in entities)
@@ -293,6 +295,7 @@ namespace NORNEZA.Infrastructure.EF
 
                 }
             }
+            return updateField;
         }
 
         private List<string> GetAllDbConns()

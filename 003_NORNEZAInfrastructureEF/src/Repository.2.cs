@@ -169,7 +169,7 @@ namespace NORNEZA.Infrastructure.EF
                 List<T> updated = entities.Where(t => t.IS_DELETED == false).ToList();  //表示已修改
 
                 //验证保存数据中简码唯一性
-                this.FillAcronymFieldData<T>(updated, updateField);
+                updateField = this.FillAcronymFieldData<T>(updated, updateField);
 
                 var type = typeof(T);
                 var rootOrgReplace = false;
@@ -394,11 +394,11 @@ namespace NORNEZA.Infrastructure.EF
         public bool UpdateEntity<T>(T entity, bool isSave = true, params string[] updateField) where T : MesEntityBase, new()
         {
             if (entity == null) return false;
-            // A record flagged IS_DELETED goes to DeleteEntity, which saves at once, because the
-            // isSave argument is not passed on.
+            // A record flagged IS_DELETED goes to DeleteEntity, which saves only when isSave is
+            // true.
             if (entity.IS_DELETED) //如果有删除属性
             {
-                DeleteEntity(entity);
+                DeleteEntity(entity, isSave);
             }
             else
             {
@@ -444,7 +444,7 @@ namespace NORNEZA.Infrastructure.EF
             #endregion
 
             //验证保存数据中简码唯一性
-            this.FillAcronymFieldData<T>(updated, updateField);
+            updateField = this.FillAcronymFieldData<T>(updated, updateField);
 
             var type = typeof(T);
             var rootOrgReplace = false;
@@ -593,9 +593,6 @@ namespace NORNEZA.Infrastructure.EF
                         notExistList.Add(en);
                     }
                 }
-                //处理 redis
-                this.DelRedis<T>(entities);
-
                 // Acronyms are filled after the values were copied, so filled values reach new
                 // records, but tracked existing rows only get them when the caller's object is the
                 // same one that is tracked.
@@ -608,6 +605,8 @@ namespace NORNEZA.Infrastructure.EF
                 this.UpdateSerialUsedStatus<T>(existList, 1, codeInfos);
             }
             #endregion
+            //处理 redis
+            this.DelRedis<T>(entities);
             SaveSysParams(paramList);
             ExcuteUpdateSerialInfos(codeInfos);
             try

@@ -35,7 +35,7 @@ namespace NORNEZA.Infrastructure.EF
           where T : TreeEntityBase<T>, new()
         {
             #region 处理排序
-            if (filter != null && AppContext.CurrentSession.DataRule != null && !filter.IgnoreDataRule && !filter.DataRule.Any())
+            if (filter != null && AppContext.CurrentSession?.DataRule != null && !filter.IgnoreDataRule && !filter.DataRule.Any())
             {
                 filter.DataRule = AppContext.CurrentSession.DataRule;
             }
@@ -56,7 +56,10 @@ namespace NORNEZA.Infrastructure.EF
                     {
                         using (var ctx = new EfDbContext(conn))
                         {
-                            var a = ctx.GetTreeOrderEntities<T>(treeExpression, filter, allExpression, out DataList, isTracking, allpaths);
+                            // Each database's rows are added to DataList, so the navigation
+                            // loading below covers every database.
+                            var a = ctx.GetTreeOrderEntities<T>(treeExpression, filter, allExpression, out var dbList, isTracking, allpaths);
+                            (DataList ??= new List<T>()).AddRange(dbList);
                             if (a.Any())
                             {
                                 string connValue = TenantInfoMiddleware.EnDbConn(conn);
@@ -212,7 +215,7 @@ namespace NORNEZA.Infrastructure.EF
                 out allExpression, out allpaths, out allfilterorders, false);
             List<string> SelectField = new List<string>();
             //判断有没指定DataRule
-            if (filter != null && AppContext.CurrentSession.DataRule != null && !filter.IgnoreDataRule && !filter.DataRule.Any())
+            if (filter != null && AppContext.CurrentSession?.DataRule != null && !filter.IgnoreDataRule && !filter.DataRule.Any())
             {
                 filter.DataRule = AppContext.CurrentSession.DataRule;
             }
@@ -413,7 +416,7 @@ namespace NORNEZA.Infrastructure.EF
             {
 
                 #region 处理排序，得到真正排序后的查询表达式
-                if (pageFilter != null && !pageFilter.IgnoreDataRule && !pageFilter.DataRule.Any())
+                if (pageFilter != null && AppContext.CurrentSession?.DataRule != null && !pageFilter.IgnoreDataRule && !pageFilter.DataRule.Any())
                 {
                     pageFilter.DataRule = AppContext.CurrentSession.DataRule;
                 }

@@ -218,7 +218,13 @@ namespace NORNEZA.Infrastructure.EF
 
                                 var temResult =
                                     uow.GetEntities(newExp, selectFields?.ToArray(), isTracking, realPaths);
-                                if (temResult.Any()) temOrderList.AddRange(temResult);
+                                if (temResult.Any())
+                                {
+                                    // Rows carry their source database, as in the one-pass branch.
+                                    string dbConn = TenantInfoMiddleware.EnDbConn(conn);
+                                    temResult.ForEach(i => i.DbConn = dbConn);
+                                    temOrderList.AddRange(temResult);
+                                }
 
                                 // Rows returned here beyond those seen in the first pass sit
                                 // inside the widened window, so they are taken off the count of

@@ -115,7 +115,7 @@ namespace NORNEZA.Infrastructure.EF
                             // Name and "A.B.Code" gives B.
                             if (item.StartsWith(currentsubpath))
                             {
-                                var temp = item.Replace(currentsubpath, "");
+                                var temp = item.Substring(currentsubpath.Length);
                                 if (temp.IndexOf(".") < 0)
                                     selectedFieldTemp.Add(temp);
                                 else

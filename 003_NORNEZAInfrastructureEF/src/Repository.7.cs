@@ -135,7 +135,7 @@ namespace NORNEZA.Infrastructure.EF
                                     {
                                         // Keys are compared as strings, so 5 and "5" match. The
                                         // first related record whose ID matches is linked.
-                                        var navId = t.GetType().GetProperty(idProp.Name).GetValue(t).ToString();
+                                        var navId = t.GetType().GetProperty(idProp.Name).GetValue(t)?.ToString();
                                         foreach (dynamic s in navLists)
                                         {
                                             if (s.ID.ToString() == navId)
@@ -154,7 +154,7 @@ namespace NORNEZA.Infrastructure.EF
                                         dynamic colNavList = type.GetListObject();
                                         foreach (dynamic s in navLists)
                                         {
-                                            if (s.GetType().GetProperty(idProp.Name).GetValue(s).ToString()== id.ToString())
+                                            if (s.GetType().GetProperty(idProp.Name).GetValue(s)?.ToString()== id.ToString())
                                             {
                                                 MethodInfo methodInfos = colNavList.GetType().GetMethod("Add");
                                                 methodInfos.Invoke(colNavList, new object[] { s });

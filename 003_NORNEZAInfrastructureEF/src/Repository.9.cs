@@ -67,13 +67,13 @@ namespace NORNEZA.Infrastructure.EF
             //判断是否有租户下的物理组织机构
             var orgid = AppContext.CurrentSession?.RootOrgId ?? filter.OrgId;
             filter.OrgId = orgid;
-            // The clone is taken before the session data rule is applied, so the database fallback
-            // and cache rebuilds run with the caller's original DataRule.
-            var tmpFilter = filter.DeepCloneObject<BaseFilter>();
-            if (filter != null && AppContext.CurrentSession.DataRule != null && !filter.IgnoreDataRule && !filter.DataRule.Any())
+            // The clone is taken after the session data rule is applied, so the database fallback
+            // and cache rebuilds run with the session's row restrictions.
+            if (filter != null && AppContext.CurrentSession?.DataRule != null && !filter.IgnoreDataRule && !filter.DataRule.Any())
             {
                 filter.DataRule = AppContext.CurrentSession.DataRule;
             }
+            var tmpFilter = filter.DeepCloneObject<BaseFilter>();
             if (!ConfigurationManager.IsRedis)
             {
                 return this.GetEntities<T>(null, tmpFilter).ToList();
@@ -115,10 +115,9 @@ namespace NORNEZA.Infrastructure.EF
                                 rule.Field = groupId;
                                 rule.Operate = FilterOperate.Equal;
                                 rule.Value = k.Key;
-                                // The rule is added to the shared baseFilter and never removed, so
-                                // each rebuilt group adds one more Equal rule on the same field.
-                                // For example, after groups A and B are rebuilt, the query for B
-                                // carries both "=A" and "=B".
+                                // The shared baseFilter holds only the rule of the group being
+                                // rebuilt, so the query for B carries "=B" alone.
+                                baseFilter.FilterGroup.Rules.Clear();
                                 baseFilter.FilterGroup.Rules.Add(rule);
                                 var keyData = this.GetEntities<T>(null, baseFilter).ToList();
                                 if (keyData != null && keyData.Any())

@@ -86,7 +86,7 @@ namespace NORNEZA.Infrastructure.EF
             // Only types marked with RootOrgAttribute are moved to the session's root
             // organisation, and only when the session has one. Other types keep the ORG_ID they
             // arrived with.
-            if (AppContext.CurrentSession.RootOrgId != null && type.GetAttribute<RootOrgAttribute>() != null)
+            if (AppContext.CurrentSession?.RootOrgId != null && type.GetAttribute<RootOrgAttribute>() != null)
             {
                 entity.ORG_ID = AppContext.CurrentSession.RootOrgId;
             }
@@ -520,7 +520,7 @@ namespace NORNEZA.Infrastructure.EF
 
             Type type = typeof(T);
             bool rootOrgReplace = false;
-            if (AppContext.CurrentSession.RootOrgId != null && type.GetAttribute<RootOrgAttribute>() != null)
+            if (AppContext.CurrentSession?.RootOrgId != null && type.GetAttribute<RootOrgAttribute>() != null)
             {
                 rootOrgReplace = true;
             }
@@ -605,11 +605,11 @@ namespace NORNEZA.Infrastructure.EF
                 var entitiesDeleted = entities.Where(t => t.IS_DELETED == true).ToList();
                 var entityUpdate = entities.Where(t => t.IS_DELETED == false).ToList();
 
-                FillAcronymFieldData(entityUpdate, updateField);
+                updateField = FillAcronymFieldData(entityUpdate, updateField);
 
                 Type type = typeof(T);
                 bool rootOrgReplace = false;
-                if (AppContext.CurrentSession.RootOrgId != null && type.GetAttribute<RootOrgAttribute>() != null)
+                if (AppContext.CurrentSession?.RootOrgId != null && type.GetAttribute<RootOrgAttribute>() != null)
                 {
                     rootOrgReplace = true;
                 }

@@ -37,7 +37,7 @@ namespace NORNEZA.Infrastructure.EF
             // The session data rule is copied into the filter only when the caller set none and
             // did not ask to ignore rules. This happens before the expression is built, so the
             // rule can take part in it.
-            if (filter != null && AppContext.CurrentSession.DataRule != null && !filter.IgnoreDataRule && !filter.DataRule.Any())
+            if (filter != null && AppContext.CurrentSession?.DataRule != null && !filter.IgnoreDataRule && !filter.DataRule.Any())
             {
                 filter.DataRule = AppContext.CurrentSession.DataRule;
             }
@@ -152,17 +152,16 @@ namespace NORNEZA.Infrastructure.EF
         public IEnumerable<T> GetEntities<T>(Expression<Func<T, bool>> expression, BaseFilter filter, bool isTracking = true,
                             params string[] paths) where T : MesEntityBase, new()
         {
+            // As in GetEntity, the session rule is copied before the expression is built.
+            if (filter != null && AppContext.CurrentSession?.DataRule != null && !filter.IgnoreDataRule && !filter.DataRule.Any())
+            {
+                filter.DataRule = AppContext.CurrentSession.DataRule;
+            }
             string[] realPaths = null;
             Dictionary<string, DbOrder> orderFields = null;
             var exp = DoGetEntityExp(expression, filter, paths, null, out _, out realPaths, out orderFields, false);
 
             var selectFields = new List<string>();
-            // Here the session rule is copied after DoGetEntityExp has already built the query, so
-            // it reaches only the navigation loading below and not the main expression.
-            if (filter != null && AppContext.CurrentSession.DataRule != null && !filter.IgnoreDataRule && !filter.DataRule.Any())
-            {
-                filter.DataRule = AppContext.CurrentSession.DataRule;
-            }
             if (filter != null && filter.SelectField != null && filter.SelectField.Any())
             {
                 selectFields = filter.SelectField.ToList();

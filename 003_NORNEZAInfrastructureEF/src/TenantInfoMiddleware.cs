@@ -47,7 +47,7 @@ namespace NORNEZA.Infrastructure.EF
             string con_key = ConfigurationManager.AppSettings["ConnDataKey"];
             string redisTenantKey = ConfigurationManager.AppSettings["TenantConnKey"];
             string env = ConfigurationManager.AppSettings["Env"];
-            if (string.IsNullOrEmpty(con_key)) con_key = "CHANGE-ME-16CHAR";
+            if (string.IsNullOrEmpty(con_key)) throw new Exception("未配置连接串密钥AppSettings:ConnDataKey");
             if (string.IsNullOrEmpty(redisTenantKey)) redisTenantKey = "solvoria";
 
            
@@ -65,7 +65,7 @@ namespace NORNEZA.Infrastructure.EF
                 //最后连接字符串
                 if (!string.IsNullOrEmpty(connapiurl))
                 {
-                    connapiurl = connapiurl + "?code=" + tenantName + "&deskey=" + con_key + "&tenantKey=" + redisTenantKey;
+                    connapiurl = connapiurl + "?code=" + Uri.EscapeDataString(tenantName) + "&deskey=" + con_key + "&tenantKey=" + redisTenantKey;
                     var econn = WebUtils.Get(connapiurl, "", "");
                    return EncryptHelper.AesDecrypt(econn, con_key);
                 }
@@ -81,14 +81,14 @@ namespace NORNEZA.Infrastructure.EF
         public static string DesDbConn(string conn)
         {
             string con_key = ConfigurationManager.AppSettings["ConnDataKey"];
-            if (string.IsNullOrEmpty(con_key)) con_key = "CHANGE-ME-16CHAR";
+            if (string.IsNullOrEmpty(con_key)) throw new Exception("未配置连接串密钥AppSettings:ConnDataKey");
             return EncryptHelper.AesDecrypt(conn, con_key); ;
         }
         public static string EnDbConn(string conn)
         {
             //读取加密key
             string con_key = ConfigurationManager.AppSettings["ConnDataKey"];
-            if (string.IsNullOrEmpty(con_key)) con_key = "CHANGE-ME-16CHAR";
+            if (string.IsNullOrEmpty(con_key)) throw new Exception("未配置连接串密钥AppSettings:ConnDataKey");
             return EncryptHelper.AesEncrypt(conn, con_key);
 
         }

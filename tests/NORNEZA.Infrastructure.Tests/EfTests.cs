@@ -35,6 +35,7 @@ namespace NORNEZA.Infrastructure.Tests
                 Assert.Equal("T_FM_ORGANIZATION", table.Name);
                 var field = context.GetModelField("T_FM_ORGANIZATION", "NAME");
                 Assert.Equal(typeof(string), field.FieldType);
+                Assert.Equal("NAME:String", $"{field}");
                 Assert.Equal(typeof(System.Guid), context.GetModelField("T_FM_ORGANIZATION", "PARENT_ID").FieldType);
                 var parent = context.GetModelForeignKey("T_FM_ORGANIZATION").Single(t => t.ForeignNavName == "Nav_Parent");
                 Assert.Equal("PARENT_ID", parent.ForeignFieldName);
@@ -52,6 +53,7 @@ namespace NORNEZA.Infrastructure.Tests
             {
                 ["ConnectionStrings:db_acme"] = "acme-conn",
                 ["ConnectionStrings:shared"] = "shared-conn",
+                ["ConnectionStrings:default"] = TestSettings.DefaultConn,
             }).Build();
             var named = new NamedConnectionGenerator(configuration);
             var acme = new TenantInfo { Name = "acme" };
@@ -62,7 +64,7 @@ namespace NORNEZA.Infrastructure.Tests
             Assert.Null(named.GetConnection(new TenantOption { ConnectionType = ConnectionResolverType.BySchema, ConnectionName = "shared" }, acme));
             Assert.False(named.MatchTenantKey("acme"));
 
-            var combined = new CombindedConnectionGenerator(configuration) { defaultstr = TestSettings.DefaultConn };
+            var combined = new CombindedConnectionGenerator(configuration);
             Assert.Equal(TestSettings.DefaultConn, combined.GetConnection(null, null));
             Assert.Equal("own", combined.GetConnection(null, new TenantInfo { Conn = "own" }));
             var empty = new TenantInfo();

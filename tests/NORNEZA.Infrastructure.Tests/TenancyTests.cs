@@ -64,6 +64,15 @@ namespace NORNEZA.Infrastructure.Tests
             Assert.Equal(TestSettings.DefaultConn, TenantInfoMiddleware.GetDbConn(tenant));
             var cipher = TenantInfoMiddleware.EnDbConn(TestSettings.TenantConn);
             Assert.Equal(TestSettings.TenantConn, TenantInfoMiddleware.DesDbConn(cipher));
+            ConfigurationManager.AppSettings["ConnDataKey"] = null;
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => TenantInfoMiddleware.EnDbConn(TestSettings.TenantConn));
+            }
+            finally
+            {
+                ConfigurationManager.AppSettings["ConnDataKey"] = TestSettings.ConnDataKey;
+            }
         }
 
         public class TenantMigration : Migration
@@ -147,6 +156,14 @@ namespace NORNEZA.Infrastructure.Tests
                     Assert.Empty(service.GetEntitiesByRedis<T_FM_ORGANIZATION>(t => t.NAME == "other", new BaseFilter(id)));
                     var page = service.GetOrderPageByRedis<T_FM_ORGANIZATION>(null, new BasePageFilter(1, 10) { OrgId = id });
                     Assert.Equal(1, page.TotalCount);
+                    Assert.Null(service.GetEntitiesTableByRedis<T_FM_ORGANIZATION>(null, new BaseFilter(id), "Nav_Parent", "Nav_Children").Single().Nav_Parent);
+
+                    var other = Guid.NewGuid();
+                    var otherKey = "{T_FM_ORGANIZATION}_" + other + "_" + other;
+                    client.Post("/api/Organization/Add", Org(other, "saved"));
+                    Assert.True(CsRedisManager.KeyExists(otherKey));
+                    scope.ServiceProvider.GetRequiredService<IRepository>().SaveEntities(new[] { new T_FM_ORGANIZATION { ID = other, ORG_ID = other, CODE = "saved", NAME = "saved", IS_DELETED = true } });
+                    Assert.False(CsRedisManager.KeyExists(otherKey));
                 }
 
                 client.Get("/api/Organization/Delete?id=" + id);
@@ -173,6 +190,14 @@ namespace NORNEZA.Infrastructure.Tests
                 {
                     var found = scope.Service().GetEntities<T_FM_ORGANIZATION>(t => t.ID == id, new BaseFilter(id) { IsMultipleDb = true }).Single();
                     Assert.Equal(TestSettings.TenantConn, TenantInfoMiddleware.DesDbConn(found.DbConn));
+
+                    // A page after the first takes the two-pass read; its rows still name their database.
+                    var both = Guid.NewGuid();
+                    scope.Service().AddEntity(new T_FM_ORGANIZATION { ID = both, ORG_ID = both, CODE = "B1", NAME = "both" });
+                    scope.Service().AddEntityByTenant(new T_FM_ORGANIZATION { ID = both, ORG_ID = both, CODE = "B2", NAME = "both" }, tenant);
+                    var second = scope.Service().GetOrderPageEntities<T_FM_ORGANIZATION>(null, new BasePageFilter(2, 1) { OrgId = both, IsMultipleDb = true, Sort = "CODE", Order = DbOrder.ASC });
+                    Assert.Equal(2, second.TotalCount);
+                    Assert.Equal(TestSettings.TenantConn, TenantInfoMiddleware.DesDbConn(second.Items.Single().DbConn));
                 }
                 finally
                 {

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.ComponentModel.DataAnnotations;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using NORNEZA.Infrastructure.Core;
 using NORNEZA.Infrastructure.EF.Map;
@@ -31,6 +32,28 @@ namespace NORNEZA.Test.Data
             builder.Property(t => t.CODE).HasMaxLength(50);
             builder.Property(t => t.NAME).HasMaxLength(50);
             builder.Property(t => t.NAME_ACRONYM).HasMaxLength(200);
+        }
+    }
+
+    /// <summary>
+    /// An entity whose rows the session's data rule limits by CODE, with a required NAME.
+    /// </summary>
+    [DataRuleField("CODE")]
+    public class T_TEST_RULED : MesEntityBase
+    {
+        public string CODE { get; set; }
+
+        [Required]
+        public string NAME { get; set; }
+    }
+
+    public class TestRuledMap : NORNEZAEntityBaseMap<T_TEST_RULED>
+    {
+        public override void Configure(EntityTypeBuilder<T_TEST_RULED> builder)
+        {
+            base.Configure(builder);
+            builder.Property(t => t.CODE).HasMaxLength(50);
+            builder.Property(t => t.NAME).HasMaxLength(50);
         }
     }
 }
