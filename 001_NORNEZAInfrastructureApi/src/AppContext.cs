@@ -18,10 +18,12 @@ namespace NORNEZA.Infrastructure.Api
         /// </summary>
         public static WeixinToken WxToken { get; set; }
 
+        private static readonly System.Threading.AsyncLocal<Guid?> _departmentID = new System.Threading.AsyncLocal<Guid?>();
+
         /// <summary>
-        /// 当前用户所属部门
+        /// 当前用户所属部门; kept per request flow, so concurrent requests do not share it.
         /// </summary>
-        public static Guid? DepartmentID { get; set; }
+        public static Guid? DepartmentID { get { return _departmentID.Value; } set { _departmentID.Value = value; } }
         
         /// <summary>
         /// 自定义变量

@@ -313,7 +313,7 @@ public abstract class CommonApiController : BaseApiController
         var service = _serviceLocator.GetService<ICommonService>();
         // The id is turned into a Guid inside the predicate, so it must be a valid Guid string. A
         // malformed or null id throws from the Guid constructor, not from the database.
-        return service.GetEntity<T>(t => t.ID == new Guid(id), null, notraking, paths);
+        return service.GetEntity<T>(t => t.ID == new Guid(id), null, !notraking, paths);
     }
 
     /// <summary>
@@ -328,7 +328,7 @@ public abstract class CommonApiController : BaseApiController
         where T : MesEntityBase, new()
     {
         var service = _serviceLocator.GetService<ICommonService>();
-        return service.GetEntity<T>(expression, null, notraking, paths);
+        return service.GetEntity<T>(expression, null, !notraking, paths);
     }
 
     /// <summary>
@@ -344,7 +344,7 @@ public abstract class CommonApiController : BaseApiController
         where T : MesEntityBase, new()
     {
         var service = _serviceLocator.GetService<ICommonService>();
-        return service.GetEntity<T>(expression, fiter, notraking, paths);
+        return service.GetEntity<T>(expression, fiter, !notraking, paths);
     }
 
     /// <summary>
@@ -469,7 +469,7 @@ public abstract class CommonApiController : BaseApiController
         where T : MesEntityBase, new()
     {
         var service = _serviceLocator.GetService<ICommonService>();
-        return service.GetEntities<T>(expression, filter, notraking, paths);
+        return service.GetEntities<T>(expression, filter, !notraking, paths);
     }
 
     /// <summary>
@@ -486,7 +486,7 @@ public abstract class CommonApiController : BaseApiController
         where T : MesEntityBase, new()
     {
         var service = _serviceLocator.GetService<ICommonService>();
-        return service.GetOrderEntities<T>(expression, filter, orderBy, notraking, paths);
+        return service.GetOrderEntities<T>(expression, filter, orderBy, !notraking, paths);
     }
 
     /// <summary>
@@ -502,7 +502,7 @@ public abstract class CommonApiController : BaseApiController
         where T : MesEntityBase, new()
     {
         var service = _serviceLocator.GetService<ICommonService>();
-        return service.GetOrderEntities<T>(expression, filter, notraking, paths);
+        return service.GetOrderEntities<T>(expression, filter, !notraking, paths);
     }
 
     /// <summary>
@@ -525,7 +525,7 @@ public abstract class CommonApiController : BaseApiController
         // ArgumentNullException from the dictionary indexer. The order string is passed on
         // unchecked.
         dic[sort] = order;
-        return service.GetOrderEntities<T>(expression, filter, dic, null, notraking, paths);
+        return service.GetOrderEntities<T>(expression, filter, dic, null, !notraking, paths);
     }
 
     /// <summary>
@@ -542,7 +542,7 @@ public abstract class CommonApiController : BaseApiController
         where T : MesEntityBase, new()
     {
         var service = _serviceLocator.GetService<ICommonService>();
-        return service.GetOrderEntities<T>(expression, filter, orders, null, notraking, paths);
+        return service.GetOrderEntities<T>(expression, filter, orders, null, !notraking, paths);
     }
 
     #region GetPageAsyncEntities
@@ -564,7 +564,7 @@ public abstract class CommonApiController : BaseApiController
         // caller's filter stays changed afterwards. A null filter throws here before the query
         // starts.
         filter.Sort = "ID";
-        var page = await service.GetOrderPageEntitiesSync<T>(expression, filter, 0, 0, notraking, paths);
+        var page = await service.GetOrderPageEntitiesSync<T>(expression, filter, 0, 0, !notraking, paths);
         return new PagedActionResult<T>(page.Items, page.TotalCount, true, "");
     }
 
@@ -582,7 +582,7 @@ public abstract class CommonApiController : BaseApiController
         where T : MesEntityBase, new()
     {
         var service = _serviceLocator.GetService<ICommonService>();
-        var page = await service.GetOrderPageEntitiesSync<T>(expression, filter, null, 0, 0, orderBy, notraking, paths);
+        var page = await service.GetOrderPageEntitiesSync<T>(expression, filter, null, 0, 0, orderBy, !notraking, paths);
         return new PagedActionResult<T>(page.Items, page.TotalCount, true, "");
     }
 
@@ -599,7 +599,7 @@ public abstract class CommonApiController : BaseApiController
         where T : MesEntityBase, new()
     {
         var service = _serviceLocator.GetService<ICommonService>();
-        var page = await service.GetOrderPageEntitiesSync<T>(expression, filter, null, 0, 0, null, notraking, paths);
+        var page = await service.GetOrderPageEntitiesSync<T>(expression, filter, null, 0, 0, null, !notraking, paths);
         return new PagedActionResult<T>(page.Items, page.TotalCount, true, "");
     }
     #endregion

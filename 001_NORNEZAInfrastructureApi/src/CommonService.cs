@@ -539,7 +539,7 @@ namespace NORNEZA.Infrastructure.Api
 
         public PagedResultDto<T> GetOrderPageEntities<T>(Expression<Func<T, bool>> expression, BasePageFilter pageFilter, Dictionary<string, string> orders, int pageSize, int startIndex, Action<IOrderable<T>> orderBy, bool isTracking = false, params string[] paths) where T : MesEntityBase, new()
         {
-            return Repository.GetOrderPageEntities(expression, pageFilter, orders, 0, 0, orderBy, isTracking: isTracking, paths: paths);
+            return Repository.GetOrderPageEntities(expression, pageFilter, orders, pageSize, startIndex, orderBy, isTracking: isTracking, paths: paths);
         }
 
         /// <summary>

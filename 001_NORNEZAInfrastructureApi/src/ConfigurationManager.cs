@@ -56,8 +56,8 @@ namespace NORNEZA.Infrastructure.Api
         private static InfluxDbOption _option;
         /// <summary>
         /// Built lazily on first access and then cached for the process lifetime; later
-        /// configuration changes are not reflected. Two threads racing the first access may each
-        /// build an instance, and the last assignment wins.
+        /// configuration changes are not reflected. The instance is filled before it is published,
+        /// so a thread racing the first access never sees it half-built.
         /// </summary>
         public static InfluxDbOption InfluxDbOption
         {
@@ -65,20 +65,21 @@ namespace NORNEZA.Infrastructure.Api
             {
                 if (_option == null)
                 {
-                    _option = new InfluxDbOption();
+                    var option = new InfluxDbOption();
                     var childs = InfluxDbStrings.GetChildren();
                     // Each absent key falls back to an empty string, so consumers see "" rather
                     // than null for unset entries.
-                    _option.Url = childs.Any(i => i.Key == "Url") ? childs.FirstOrDefault(i => i.Key == "Url").Value : "";
-                    _option.UserName = childs.Any(i => i.Key == "UserName") ? childs.FirstOrDefault(i => i.Key == "UserName").Value : "";
-                    _option.PassWord = childs.Any(i => i.Key == "PassWord") ? childs.FirstOrDefault(i => i.Key == "PassWord").Value : "";
-                    _option.SrcTagDbName = childs.Any(i => i.Key == "SrcTagDbName") ? childs.FirstOrDefault(i => i.Key == "SrcTagDbName").Value : "";
-                    _option.CorrectWaring = childs.Any(i => i.Key == "CorrectWaring") ? childs.FirstOrDefault(i => i.Key == "CorrectWaring").Value : "";
-                    _option.LogDbName = childs.Any(i => i.Key == "LogDbName") ? childs.FirstOrDefault(i => i.Key == "LogDbName").Value : "";
-                    _option.MaxDemandDbName = childs.Any(i => i.Key == "MaxDemandDbName") ? childs.FirstOrDefault(i => i.Key == "MaxDemandDbName").Value : "";
-                    _option.DosageDbName = childs.Any(i => i.Key == "DosageDbName") ? childs.FirstOrDefault(i => i.Key == "DosageDbName").Value : "";
-                    _option.EnergyValDbName = childs.Any(i => i.Key == "EnergyValDbName") ? childs.FirstOrDefault(i => i.Key == "EnergyValDbName").Value : "";
-                    _option.AppOnline = childs.Any(i => i.Key == "AppOnline") ? childs.FirstOrDefault(i => i.Key == "AppOnline").Value : "";
+                    option.Url = childs.Any(i => i.Key == "Url") ? childs.FirstOrDefault(i => i.Key == "Url").Value : "";
+                    option.UserName = childs.Any(i => i.Key == "UserName") ? childs.FirstOrDefault(i => i.Key == "UserName").Value : "";
+                    option.PassWord = childs.Any(i => i.Key == "PassWord") ? childs.FirstOrDefault(i => i.Key == "PassWord").Value : "";
+                    option.SrcTagDbName = childs.Any(i => i.Key == "SrcTagDbName") ? childs.FirstOrDefault(i => i.Key == "SrcTagDbName").Value : "";
+                    option.CorrectWaring = childs.Any(i => i.Key == "CorrectWaring") ? childs.FirstOrDefault(i => i.Key == "CorrectWaring").Value : "";
+                    option.LogDbName = childs.Any(i => i.Key == "LogDbName") ? childs.FirstOrDefault(i => i.Key == "LogDbName").Value : "";
+                    option.MaxDemandDbName = childs.Any(i => i.Key == "MaxDemandDbName") ? childs.FirstOrDefault(i => i.Key == "MaxDemandDbName").Value : "";
+                    option.DosageDbName = childs.Any(i => i.Key == "DosageDbName") ? childs.FirstOrDefault(i => i.Key == "DosageDbName").Value : "";
+                    option.EnergyValDbName = childs.Any(i => i.Key == "EnergyValDbName") ? childs.FirstOrDefault(i => i.Key == "EnergyValDbName").Value : "";
+                    option.AppOnline = childs.Any(i => i.Key == "AppOnline") ? childs.FirstOrDefault(i => i.Key == "AppOnline").Value : "";
+                    _option = option;
                 }
 
                 return _option;

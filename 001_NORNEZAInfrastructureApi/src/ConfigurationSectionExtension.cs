@@ -14,6 +14,9 @@ namespace NORNEZA.Infrastructure.Api
         {
             this.sectionKey = sectionKey;
             this.configuration = configuration;
+            var section = configuration.GetSection(sectionKey);
+            Key = section.Key;
+            Path = section.Path;
         }
 
         /// <summary>

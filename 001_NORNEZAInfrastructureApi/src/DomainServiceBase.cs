@@ -187,7 +187,7 @@ namespace NORNEZA.Infrastructure.Api
 		/// <param name="close">是否关闭连接</param>
 		/// <param name="sql"></param>
 		/// <param name="dbParameters"></param>
-		public void ExecuteNonQueryByConn(DataBaseType dataBaseType, DbConnection conn, CommandType commandType, string sql, DbParameter[] dbParameters, bool close = true)
+		public int ExecuteNonQueryByConn(DataBaseType dataBaseType, DbConnection conn, CommandType commandType, string sql, DbParameter[] dbParameters, bool close = true)
 		{
 			try
 			{
@@ -200,7 +200,7 @@ namespace NORNEZA.Infrastructure.Api
 					if (cmd != null)
 					{
 						cmd.CommandType = commandType;
-						cmd.ExecuteNonQuery();
+						return cmd.ExecuteNonQuery();
 					}
 
 				}
@@ -212,7 +212,7 @@ namespace NORNEZA.Infrastructure.Api
 					if (conn != null) conn.Dispose();
 				}
 			}
-
+			return 0;
 		}
 
 
@@ -389,7 +389,7 @@ namespace NORNEZA.Infrastructure.Api
 			{
 				// Oracle wraps the query and filters on ROWNUM, because it has no LIMIT here. {1}
 				// and {2} are start and end.
-				sql = string.Format("SELECT* FROM(SELECT A.*, ROWNUM RN FROM({0}) A WHERE ROWNUM <= {2}) WHERE RN >= {1}", sql, start, end);
+				sql = string.Format("SELECT* FROM(SELECT A.*, ROWNUM RN FROM({0}) A WHERE ROWNUM <= {2}) WHERE RN > {1}", sql, start, end);
 			}
 			else if (dataBaseType == DataBaseType.Postgresql)
 			{
@@ -453,7 +453,7 @@ namespace NORNEZA.Infrastructure.Api
 			if (dataBaseType == DataBaseType.Oracle)
 			{
 				if (pageIndex <= 0) pageIndex = 1;
-				sql = string.Format("SELECT* FROM(SELECT A.*, ROWNUM RN FROM({0}) A WHERE ROWNUM <= {2}) WHERE RN >= {1}", sql, start, end);
+				sql = string.Format("SELECT* FROM(SELECT A.*, ROWNUM RN FROM({0}) A WHERE ROWNUM <= {2}) WHERE RN > {1}", sql, start, end);
 			}
 			else if (dataBaseType == DataBaseType.Postgresql)
 			{
@@ -535,7 +535,7 @@ namespace NORNEZA.Infrastructure.Api
 							while (reader.Read())
 							{
 								object obj = reader.GetValue(0);
-								if (obj != null) count = Convert.ToInt32(obj);
+								if (obj != null && obj != DBNull.Value) count = Convert.ToInt32(obj);
 							}
 						}
 					}
@@ -559,7 +559,7 @@ namespace NORNEZA.Infrastructure.Api
 		/// type is bound as a parameter. Only free rows (STATUS 0) under an enabled rule are taken,
 		/// in NUM order. The date only narrows rows when the rule does not ignore dates.
 		/// </summary>
-		private const string RuleCode_ORACLE_SQL = "select a.ID,a.serial,b.TAKE_RETAIN_MIN,a.ROW_VERSION from  t_pf_code_rule_serial a\r\ninner join T_PF_CODE_RULE b on a.code_type = b.code_type and a.org_id = b.org_id\r\nand b.ENABLE_STATUS = 0\r\n where a.CODE_TYPE = :CodeType and rownum <= '{0}' and (b.IS_IGNORE_DATE = 1 or(b.IS_IGNORE_DATE = 0 and a.DATE_VALUE = '{1}'))\r\n and a.Org_Id = '{2}' and\r\n a.STATUS = 0\r\n   order by a.num ";
+		private const string RuleCode_ORACLE_SQL = "select * from (select a.ID,a.serial,b.TAKE_RETAIN_MIN,a.ROW_VERSION from  t_pf_code_rule_serial a\r\ninner join T_PF_CODE_RULE b on a.code_type = b.code_type and a.org_id = b.org_id\r\nand b.ENABLE_STATUS = 0\r\n where a.CODE_TYPE = :CodeType and (b.IS_IGNORE_DATE = 1 or(b.IS_IGNORE_DATE = 0 and a.DATE_VALUE = '{1}'))\r\n and a.Org_Id = '{2}' and\r\n a.STATUS = 0\r\n   order by a.num ) where rownum <= '{0}'";
 		private const string RuleCode_MYSQL_SQL = "select a.ID,a.serial,b.TAKE_RETAIN_MIN,a.ROW_VERSION from  t_pf_code_rule_serial a\r\ninner join T_PF_CODE_RULE b on a.code_type = b.code_type and a.org_id = b.org_id\r\nand b.ENABLE_STATUS = 0\r\n where a.CODE_TYPE = @CodeType  and (b.IS_IGNORE_DATE = 1 or(b.IS_IGNORE_DATE = 0 and a.DATE_VALUE = '{1}'))\r\n and a.Org_Id = '{2}' and\r\n a.STATUS = 0\r\n   order by a.num limit {0}";
 		private const string RuleCode_SQL_SERVER_SQL = "select top {0} a.ID,a.serial,b.TAKE_RETAIN_MIN,a.ROW_VERSION from  t_pf_code_rule_serial a\r\ninner join T_PF_CODE_RULE b on a.code_type = b.code_type and a.org_id = b.org_id\r\nand b.ENABLE_STATUS = 0\r\n where a.CODE_TYPE = @CodeType  and (b.IS_IGNORE_DATE = 1 or(b.IS_IGNORE_DATE = 0 and a.DATE_VALUE = '{1}'))\r\n and a.Org_Id = '{2}' and\r\n a.STATUS = 0\r\n   order by a.num ";
 		private const string RuleCode_POSTGRESQL_SQL = "select  a.\"ID\",a.\"SERIAL\",b.\"TAKE_RETAIN_MIN\",a.\"ROW_VERSION\"\r\nfrom  \"T_PF_CODE_RULE_SERIAL\" a\r\ninner join \"T_PF_CODE_RULE\" b on a.\"CODE_TYPE\"=b.\"CODE_TYPE\" and a.\"ORG_ID\"=b.\"ORG_ID\"\r\nand b.\"ENABLE_STATUS\"=0\r\n where a.\"CODE_TYPE\"=@CodeType  and (b.\"IS_IGNORE_DATE\" =true or (b.\"IS_IGNORE_DATE\"=false and a.\"DATE_VALUE\"='{1}'))\r\n and a.\"ORG_ID\"='{2}' and \r\n a.\"STATUS\"='0'\r\n   order by a.\"NUM\" Limit {0};";
@@ -712,7 +712,7 @@ namespace NORNEZA.Infrastructure.Api
 						foreach (var info in list)
 						{
 							// Each entry becomes one INTO branch of a single INSERT ALL statement.
-							idxsb.Append(string.Format(" into T_PF_CODE_RULE_SERIAL_TEMP(ID,ROW_VERSION) values     ('{0}')", info.ID, info.RowVersion));
+							idxsb.Append(string.Format(" into T_PF_CODE_RULE_SERIAL_TEMP(ID,ROW_VERSION) values     ('{0}',{1})", info.ID, info.RowVersion));
 						}
 						updateSqls.Add(string.Format(@"insert  /*+  nologging */ all {0}  SELECT   1 FROM DUAL; ", idxsb.ToString()));
 						var first = list.FirstOrDefault();
@@ -756,7 +756,11 @@ namespace NORNEZA.Infrastructure.Api
 					}
 
 					if (dataBaseType != DataBaseType.Postgresql) sb.AppendLine("end;");
-					ExecuteNonQueryByConn(dataBaseType, conn, CommandType.Text, sb.ToString(), null, false);
+					var affected = ExecuteNonQueryByConn(dataBaseType, conn, CommandType.Text, sb.ToString(), null, false);
+					// On PostgreSQL the count holds the temp-table rows and the updated rows. Fewer
+					// updated rows mean another caller took some of these serials first.
+					if (dataBaseType == DataBaseType.Postgresql && affected < list.Count * 2)
+						throw new Exception("流水码[" + param.CodeType + "]已被占用，请重新获取");
 				}
 
 

@@ -260,12 +260,11 @@ namespace NORNEZA.Infrastructure.Api
         /// <returns></returns>
         protected JsonActionResult<bool> WitBatchDelete(String ids)
         {
-            // Parsing happens before SafeExecute. A null ids string or a malformed entry therefore
-            // throws to the caller instead of producing a failed result. Empty entries are
-            // dropped: "a,,b" yields two Guids.
-            List<Guid> temps = ids.Split(',', StringSplitOptions.RemoveEmptyEntries).Select((i) => new Guid(i)).ToList();
             return this.SafeExecute<bool>(() =>
             {
+                // Parsing happens inside SafeExecute, so a null ids string or a malformed entry
+                // gives a failed result. Empty entries are dropped: "a,,b" yields two Guids.
+                List<Guid> temps = ids.Split(',', StringSplitOptions.RemoveEmptyEntries).Select((i) => new Guid(i)).ToList();
                 try
                 {
                     return this.BantchDeleteEntity<T>(temps);
@@ -310,11 +309,11 @@ namespace NORNEZA.Infrastructure.Api
         /// <returns></returns>
         protected JsonActionResult<bool> WitRealBatchDelete(String ids)
         {
-            // As in WitBatchDelete(String), parsing runs outside SafeExecute, so a null ids string
-            // or a malformed entry throws directly to the caller.
-            List<Guid> temps = ids.Split(',', StringSplitOptions.RemoveEmptyEntries).Select((i) => new Guid(i)).ToList();
             return this.SafeExecute<bool>(() =>
             {
+                // As in WitBatchDelete(String), parsing runs inside SafeExecute, so a null ids
+                // string or a malformed entry gives a failed result.
+                List<Guid> temps = ids.Split(',', StringSplitOptions.RemoveEmptyEntries).Select((i) => new Guid(i)).ToList();
                 return this.RealBantchDeleteEntity<T>(temps);
 
 

@@ -149,11 +149,11 @@ namespace NORNEZA.Infrastructure.Api
         [Obsolete("唯一方法已经弃用，改用WitOrderPagedSync代替；本方法注意和8月份前的改动，请使用排序方法", false)]
         protected async System.Threading.Tasks.Task<PagedActionResult<T>> WitActionOrderPagedSync(Action<IOrderable<T>> orderBy, System.Linq.Expressions.Expression<Func<T, bool>> expression, BasePageFilter fiter, params string[] param)
         {
-            return this.SafeGetPagedData<T>(async (result) =>
+            return this.SafeGetPagedData<T>((result) =>
             {
-                // The page is awaited inside the callback given to SafeGetPagedData, and Data and
-                // TotalCount are filled only after it completes.
-                var page = await this.ActionOrderPageEntitiesSync<T>(orderBy, expression, fiter, param);
+                // SafeGetPagedData takes a plain callback, so the page is waited for inside it;
+                // Data and TotalCount are filled, and errors caught, before the result returns.
+                var page = this.ActionOrderPageEntitiesSync<T>(orderBy, expression, fiter, param).GetAwaiter().GetResult();
                 result.Data = page.Data;
                 result.TotalCount = page.TotalCount;
             });
@@ -168,9 +168,9 @@ namespace NORNEZA.Infrastructure.Api
         /// <returns></returns>
         protected async System.Threading.Tasks.Task<PagedActionResult<T>> WitOrderPagedSync(System.Linq.Expressions.Expression<Func<T, bool>> expression, BasePageFilter fiter, params string[] param)
         {
-            return this.SafeGetPagedData<T>(async (result) =>
+            return this.SafeGetPagedData<T>((result) =>
             {
-                var page = await this.GetOrderPageEntitiesSync<T>(expression, fiter, param);
+                var page = this.GetOrderPageEntitiesSync<T>(expression, fiter, param).GetAwaiter().GetResult();
                 result.Data = page.Data;
                 result.TotalCount = page.TotalCount;
             });
@@ -364,8 +364,7 @@ namespace NORNEZA.Infrastructure.Api
 
                 }
 
-                // In this void overload a CodeException is rolled back and logged, then not
-                // rethrown. Any other exception is rolled back and then rethrown.
+                // Any exception, a CodeException included, is rolled back and then rethrown.
                 UnitOfWork.BeginTransaction();
                 comitAction();
                 UnitOfWork.CommitTransaction();
@@ -385,10 +384,10 @@ namespace NORNEZA.Infrastructure.Api
                     LoggerManager.GetLogger().Info("rollback Error" + exrollbck.ToString());
                 }
 
-                // The CodeException is not passed on, so the caller sees this path as a normal
-                // return.
+                // The CodeException is logged and passed on, so the caller sees the failure.
                 string msg = this.GetErrorMsg(ex);
                 LoggerManager.GetLogger().Info("rollback Error" + msg.ToString());
+                throw;
             }
             catch (Exception)
             {
@@ -441,9 +440,10 @@ namespace NORNEZA.Infrastructure.Api
                     LoggerManager.GetLogger().Info("rollback Error" + exrollbck.ToString());
                 }
 
-                // As above, a CodeException ends here without reaching the caller.
+                // As above, a CodeException is logged and passed on to the caller.
                 string msg = this.GetErrorMsg(ex);
                 LoggerManager.GetLogger().Info("rollback Error" + msg.ToString());
+                throw;
             }
             catch
             {

@@ -172,8 +172,9 @@ namespace NORNEZA.Infrastructure.Api
             }
             catch (Exception ex)
             {
+                // The failure is passed on, so it is not taken for an empty or false result.
                 Console.WriteLine("reids.do:" + ex.Message);
-                return default(T);
+                throw;
             }
         }
         #endregion

@@ -33,7 +33,8 @@ namespace NORNEZA.Infrastructure.Api
         {
             get
             {
-                return (from t in ClintInfos where t.UserId.HasValue select t.UserId.Value).ToList();
+                lock (ClintInfos)
+                    return (from t in ClintInfos where t.UserId.HasValue select t.UserId.Value).ToList();
             }
         }
         public static void InitService(int port, Func<WebSocketClientInfo, WebSocketResponseInfo> onOpen, Func<WebSocketClientInfo, WebSocketRequestInfo, WebSocketResponseInfo> onMessage, Action<Guid, WebSocketClientInfo> onClose)
@@ -47,7 +48,9 @@ namespace NORNEZA.Infrastructure.Api
                 {
                     var clientInfo = new WebSocketClientInfo();
                     clientInfo.WebSocketConnection = socket;
-                    allSockets.Add(clientInfo);
+                    // The list is shared with the send methods, so every use of it holds its lock.
+                    lock (allSockets)
+                        allSockets.Add(clientInfo);
 
                     if (onOpen != null)
                     {
@@ -60,9 +63,13 @@ namespace NORNEZA.Infrastructure.Api
                 socket.OnClose = () =>
                 {
 
-                    var clientInfo = allSockets.FirstOrDefault(t => t.WebSocketConnection == socket);
-                    if (clientInfo != null)
-                        allSockets.Remove(clientInfo);
+                    WebSocketClientInfo clientInfo;
+                    lock (allSockets)
+                    {
+                        clientInfo = allSockets.FirstOrDefault(t => t.WebSocketConnection == socket);
+                        if (clientInfo != null)
+                            allSockets.Remove(clientInfo);
+                    }
 
                     if (onClose != null && clientInfo != null && clientInfo.UserId != null)
                         onClose(clientInfo.UserId.Value, clientInfo);
@@ -72,7 +79,9 @@ namespace NORNEZA.Infrastructure.Api
 
                 socket.OnMessage = message =>
                 {
-                    var clientInfo = allSockets.FirstOrDefault(t => t.WebSocketConnection == socket);
+                    WebSocketClientInfo clientInfo;
+                    lock (allSockets)
+                        clientInfo = allSockets.FirstOrDefault(t => t.WebSocketConnection == socket);
                     if (clientInfo != null)
                     {
                         try
@@ -165,7 +174,10 @@ namespace NORNEZA.Infrastructure.Api
             if (responseInfos == null || !responseInfos.Any() || !ClintInfos.Any())
                 return;
 
-            ClintInfos.ForEach(t =>
+            List<WebSocketClientInfo> clients;
+            lock (ClintInfos)
+                clients = ClintInfos.ToList();
+            clients.ForEach(t =>
             {
                 if (checkClientInfoFunc != null)
                 {
@@ -220,7 +232,9 @@ namespace NORNEZA.Infrastructure.Api
             {
                 if (t.UserId.HasValue)
                 {
-                    var allSockets = ClintInfos?.Where(t1 => t1.UserId == t.UserId && t1.WebSocketConnection != null).ToList();
+                    List<WebSocketClientInfo> allSockets;
+                    lock (ClintInfos)
+                        allSockets = ClintInfos.Where(t1 => t1.UserId == t.UserId && t1.WebSocketConnection != null).ToList();
                     allSockets.ForEach(t1 =>
                     {
 

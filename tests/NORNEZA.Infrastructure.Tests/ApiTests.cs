@@ -136,6 +136,7 @@ namespace NORNEZA.Infrastructure.Tests
         public void ConfigurationSectionExtensionPrefersEnvironment()
         {
             var section = new ConfigurationSectionExtension("AppSettings", TestSettings.Register());
+            Assert.Equal("AppSettings:AppSettings", section.Key + ":" + section.Path);
             var name = "Env";
             Assert.Equal("test", section[name]);
             Environment.SetEnvironmentVariable(name, "fromenv");
@@ -147,6 +148,26 @@ namespace NORNEZA.Infrastructure.Tests
             {
                 Environment.SetEnvironmentVariable(name, null);
             }
+        }
+
+        [Fact]
+        public async Task DepartmentIsKeptPerRequestFlow()
+        {
+            var first = Guid.NewGuid();
+            var second = Guid.NewGuid();
+            var set = new SemaphoreSlim(0);
+            var other = new SemaphoreSlim(0);
+            var one = Task.Run(async () =>
+            {
+                NORNEZA.Infrastructure.Api.AppContext.DepartmentID = first;
+                set.Release();
+                await other.WaitAsync();
+                return NORNEZA.Infrastructure.Api.AppContext.DepartmentID;
+            });
+            await set.WaitAsync();
+            await Task.Run(() => NORNEZA.Infrastructure.Api.AppContext.DepartmentID = second);
+            other.Release();
+            Assert.Equal(first, await one);
         }
 
         [Fact]

@@ -54,6 +54,13 @@ namespace NORNEZA.Infrastructure.Tests
             var included = client.Post(Org + "Entities", new { OrgId = root, Include = new[] { "Nav_Parent" }, FilterGroup = new { IsAnd = true, Rules = new[] { rule } } });
             Assert.All(included["Data"], t => Assert.Equal("root", (string)t["Nav_Parent"]["NAME"]));
             Assert.Equal(4, (int)client.Post(Org + "Count", new { OrgId = root })["Data"]);
+
+            var tree = client.Post(Org + "Tree", new { OrgId = root, SelectField = new[] { "ID", "CODE", "ORG_ID", "PARENT_ID" } });
+            Assert.True((bool)tree["IsSuccessful"], (string)tree["ErrorMessage"]);
+            var q1 = IdOf(root, "Q1");
+            client.Post(Org + "Add", new { ID = Guid.NewGuid(), ORG_ID = root, PARENT_ID = q1, CODE = "Q1A", NAME = "nQ1A" });
+            var grand = client.Post(Org + "Entities", new { OrgId = root, SelectField = new[] { "ID", "CODE", "Nav_Parent.Nav_Parent.NAME" }, FilterGroup = new { IsAnd = true, Rules = new[] { new { Field = "CODE", Value = "Q1A" } } } });
+            Assert.Equal("root", (string)grand["Data"].Single()["Nav_Parent"]["Nav_Parent"]["NAME"]);
         }
 
         [Fact]
@@ -70,6 +77,9 @@ namespace NORNEZA.Infrastructure.Tests
             Assert.True((bool)page["IsSuccessful"], (string)page["ErrorMessage"]);
             Assert.Equal(new[] { "C", "D" }, Codes(page));
             Assert.Equal(5, (int)page["TotalCount"]);
+            var selected = client.Post(Org + "Paged", new { OrgId = root, PageIndex = 1, Limit = 2, Sort = "CODE", Order = DbOrder.ASC, SelectField = new[] { "ID", "CODE" } });
+            Assert.True((bool)selected["IsSuccessful"], (string)selected["ErrorMessage"]);
+            Assert.Equal(new[] { "A", "B" }, Codes(selected));
 
             using (var scope = ExampleHost.Scope())
             {
@@ -79,7 +89,21 @@ namespace NORNEZA.Infrastructure.Tests
                 var async = await service.GetOrderPageEntitiesSync<T_FM_ORGANIZATION>(null, new BasePageFilter(3, 2) { OrgId = root }, null, 0, 0, o => o.Asc(t => t.CODE));
                 Assert.Equal(5, async.TotalCount);
                 Assert.Equal(new[] { "ROOT" }, async.Items.Select(t => t.CODE));
+                var window = service.GetOrderPageEntities<T_FM_ORGANIZATION>(null, new BasePageFilter { OrgId = root }, new Dictionary<string, string>(), 2, 1, o => o.Asc(t => t.CODE));
+                Assert.Equal(new[] { "B", "C" }, window.Items.Select(t => t.CODE));
+                var raw = ((IUnitOfWork)scope.ServiceProvider.GetRequiredService<NORNEZA.Infrastructure.EF.EfDbContext>()).GetPageEntities<T_FM_ORGANIZATION>(t => t.ORG_ID == root, new Dictionary<string, DbOrder> { ["CODE"] = DbOrder.DESC }, new[] { "ID", "CODE" }, 2, 0, null);
+                Assert.Equal(new[] { "ROOT:", "D:" }, raw.Items.Select(t => t.CODE + ":" + t.NAME));
             }
+            OrgController.InRequest(c =>
+            {
+                var paged = c.OrderPagedSync(new BasePageFilter(1, 2) { OrgId = root, Sort = "CODE", Order = DbOrder.ASC }).GetAwaiter().GetResult();
+                Assert.Equal(new[] { "A", "B" }, paged.Data.Select(t => t.CODE));
+                Assert.False(c.OrderPagedSync(new BasePageFilter(1, 2) { OrgId = root, Sort = "NO_SUCH_FIELD" }).GetAwaiter().GetResult().IsSuccessful);
+                c.GetOrderPageEntitiesSync<T_FM_ORGANIZATION>(null, new BasePageFilter(1, 2) { OrgId = root }, true).GetAwaiter().GetResult();
+                Assert.Empty(((Microsoft.EntityFrameworkCore.DbContext)c.Work).ChangeTracker.Entries());
+                c.ActionOrderPageEntitiesSync<T_FM_ORGANIZATION>(o => o.Asc(t => t.CODE), null, new BasePageFilter(1, 2) { OrgId = root }, false).GetAwaiter().GetResult();
+                Assert.Equal(2, ((Microsoft.EntityFrameworkCore.DbContext)c.Work).ChangeTracker.Entries().Count());
+            });
         }
 
         [Fact]
@@ -112,7 +136,7 @@ namespace NORNEZA.Infrastructure.Tests
         [Fact]
         public void DeleteForms()
         {
-            var root = NewRoot("D1", "D2", "D3", "D4", "D5");
+            var root = NewRoot("D1", "D1B", "D2", "D3", "D4", "D5");
             var client = ExampleHost.Client();
             // Delete removes the row as RealDelete does (the controller's comments say so); a row
             // flagged IS_DELETED stays stored but is left out of every read.
@@ -127,6 +151,11 @@ namespace NORNEZA.Infrastructure.Tests
                 scope.Service().AddAndGetEntity_noneBase(flagged);
             }
             Assert.DoesNotContain("FLAGGED", Codes(client.Post(Org + "Entities", new { OrgId = root })));
+            var d1b = IdOf(root, "D1B");
+            using (var scope = ExampleHost.Scope())
+                scope.ServiceProvider.GetRequiredService<IRepository>().UpdateEntity(new T_FM_ORGANIZATION { ID = d1b, ORG_ID = root, PARENT_ID = root, CODE = "D1B", IS_DELETED = true }, false);
+            Assert.Contains("D1B", Codes(client.Post(Org + "Entities", new { OrgId = root })));
+            client.Get(Org + "Delete?id=" + d1b);
 
             var d2 = IdOf(root, "D2");
             Assert.True((bool)client.Get(Org + "RealDelete?id=" + d2)["IsSuccessful"]);
@@ -142,6 +171,9 @@ namespace NORNEZA.Infrastructure.Tests
             OrgController.InRequest(c =>
             {
                 Assert.False(c.BatchDeleteArray(new[] { d5.ToString(), "bad" }).IsSuccessful);
+                var serials = new SerialController();
+                Assert.False(serials.BatchDeleteText(d5 + ",bad").IsSuccessful);
+                Assert.False(serials.RealBatchDeleteText(null).IsSuccessful);
                 Assert.True(c.BatchDeleteArray(new[] { d5.ToString() }).IsSuccessful);
             });
             Assert.Equal(new[] { "ROOT" }, Codes(client.Post(Org + "Entities", new { OrgId = root })));
@@ -159,10 +191,13 @@ namespace NORNEZA.Infrastructure.Tests
         public class OrgController : NORNEZATreeApiController<T_FM_ORGANIZATION>
         {
             public JsonActionResult<bool> BatchDeleteArray(string[] ids) => WitBatchDelete(ids);
+            public Task<PagedActionResult<T_FM_ORGANIZATION>> OrderPagedSync(BasePageFilter filter) => WitOrderPagedSync(null, filter);
             public JsonActionResult<int> Unified(Action exec) => UnifiedCommit(exec, () => 1);
             public JsonActionResult<int> Safe(Action exec) => WitSafeExecute(exec, () => UnitOfWork.SaveChanges());
 #pragma warning disable CS0618
             public JsonActionResult<int> Commit(Action exec, bool fail) => WitCommitTransaction(exec, () => UnitOfWork.SaveChanges() / (fail ? 0 : 1));
+            public void CommitAction(Action exec, Action commit) => WitCommitTransaction(exec, commit);
+            public void CommitAction(Action commit) => WitCommitTransaction(commit);
 #pragma warning restore CS0618
             public IUnitOfWork Work => UnitOfWork;
 
@@ -182,6 +217,12 @@ namespace NORNEZA.Infrastructure.Tests
                     }
                 }
             }
+        }
+
+        public class SerialController : NORNEZAApiController<T_PF_CODE_RULE_SERIAL>
+        {
+            public JsonActionResult<bool> BatchDeleteText(string ids) => WitBatchDelete(ids);
+            public JsonActionResult<bool> RealBatchDeleteText(string ids) => WitRealBatchDelete(ids);
         }
 
         private static T_FM_ORGANIZATION Child(Guid root, string code) => new T_FM_ORGANIZATION { ORG_ID = root, PARENT_ID = root, CODE = code, NAME = code };
@@ -207,6 +248,8 @@ namespace NORNEZA.Infrastructure.Tests
             {
                 Assert.True(c.Commit(() => c.AddEntityNoCommit(Child(root, "CT1")), false).IsSuccessful);
                 Assert.False(c.Commit(() => c.AddEntityNoCommit(Child(root, "CR1")), true).IsSuccessful);
+                Assert.Throws<CodeException>(() => c.CommitAction(() => { }, () => { c.AddEntityNoCommit(Child(root, "CR2")); c.Work.SaveChanges(); throw new CodeException("E1", "coded"); }));
+                Assert.Throws<CodeException>(() => c.CommitAction(() => { c.AddEntityNoCommit(Child(root, "CR3")); c.Work.SaveChanges(); throw new CodeException("E2", "coded"); }));
             });
             Assert.Equal(2, count("UC"));
             Assert.Equal(0, count("UR"));
@@ -282,7 +325,34 @@ namespace NORNEZA.Infrastructure.Tests
                 Assert.Contains("编码", duplicate.Message);
                 Assert.ThrowsAny<Exception>(() => service.BantchAddEntity(new[] { new T_TEST_ITEM { ORG_ID = root, CODE = "same" }, new T_TEST_ITEM { ORG_ID = root, CODE = "same" } }));
                 service.AddEntity(new T_TEST_ITEM { ORG_ID = root, CODE = code + "b", NAME = "测试" });
+
+                using (var update = ExampleHost.Scope())
+                    update.Service().UpdateEntity(new T_TEST_ITEM { ID = item.ID, ORG_ID = root, CODE = code, NAME = "测试" }, "NAME");
+                using (var read = ExampleHost.Scope())
+                    Assert.Equal("cs;ceshi", read.Service().GetEntity<T_TEST_ITEM>(item.ID.ToString()).NAME_ACRONYM);
             }
+        }
+
+        [Fact]
+        public async Task RuleBoundRowsFollowTheSessionRuleAndValidation()
+        {
+            var root = NewRoot();
+            using (var scope = ExampleHost.Scope())
+            {
+                scope.Service().BantchAddEntity(new[] { new T_TEST_RULED { ORG_ID = root, CODE = "A", NAME = "a" }, new T_TEST_RULED { ORG_ID = root, CODE = "B", NAME = "b" } });
+                Assert.Contains("NAME", Assert.ThrowsAny<Exception>(() => scope.Service().AddEntity(new T_TEST_RULED { ORG_ID = root, CODE = "C", NAME = "" })).Message);
+            }
+            using (var db = new NORNEZA.Infrastructure.EF.EfDbContext(TestSettings.DefaultConn))
+            {
+                db.Add(new T_TEST_RULED { ORG_ID = root, CODE = "D", NAME = "" });
+                await Assert.ThrowsAsync<DomainException>(() => db.SaveChangesAsync());
+            }
+            OrgController.InRequest(c =>
+            {
+                ((SimpleSession)NORNEZA.Infrastructure.Api.AppContext.CurrentSession).DataRule = new[] { "A" };
+                Assert.Equal(new[] { "A" }, c.GetEntities<T_TEST_RULED>(null, new BaseFilter(root)).Select(t => t.CODE));
+                Assert.Equal(new[] { "A" }, c.GetEntities<T_TEST_RULED>(null, new BaseFilter(root, FilterOrgTypeEnum.默认) { SelectField = new List<string> { "ID", "CODE" } }).Select(t => t.CODE));
+            });
         }
     }
 }

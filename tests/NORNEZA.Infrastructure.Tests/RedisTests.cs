@@ -121,6 +121,11 @@ namespace NORNEZA.Infrastructure.Tests
             Assert.Equal("k1", manager.GetListKey(org, "T1"));
             Assert.True(manager.DeleteListKeys(org, "T1"));
             Assert.False(manager.ExistsListKeys(org, "T1"));
+            // A failing command (here the key holds a string, not a hash) is reported, not taken
+            // for an absent field.
+            db.StringSet("norneza:opt_list_" + org, "text");
+            Assert.Throws<RedisServerException>(() => manager.DeleteListKeys(org, "T1"));
+            Assert.Throws<RedisServerException>(() => manager.GetListKeys(org));
 
             var k1 = Key("tx1");
             var k2 = Key("tx2");

@@ -138,9 +138,9 @@ namespace NORNEZA.Infrastructure.Api.Redis
         }
 
         /// <summary>
-        /// Reads then trims in separate commands. Items pushed to the head between the reads are
-        /// dropped by LTrim. For example, with len=3 and one push in between, the new item sits at
-        /// index 0 and the trim keeps indexes 3 onward.
+        /// Reads then trims in separate commands, both counted from the tail, so items pushed to
+        /// the head in between stay in the list for the next call. For example, with len=3 and one
+        /// push in between, the three read items are trimmed and the new item at index 0 stays.
         /// </summary>
         public static string[] DeQueenAll(string key)
         {
@@ -150,8 +150,9 @@ namespace NORNEZA.Infrastructure.Api.Redis
                 //获取实际长度
                 long len = GetClient().LLen(key);
                
-                values = GetClient().LRange(key, 0, len - 1);
-                var e = GetClient().LTrim(key, len, -1);
+                if (len == 0) return values;
+                values = GetClient().LRange(key, -len, -1);
+                var e = GetClient().LTrim(key, 0, -len - 1);
 
 
                 return values;
