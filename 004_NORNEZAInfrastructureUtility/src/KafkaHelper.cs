@@ -176,9 +176,10 @@ namespace NORNEZA.Infrastructure.Utility
                                     try
                                     {
                                         // The commit comes after the callback returns, which gives
-                                        // at-least-once delivery. The finally block still empties
-                                        // the list if the commit throws.
-                                        consumer.Commit(lastConsumeResult);
+                                        // at-least-once delivery. It covers every partition read
+                                        // so far. The finally block still empties the list if the
+                                        // commit throws.
+                                        consumer.Commit();
                                     }
                                     catch (KafkaException e)
                                     {
@@ -213,10 +214,10 @@ namespace NORNEZA.Infrastructure.Utility
                                 //kafka消费者提交当前偏移量
                                 try
                                 {
-                                    // Committing a ConsumeResult stores the offset after it, so
-                                    // the next read starts at the following message on that
-                                    // partition.
-                                    consumer.Commit(consumeResult);
+                                    // Commit() takes the offsets stored by Consume, the one after
+                                    // each message read, on every partition of the batch, so
+                                    // the next read starts at the following messages.
+                                    consumer.Commit();
                                 }
                                 catch (KafkaException e)
                                 {
@@ -313,7 +314,10 @@ namespace NORNEZA.Infrastructure.Utility
                         {
                             try
                             {
-                                var consumeResult = consumer.Consume(cancellationToken);
+                                // The consumer is not thread-safe, so one task consumes at a time.
+                                ConsumeResult<Ignore, string> consumeResult;
+                                lock (consumer)
+                                    consumeResult = consumer.Consume(cancellationToken);
                                 // List is not thread-safe, and the tasks add to it concurrently.
                                 lock (consumeResultList)
                                 {
@@ -343,10 +347,13 @@ namespace NORNEZA.Infrastructure.Utility
                     }
                     if (valueList.Any())
                     {
-                        //kafka消费者提交最后的偏移量
-                        consumer.Commit(consumeResultList.LastOrDefault(i => i.Message != null));
-
+                        // The callback runs first, so a batch it throws on is not committed and is
+                        // read again.
                         Action(valueList);
+
+                        //kafka消费者提交最后的偏移量
+                        // Commit() takes the offsets Consume stored on every partition of the batch.
+                        consumer.Commit();
                     }
                 }
 

@@ -116,5 +116,45 @@ namespace NORNEZA.Infrastructure.Tests
             }
             Assert.Equal(new[] { "p1,p2,p3", "p4", "p5,p6" }, batches);
         }
+
+        [Fact]
+        public async Task BatchesCommitEveryPartitionTheyRead()
+        {
+            var topic = "topic-" + Guid.NewGuid().ToString("N");
+            await KafkaHelper.CreateTopicAsync(Broker, topic, 1, 2);
+            foreach (var value in Enumerable.Range(0, 8).Select(i => "v" + i))
+                await KafkaHelper.Produce(Broker, topic, "key-" + value, value);
+            var seen = new List<string>();
+            var parallelSeen = new List<string>();
+            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
+            {
+                await KafkaHelper.Consume(Broker, topic, cts, list => seen.AddRange(list), 3, "group-" + topic);
+                await KafkaHelper.ConsumeParallel(Broker, topic, cts, list => parallelSeen.AddRange(list), 4, "parallel-" + topic);
+            }
+            // The offsets committed on the two partitions add up to the messages handed over.
+            Assert.Equal(seen.Count, Committed(topic, "group-" + topic));
+            Assert.Equal(parallelSeen.Count, Committed(topic, "parallel-" + topic));
+        }
+
+        private static long Committed(string topic, string group)
+        {
+            using (var consumer = new ConsumerBuilder<Ignore, string>(new ConsumerConfig { BootstrapServers = Broker, GroupId = group }).Build())
+                return consumer.Committed(new[] { new TopicPartition(topic, 0), new TopicPartition(topic, 1) }, TimeSpan.FromSeconds(10)).Sum(t => Math.Max(0, t.Offset.Value));
+        }
+
+        [Fact]
+        public async Task ConsumeParallelLeavesAFailedBatchUncommitted()
+        {
+            var topic = await NewTopic();
+            var group = "group-" + topic;
+            await Produce(topic, "f1", "f2");
+            var batches = new List<string>();
+            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
+            {
+                await Assert.ThrowsAsync<InvalidOperationException>(() => KafkaHelper.ConsumeParallel(Broker, topic, cts, list => throw new InvalidOperationException("failed"), 2, group));
+                await KafkaHelper.ConsumeParallel(Broker, topic, cts, list => batches.Add(string.Join(",", list)), 2, group);
+            }
+            Assert.Equal(new[] { "f1,f2" }, batches);
+        }
     }
 }
