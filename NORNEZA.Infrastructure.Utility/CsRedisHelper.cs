@@ -19,22 +19,17 @@ namespace NORNEZA.Infrastructure.Utility
             Type type = typeof(T);
             // Lookup passes inherit false, so an attribute declared on a base class does not count
             // for T.
-            var rediscontrol = type.GetCustomAttributes(typeof(RedisAttribute), false).FirstOrDefault() as RedisAttribute;
-            if (rediscontrol == null)
+            var redisAttribute = type.GetCustomAttributes(typeof(RedisAttribute), false).FirstOrDefault() as RedisAttribute;
+            if (redisAttribute == null)
             {
                 // A type without RedisAttribute yields null, not an empty description.
                 return null;
             }
-            var ra = type.GetCustomAttributes(typeof(RedisAttribute), false).FirstOrDefault() as RedisAttribute;
-            if (ra == null)
-            {
-                return null;
-            }
-            var pkname = ra.Key;
+            var pkname = redisAttribute.Key;
             var pis = type.GetProperties();
             RedisClass redisClass = new RedisClass();
             redisClass.ClassName = type.Name;
-            redisClass.GroupName = ra.GroupField;
+            redisClass.GroupName = redisAttribute.GroupField;
             redisClass.DicKeys = new Dictionary<string, string>();
             // With no key names given, params supplies an empty array, and the default key "ID"
             // typed "GUID" is used.

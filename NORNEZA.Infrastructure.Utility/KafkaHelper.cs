@@ -37,7 +37,7 @@ namespace NORNEZA.Infrastructure.Utility
                 {
                     // Awaiting the delivery report means the call completes only after the broker
                     // acknowledges the message or delivery fails.
-                    var deliveryReport = await producer.ProduceAsync(topic,
+                    await producer.ProduceAsync(topic,
                             new Confluent.Kafka.Message<string, string>
                             {
                                 Key = key,
@@ -119,7 +119,7 @@ namespace NORNEZA.Infrastructure.Utility
         /// <param name="topics"></param>
         /// <param name="cancellationToken"></param>
         /// <param name="commitPeriod">x条手动提交一次offset</param>
-        private static void RunConsume(string brokerList, List<string> topics, CancellationToken cancellationToken, int commitPeriod, string groupId, Action<List<string>> Action,bool isContinue)
+        private static void RunConsume(string brokerList, List<string> topics, CancellationToken cancellationToken, int commitPeriod, string groupId, Action<List<string>> action,bool isContinue)
         {
             // Auto-commit is off, so offsets move only through the explicit Commit calls below. A
             // batch whose callback throws stays uncommitted and is read again after a restart.
@@ -163,15 +163,14 @@ namespace NORNEZA.Infrastructure.Utility
                             consumeResult = consumer.Consume(cancellationToken);
                             // At the end of a partition, leftover messages are handed to the
                             // callback even if fewer than commitPeriod have arrived.
-                            // lastConsumeResult is the most recently added message, so its
-                            // position is the one committed.
+                            // lastConsumeResult is the most recently added message.
                             if (consumeResult.IsPartitionEOF)
                             {
                                 //如果后面没有数据了，立刻执行,且提交偏移量
                                 if (lastConsumeResult != null && valueList.Any())
                                 {
                                     //数据处理业务回调
-                                    Action(valueList);
+                                    action(valueList);
                                     //kafka消费者提交当前偏移量
                                     try
                                     {
@@ -210,7 +209,7 @@ namespace NORNEZA.Infrastructure.Utility
                             if (valueList.Count % commitPeriod == 0)
                             {
                                 //数据处理业务回调
-                                Action(valueList);
+                                action(valueList);
                                 //kafka消费者提交当前偏移量
                                 try
                                 {
@@ -267,7 +266,7 @@ namespace NORNEZA.Infrastructure.Utility
         /// <param name="topics"></param>
         /// <param name="cancellationToken"></param>
         /// <param name="commitPeriod">x条手动提交一次offset</param>
-        private static void RunConsumeParallel(string brokerList, List<string> topics, CancellationToken cancellationToken, int commitPeriod, string groupId, Action<List<string>> Action)
+        private static void RunConsumeParallel(string brokerList, List<string> topics, CancellationToken cancellationToken, int commitPeriod, string groupId, Action<List<string>> action)
         {
             var config = new ConsumerConfig
             {
@@ -349,7 +348,7 @@ namespace NORNEZA.Infrastructure.Utility
                     {
                         // The callback runs first, so a batch it throws on is not committed and is
                         // read again.
-                        Action(valueList);
+                        action(valueList);
 
                         //kafka消费者提交最后的偏移量
                         // Commit() takes the offsets Consume stored on every partition of the batch.
