@@ -60,7 +60,7 @@ namespace NORNEZA.Infrastructure.Core
         public bool NextRuleTime(ref DateTime time)
         {
             // Returns true and updates time when another run is due; false ends the job.
-            bool isExeute = false;
+            bool isExecute = false;
             var nextTime = time;
             switch (_rule)
             {
@@ -80,7 +80,7 @@ namespace NORNEZA.Infrastructure.Core
                     else if (Param.Type == ThreadTimeRuleLoopType.Year)
                         nextTime = nextTime.AddYears(Param.InternalTime <= 0 ? DefaultInternal : Param.InternalTime);
                     time = nextTime;
-                    isExeute = true;
+                    isExecute = true;
                     break;
                 case ThreadTimeRuleType.EveryDayFiexedTime:
                     // Daily rule: FiexedDay days after midnight, with hour 1–23 or 12 otherwise.
@@ -137,30 +137,29 @@ namespace NORNEZA.Infrastructure.Core
                     if (nextTime > time)
                     {
                         time = nextTime;
-                        isExeute = true;
+                        isExecute = true;
                     }
                     break;
                 // Runs while FiexedTime is still ahead; the time is left unchanged, so the job
                 // fires again each cycle until then.
                 case ThreadTimeRuleType.FiexedTime:
-                    var fiexTime = Param.FiexedTime;
-                    if (fiexTime > nextTime)
+                    if (Param.FiexedTime > nextTime)
                     {
                         time = nextTime;
-                        isExeute = true;
+                        isExecute = true;
                     }
                     break;
                 // Always returns the same time, so the job is dispatched again at each cycle once
                 // it finishes.
                 case ThreadTimeRuleType.Always:
                     time = nextTime;
-                    isExeute = true;
+                    isExecute = true;
                     break;
                 default:
                     break;
 
             }
-            return isExeute;
+            return isExecute;
         }
 
         /// <summary>

@@ -24,8 +24,7 @@ namespace NORNEZA.Infrastructure.Core
             // parameter, so the endpoint must accept a BaseFilter.
             var filter = new BaseFilter();
             filter.FilterGroup.Rules.Add(new FilterRule("ID", id));
-            T result = Get<T>(url, filter, token, SendType.Post,tenant, false);
-            return result;
+            return Get<T>(url, filter, token, SendType.Post,tenant, false);
         }
         public static T Get<T>(string url, string key, string value, string token = "",string tenant="")
         {
@@ -55,8 +54,7 @@ namespace NORNEZA.Infrastructure.Core
             // creates that dictionary itself.
             if (!string.IsNullOrEmpty(tenant)) postData.HeadParams.Add("Tenant", tenant);
             var msg = "";
-            var result = ApiHelper.GetApiData(postData,ref msg);
-            return result;
+            return ApiHelper.GetApiData(postData,ref msg);
         }
 
         public static T Get<T>(string url, string token, string tenant="")
@@ -71,8 +69,7 @@ namespace NORNEZA.Infrastructure.Core
             // The total count from the response is read here and then dropped, because a single
             // object has no paging.
             var totalCount = 0;
-            var result = ApiHelper.GetApiData<T>(postData, ref totalCount);
-            return result;
+            return ApiHelper.GetApiData<T>(postData, ref totalCount);
         }
 
         /// <summary>
@@ -90,8 +87,7 @@ namespace NORNEZA.Infrastructure.Core
             postData.ResolvingResult = isResolvingResult;
             if (!string.IsNullOrEmpty(tenant)) postData.HeadParams.Add("Tenant", tenant);
             var totalCount = 0;
-            T result = ApiHelper.GetApiData<T>(postData, ref totalCount);
-            return result;
+            return ApiHelper.GetApiData<T>(postData, ref totalCount);
         }
 
         /// <summary>
@@ -117,8 +113,7 @@ namespace NORNEZA.Infrastructure.Core
             postData.Token = token;
             if (!string.IsNullOrEmpty(tenant)) postData.HeadParams.Add("Tenant", tenant);
             var totalCount = 0;
-            var result = ApiHelper.GetApiData(postData, ref totalCount, ref msg);
-            return result;
+            return ApiHelper.GetApiData(postData, ref totalCount, ref msg);
         }
 
         /// <summary>
@@ -142,8 +137,7 @@ namespace NORNEZA.Infrastructure.Core
             postData.Token = token;
             if (!string.IsNullOrEmpty(tenant)) postData.HeadParams.Add("Tenant", tenant);
             var totalCount = 0;
-            var result = ApiHelper.GetApiData(postData, ref totalCount,ref msg);
-            return result;
+            return ApiHelper.GetApiData(postData, ref totalCount,ref msg);
         }
 
         /// <summary>
@@ -163,8 +157,7 @@ namespace NORNEZA.Infrastructure.Core
             paramDict.Add("id", id);
 
             var totalCount = 0;
-            var result = ApiHelper.GetApiData(postData, ref totalCount);
-            return result;
+            return ApiHelper.GetApiData(postData, ref totalCount);
         }
 
 
@@ -177,18 +170,17 @@ namespace NORNEZA.Infrastructure.Core
             // The ids are joined with commas, for example {"a","b"} becomes "a,b". An empty array
             // sends an empty string, and an id that itself contains a comma would be split apart
             // on the server.
-            var idss = string.Join(",", id);
+            var ids = string.Join(",", id);
 			postData.SendType = SendType.Get;
 			postData.ApiUrl = url;
 			postData.Token = token;
 			if (!string.IsNullOrEmpty(tenant)) postData.HeadParams.Add("Tenant", tenant);
 			IDictionary<string, object> paramDict = new Dictionary<string, object>();
 			postData.Params = paramDict;
-			paramDict.Add("ids", idss);
+			paramDict.Add("ids", ids);
 
 			var totalCount = 0;
-			var result = ApiHelper.GetApiData(postData, ref totalCount);
-			return result;
+			return ApiHelper.GetApiData(postData, ref totalCount);
 		}
 		/// <summary>
 		/// 获取列表
@@ -209,8 +201,7 @@ namespace NORNEZA.Infrastructure.Core
             postData.SendObj = filter;
             postData.Token = token;
             if (!string.IsNullOrEmpty(tenant)) postData.HeadParams.Add("Tenant", tenant);
-            var result = ApiHelper.GetApiData<List<T>>(postData, ref totalCount);
-            return result;
+            return ApiHelper.GetApiData<List<T>>(postData, ref totalCount);
         }
 
         /// <summary>
@@ -261,8 +252,7 @@ namespace NORNEZA.Infrastructure.Core
                 postData.HeadParams.Add("Tenant", tenant);
             }
             var totalCount = 0;
-            var result = ApiHelper.GetApiData<T>(postData, ref totalCount);
-            return result;
+            return ApiHelper.GetApiData<T>(postData, ref totalCount);
         }
 
         /// <summary>
@@ -290,8 +280,7 @@ namespace NORNEZA.Infrastructure.Core
                 postData.HeadParams.Add("Tenant", tenant);
             }
             // The response is returned as raw bytes, and no total count is read.
-            var result = ApiHelper.ApiPicture(postData);
-            return result;
+            return ApiHelper.ApiPicture(postData);
         }
 
         /// <summary>
@@ -334,8 +323,7 @@ namespace NORNEZA.Infrastructure.Core
                 postData.HeadParams.Add("Tenant", tenant);
             }
             var totalCount = 0;
-            var result = ApiHelper.GetApiData<T>(postData, ref totalCount);
-            return result;
+            return ApiHelper.GetApiData<T>(postData, ref totalCount);
         }
         /// <summary>
         /// 执行指令方法（参数为 postData里的Params）并且从返回Rusult中接出结果
