@@ -11,15 +11,15 @@ namespace NORNEZA.Infrastructure.Core
         /// <summary>
         /// The shared instance is created on first access, with no lock.
         /// </summary>
-        private static LibMessageFormatManager _entityConfigManager;
+        private static LibMessageFormatManager _instance;
 
         public static LibMessageFormatManager Instance
         {
             get
             {
-                if (_entityConfigManager == null)
-                    _entityConfigManager = new LibMessageFormatManager();
-                return _entityConfigManager;
+                if (_instance == null)
+                    _instance = new LibMessageFormatManager();
+                return _instance;
             }
         }
 

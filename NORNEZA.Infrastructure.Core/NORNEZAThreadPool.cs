@@ -18,7 +18,7 @@ namespace NORNEZA.Infrastructure.Core
         /// Staging list so callers never touch _workQueues directly; it is guarded by
         /// _addThreadLockObj.
         /// </summary>
-        private static List<NORNEZAThreadWork> _waiAddWorkQueues = new List<NORNEZAThreadWork>();
+        private static List<NORNEZAThreadWork> _waitAddWorkQueues = new List<NORNEZAThreadWork>();
         /// <summary>
         /// Jobs to drop on the next cycle; guarded by _mainThreadLockObj.
         /// </summary>
@@ -34,7 +34,6 @@ namespace NORNEZA.Infrastructure.Core
         /// Idle poll period in milliseconds; while jobs exist the loop sleeps 3000 ms instead.
         /// </summary>
         private static int MainThreadSleepTime = 10000;
-        static string _sss = string.Empty;
         /// <summary>
         /// 启动工作线程池
         /// </summary>
@@ -87,7 +86,7 @@ namespace NORNEZA.Infrastructure.Core
             // idle.
             lock (_addThreadLockObj)
             {
-                _waiAddWorkQueues.Add(work);
+                _waitAddWorkQueues.Add(work);
             }
         }
 
@@ -124,12 +123,12 @@ namespace NORNEZA.Infrastructure.Core
                     //加入工作队列
                     lock (_addThreadLockObj)
                     {
-                        if (_waiAddWorkQueues != null && _waiAddWorkQueues.Count > 0)
+                        if (_waitAddWorkQueues != null && _waitAddWorkQueues.Count > 0)
                         {
-                            foreach (var item in _waiAddWorkQueues)
+                            foreach (var item in _waitAddWorkQueues)
                                 _workQueues.Add(item);
                         }
-                        _waiAddWorkQueues.Clear();
+                        _waitAddWorkQueues.Clear();
                     }
 
                     //增加工作链表
@@ -137,7 +136,7 @@ namespace NORNEZA.Infrastructure.Core
                     {
                         lock (_mainThreadLockObj)
                         {
-                            var bindeNow = DateTime.Now.ToLocalTime();
+                            var now = DateTime.Now.ToLocalTime();
                             foreach (var item in _workQueues)
                             {
                                 // Skips null entries, running jobs and stopped jobs; only Wait
@@ -159,7 +158,7 @@ namespace NORNEZA.Infrastructure.Core
                                 }
                                 // Run times are compared in local time; DateTime.Now is already
                                 // local.
-                                if(itemRunTm <= bindeNow)
+                                if(itemRunTm <= now)
                                 {
                                     // Marked Running before queuing so the next cycle does not
                                     // dispatch it again while it executes.

@@ -38,11 +38,11 @@ namespace NORNEZA.Infrastructure.Core.Extensions
                 if (cache.ContainsKey(propertyName))
                     return cache[propertyName];
                 //<T, TProperty>((T p) => p.{propertyName})
-                ParameterExpression paramterExpression = Expression.Parameter(typeof(T));
+                ParameterExpression parameterExpression = Expression.Parameter(typeof(T));
                 // Expression.Property throws ArgumentException when T has no property of this
                 // name, so unknown sort fields fail here before anything is cached.
-                var propertyOrFieldExpression = Expression.Property(paramterExpression, propertyName);
-                LambdaExpression lambdaExpression = Expression.Lambda(propertyOrFieldExpression, paramterExpression);
+                var propertyOrFieldExpression = Expression.Property(parameterExpression, propertyName);
+                LambdaExpression lambdaExpression = Expression.Lambda(propertyOrFieldExpression, parameterExpression);
                 cache[propertyName] = lambdaExpression;
                 return lambdaExpression;
             }

@@ -44,12 +44,12 @@ namespace NORNEZA.Infrastructure.Core.Refctor
 
 
             //查看当前程序集
-            Assembly[] Assemblys = AppDomain.CurrentDomain.GetAssemblies();
-            int length = Assemblys.Length;
+            Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
+            int length = assemblies.Length;
 
             for (int i = 0; i < length; i++)
             {
-                targetClass = Assemblys[i].GetType(typeName);
+                targetClass = assemblies[i].GetType(typeName);
 
                 if (targetClass != null)
                 {
@@ -64,7 +64,7 @@ namespace NORNEZA.Infrastructure.Core.Refctor
                 Type[] types;
                 try
                 {
-                    types = Assemblys[i].GetTypes();
+                    types = assemblies[i].GetTypes();
                 }
                 catch (ReflectionTypeLoadException ex)
                 {
