@@ -88,7 +88,7 @@ namespace NORNEZA.Infrastructure.Api
         #endregion
 
         #region redis
-        private static RedisOption _redisPotion;
+        private static RedisOption _redisOption;
         /// <summary>
         /// Cached like InfluxDbOption after the first read, and it is never null once built, so
         /// callers checking it for null always pass.
@@ -97,7 +97,7 @@ namespace NORNEZA.Infrastructure.Api
         {
             get
             {
-                if (_redisPotion == null)
+                if (_redisOption == null)
                 {
 
                     var childs = RedisStrings.GetChildren();
@@ -114,14 +114,14 @@ namespace NORNEZA.Infrastructure.Api
                     string redisPrefixKey = childs.Any(i => i.Key == "RedisPrefixKey")
                         ? childs.FirstOrDefault(i => i.Key == "RedisPrefixKey").Value
                         : "";
-                    _redisPotion = new RedisOption()
+                    _redisOption = new RedisOption()
                     {
                         RedisConnectionString = redisConnectionString,
                         RedisConnectionPwd = redisConnectionPwd,
                         RedisPrefixKey = redisPrefixKey
                     };
                 }
-                return _redisPotion;
+                return _redisOption;
             }
         }
         #endregion

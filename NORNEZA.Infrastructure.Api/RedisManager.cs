@@ -69,9 +69,7 @@ namespace NORNEZA.Infrastructure.Api
             return Do(db =>
             {
 
-                HashEntry[] result = db.HashGetAll(key);
-
-                return result;
+                return db.HashGetAll(key);
             });
         }
 
@@ -184,8 +182,7 @@ namespace NORNEZA.Infrastructure.Api
 
         public string ConvertJson<T>(T value)
         {
-            string result = value is string ? value.ToString() : JsonConvert.SerializeObject(value, _jsonSetting);
-            return result;
+            return value is string ? value.ToString() : JsonConvert.SerializeObject(value, _jsonSetting);
         }
 
         private T ConvertObj<T>(RedisValue value)
@@ -208,7 +205,7 @@ namespace NORNEZA.Infrastructure.Api
             }
         }
 
-        private List<T> ConvetList<T>(RedisValue[] values)
+        private List<T> ConvertList<T>(RedisValue[] values)
         {
             List<T> result = new List<T>();
             foreach (var item in values)

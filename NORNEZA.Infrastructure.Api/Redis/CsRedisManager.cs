@@ -14,7 +14,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
     /// </summary>
     public class CsRedisManager
     {
-        private static CSRedisClient redisManger = null;
+        private static CSRedisClient redisClient = null;
         private static JsonSerializerSettings _jsonSetting = new JsonSerializerSettings()
         {
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
@@ -22,7 +22,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
 
         public static CSRedisClient GetClient()
         {
-            return redisManger;
+            return redisClient;
         }
 
         static CsRedisManager()
@@ -36,15 +36,14 @@ namespace NORNEZA.Infrastructure.Api.Redis
             }
 
             //创建redis对象
-            redisManger = new CSRedisClient(redisConfig.RedisConnectionString);
+            redisClient = new CSRedisClient(redisConfig.RedisConnectionString);
         }
 
         public static string ConvertJson<T>(T value)
         {
             // Strings are stored as-is so they are not wrapped in JSON quotes; other values are
             // serialized with reference loops ignored.
-            string result = value is string ? value.ToString() : JsonConvert.SerializeObject(value, _jsonSetting);
-            return result;
+            return value is string ? value.ToString() : JsonConvert.SerializeObject(value, _jsonSetting);
         }
 
         /// <summary>
@@ -152,7 +151,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
                
                 if (len == 0) return values;
                 values = GetClient().LRange(key, -len, -1);
-                var e = GetClient().LTrim(key, 0, -len - 1);
+                GetClient().LTrim(key, 0, -len - 1);
 
 
                 return values;
@@ -243,8 +242,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
         {
             try
             {
-                var result = GetClient().HGetAll(key);
-                return result;
+                return GetClient().HGetAll(key);
             }
             catch (Exception ex)
             {
@@ -285,8 +283,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
             try
             {
                 string json = ConvertJson(value);
-                bool result = await GetClient().SetAsync(key, json, expiry);
-                return result;
+                return await GetClient().SetAsync(key, json, expiry);
             }
             catch (Exception ex)
             {
@@ -306,9 +303,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
             try
             {
                 string json = ConvertJson(obj);
-                bool result = GetClient().Set(key, json, expiry);
-
-                return result;
+                return GetClient().Set(key, json, expiry);
 
             }
             catch (Exception ex)
@@ -327,8 +322,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
         {
             try
             {
-                string result = await GetClient().GetAsync(key);
-                return result;
+                return await GetClient().GetAsync(key);
             }
             catch (Exception ex)
             {
@@ -347,8 +341,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
         {
             try
             {
-                string result = GetClient().Get(key);
-                return result;
+                return GetClient().Get(key);
             }
             catch (Exception ex)
             {
@@ -366,8 +359,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
         {
             try
             {
-                T result = await GetClient().GetAsync<T>(key);
-                return result;
+                return await GetClient().GetAsync<T>(key);
             }
             catch (Exception ex)
             {
@@ -382,8 +374,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
         {
             try
             {
-                T result = GetClient().Get<T>(key);
-                return result;
+                return GetClient().Get<T>(key);
             }
             catch (Exception ex)
             {
@@ -471,8 +462,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
             CSRedisClient client = GetClient();
             if (client.HExists("opt_list_" + orgid, name))
             {
-                CSRedisClient client1 = GetClient();
-                client1.HDel("opt_list_" + orgid, name);
+                client.HDel("opt_list_" + orgid, name);
             }
 
             return true;
@@ -485,8 +475,7 @@ namespace NORNEZA.Infrastructure.Api.Redis
 
         public static string GetListKey(Guid orgid, string name)
         {
-            string a = GetClient().HGet("opt_list_" + orgid, name);
-            return a;
+            return GetClient().HGet("opt_list_" + orgid, name);
         }
 
     }
