@@ -264,8 +264,7 @@ namespace NORNEZA.Infrastructure.Api
 					if (cmd != null)
 					{
 						cmd.CommandType = commandType;
-						var o = cmd.ExecuteScalar();
-						return o;
+						return cmd.ExecuteScalar();
 					}
 
 				}
@@ -302,8 +301,7 @@ namespace NORNEZA.Infrastructure.Api
 					if (cmd != null)
 					{
 						cmd.CommandType = commandType;
-						var o = cmd.ExecuteScalar();
-						return o;
+						return cmd.ExecuteScalar();
 
 					}
 
@@ -657,7 +655,7 @@ namespace NORNEZA.Infrastructure.Api
 						info.Serial = LibUtils.ToString(reader.GetValue(1));
 						// TAKE_RETAIN_MIN is the hold time in minutes that later sets
 						// RELEASE_TIME.
-						info.TaskTimeMin = reader.GetValue(2).ToInt();
+						info.TakeRetainMin = reader.GetValue(2).ToInt();
 						// The version read here is matched in the PostgreSQL and Oracle updates.
 						// This way only rows unchanged since this read get marked.
 						info.RowVersion = reader.GetValue(3).ToInt();
@@ -686,8 +684,7 @@ namespace NORNEZA.Infrastructure.Api
 						{
 							idxsb.Append(string.Format(" ('{0}',{1}),", info.ID, info.RowVersion));
 						}
-						var lastIdx = idxsb.Length;
-						idxsb.Length = lastIdx - 1;
+						idxsb.Length--;
 
 						// A session temp table holds the ids and versions. The update then joins
 						// on it instead of using a long IN list.
@@ -698,7 +695,7 @@ namespace NORNEZA.Infrastructure.Api
 						// Release time is now plus the first row's retain minutes, or 20 minutes
 						// when that is 0. For example, 0 gives now+20 and 15 gives now+15. This
 						// value applies to every row in the batch.
-						DateTime timeOut = DateTime.Now.AddMinutes(first.TaskTimeMin == 0 ? 20 : first.TaskTimeMin);
+						DateTime timeOut = DateTime.Now.AddMinutes(first.TakeRetainMin == 0 ? 20 : first.TakeRetainMin);
 						var timeString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeNow.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeNow.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 						var timeOutString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeOut.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeOut.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 						// {4} is a double quote on PostgreSQL, so the upper-case names keep their
@@ -717,7 +714,7 @@ namespace NORNEZA.Infrastructure.Api
 						updateSqls.Add(string.Format(@"insert  /*+  nologging */ all {0}  SELECT   1 FROM DUAL; ", idxsb.ToString()));
 						var first = list.FirstOrDefault();
 						DateTime timeNow = DateTime.Now;
-						DateTime timeOut = DateTime.Now.AddMinutes(first.TaskTimeMin == 0 ? 20 : first.TaskTimeMin);
+						DateTime timeOut = DateTime.Now.AddMinutes(first.TakeRetainMin == 0 ? 20 : first.TakeRetainMin);
 						var timeString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeNow.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeNow.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 						var timeOutString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeOut.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeOut.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 
@@ -791,7 +788,7 @@ namespace NORNEZA.Infrastructure.Api
 			ids.Length--;
 			var first = infos.FirstOrDefault();
 			DateTime timeNow = DateTime.Now;
-			DateTime timeOut = DateTime.Now.AddMinutes(first.TaskTimeMin == 0 ? 20 : first.TaskTimeMin);
+			DateTime timeOut = DateTime.Now.AddMinutes(first.TakeRetainMin == 0 ? 20 : first.TakeRetainMin);
 			// Oracle gets a to_date call. The others get a quoted 'yyyy-MM-dd HH:mm:ss' literal.
 			var timeString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeNow.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeNow.ToString("yyyy-MM-dd HH:mm:ss") + "'";
 			var timeOutString = dataBaseType == DataBaseType.Oracle ? "to_date('" + timeOut.ToString("yyyy/MM/dd HH:mm:ss") + "','yyyy-mm-dd hh24-mi-ss')" : "'" + timeOut.ToString("yyyy-MM-dd HH:mm:ss") + "'";
@@ -807,7 +804,7 @@ namespace NORNEZA.Infrastructure.Api
 
 			public string Serial { get; set; }
 
-			public int TaskTimeMin { get; set; }
+			public int TakeRetainMin { get; set; }
 			public int RowVersion { get; set; }
 
 		}

@@ -55,8 +55,7 @@ namespace NORNEZA.Infrastructure.Api
         public static string GetMessage(string code, params object[] objs)
         {
             string msgFormat = LibMessageFormatManager.Instance.GetMessageFormat(code,"");
-            string message = string.Format(msgFormat, objs);
-            return message;
+            return string.Format(msgFormat, objs);
         }
         #endregion
 
@@ -83,35 +82,35 @@ namespace NORNEZA.Infrastructure.Api
         /// </summary>
         public static void AddMessage(EFMessageType type, string code, string message)
         {
-            var messageManage = GetMessageManage();
-            if (messageManage == null)
+            var messageManager = GetMessageManager();
+            if (messageManager == null)
                 throw new Exception("ILibMessageManager is null");
-            messageManage.AddMessage(type, code, message);
+            messageManager.AddMessage(type, code, message);
 
         }
 
         public static void AddMessage(EFApiActionMessage message)
         {
 
-            var messageManage = GetMessageManage();
-            if (messageManage == null)
+            var messageManager = GetMessageManager();
+            if (messageManager == null)
                 throw new Exception("ILibMessageManager is null");
-            messageManage.AddMessage(message);
+            messageManager.AddMessage(message);
         }
         public static void StoreMessage<T>(EFApiActionResult<T> ret)
         {
 
-            var messageManage = GetMessageManage();
-            if (messageManage == null)
+            var messageManager = GetMessageManager();
+            if (messageManager == null)
                 return;
-            messageManage.StoreMessage<T>(ret);
+            messageManager.StoreMessage<T>(ret);
         }
 
         /// <summary>
         /// Any failure while resolving is swallowed and reported as null, so callers cannot tell a
         /// missing context from a resolution error.
         /// </summary>
-        private static ILibMessageManager GetMessageManage()
+        private static ILibMessageManager GetMessageManager()
         {
             ILibMessageManager messageManager = null;
             try

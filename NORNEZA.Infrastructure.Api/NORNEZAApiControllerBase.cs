@@ -311,9 +311,9 @@ namespace NORNEZA.Infrastructure.Api
                     // only logged at Info level and the original error still reaches the result.
                     UnitOfWork.RollbackTransaction();
                 }
-                catch (Exception exrollbck)
+                catch (Exception rollbackException)
                 {
-                    LoggerManager.GetLogger().Info("rollback Error" + exrollbck.ToString());
+                    LoggerManager.GetLogger().Info("rollback Error" + rollbackException.ToString());
                 }
                 result.IsSuccessful = false;
                 result.ErrorMessage = GetErrorMsg(ex);
@@ -332,9 +332,9 @@ namespace NORNEZA.Infrastructure.Api
                 {
                     UnitOfWork.RollbackTransaction();
                 }
-                catch (Exception exrollbck)
+                catch (Exception rollbackException)
                 {
-                    LoggerManager.GetLogger().Info("rollback Error" + exrollbck.ToString());
+                    LoggerManager.GetLogger().Info("rollback Error" + rollbackException.ToString());
                 }
                 // The full exception text goes to the log, while the caller gets only ex.Message.
                 LoggerManager.GetLogger().Error(ex.ToString());
@@ -379,9 +379,9 @@ namespace NORNEZA.Infrastructure.Api
                 {
                     UnitOfWork.RollbackTransaction();
                 }
-                catch (Exception exrollbck)
+                catch (Exception rollbackException)
                 {
-                    LoggerManager.GetLogger().Info("rollback Error" + exrollbck.ToString());
+                    LoggerManager.GetLogger().Info("rollback Error" + rollbackException.ToString());
                 }
 
                 // The CodeException is logged and passed on, so the caller sees the failure.
@@ -398,9 +398,9 @@ namespace NORNEZA.Infrastructure.Api
                 {
                     UnitOfWork.RollbackTransaction();
                 }
-                catch (Exception exrollbck)
+                catch (Exception rollbackException)
                 {
-                    LoggerManager.GetLogger().Info("rollback Error" + exrollbck.ToString());
+                    LoggerManager.GetLogger().Info("rollback Error" + rollbackException.ToString());
                 }
                 // A bare throw keeps the original stack trace after the rollback attempt.
                 throw;
@@ -435,9 +435,9 @@ namespace NORNEZA.Infrastructure.Api
                 {
                     UnitOfWork.RollbackTransaction();
                 }
-                catch (Exception exrollbck)
+                catch (Exception rollbackException)
                 {
-                    LoggerManager.GetLogger().Info("rollback Error" + exrollbck.ToString());
+                    LoggerManager.GetLogger().Info("rollback Error" + rollbackException.ToString());
                 }
 
                 // As above, a CodeException is logged and passed on to the caller.
@@ -453,9 +453,9 @@ namespace NORNEZA.Infrastructure.Api
                     // whatever was thrown.
                     UnitOfWork.RollbackTransaction();
                 }
-                catch (Exception exrollbck)
+                catch (Exception rollbackException)
                 {
-                    LoggerManager.GetLogger().Info("rollback Error" + exrollbck.ToString());
+                    LoggerManager.GetLogger().Info("rollback Error" + rollbackException.ToString());
                 }
                 throw;
             }

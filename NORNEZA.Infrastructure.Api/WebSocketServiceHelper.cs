@@ -248,17 +248,16 @@ namespace NORNEZA.Infrastructure.Api
         }
         public static string GetDbConn(string tenantName)
         {
-            var ConnDataKey = ConfigurationManager.AppSettings["ConnDataKey"];
-            if (string.IsNullOrEmpty(ConnDataKey))
-                ConnDataKey = "<CONN_DATA_KEY>"; //补全建立密钥
+            var connDataKey = ConfigurationManager.AppSettings["ConnDataKey"];
+            if (string.IsNullOrEmpty(connDataKey))
+                connDataKey = "<CONN_DATA_KEY>"; //补全建立密钥
 
             var tenantConnKey = ConfigurationManager.AppSettings["TenantConnKey"] + tenantName;
             if (CsRedisManager.KeyExists(tenantConnKey))//先从缓存redis中查询租户连接
             {
                 var connStr = CsRedisManager.StringGet(tenantConnKey);
 
-                var conn = connStr == "null" ? null : EncryptHelper.AesDecrypt(connStr, ConnDataKey);
-                return conn;
+                return connStr == "null" ? null : EncryptHelper.AesDecrypt(connStr, connDataKey);
             }
             else
             {
@@ -267,7 +266,7 @@ namespace NORNEZA.Infrastructure.Api
                 if (!string.IsNullOrEmpty(connApiUrl))
                 {
                     var connStr = WebUtils.Get(connApiUrl, "code", tenantName, "", "");
-                    return EncryptHelper.AesDecrypt(connStr, ConnDataKey);
+                    return EncryptHelper.AesDecrypt(connStr, connDataKey);
                 }
                 else //默认连接
                 {
