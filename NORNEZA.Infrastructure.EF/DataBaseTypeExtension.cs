@@ -11,8 +11,8 @@ namespace NORNEZA.Infrastructure.EF
         {
             var dbtype = DataBaseType.Oracle;
             IConfiguration configuration = ConfigurationManager.AppSettings;
-            var _databasetype = configuration["DataBaseType"]?.Trim().ToLower();
-            switch (_databasetype)
+            var databaseType = configuration["DataBaseType"]?.Trim().ToLower();
+            switch (databaseType)
             {
                 case "mysql":
                     dbtype = DataBaseType.MySQL;

@@ -75,7 +75,7 @@ namespace NORNEZA.Infrastructure.EF
         /// </summary>
         private IDbContextTransaction _dbContextTransaction;
 
-        private int _TranscationLocker = 0;
+        private int _transactionLocker = 0;
 
         /// <summary>
         /// 系统数据模型
@@ -125,7 +125,7 @@ namespace NORNEZA.Infrastructure.EF
             using (concurrencyDetector.EnterCriticalSection())
             {
                 IReadOnlyDictionary<string, object> paramValues = null;
-                var relationCommd = GetRelationComman(sql, parameters, out paramValues);
+                var relationCommand = GetRelationCommand(sql, parameters, out paramValues);
 
                 var commandParamObj = new RelationalCommandParameterObject(
                        this.Database.GetService<IRelationalConnection>(),
@@ -135,7 +135,7 @@ namespace NORNEZA.Infrastructure.EF
                        null);
                 // The reader is handed to the callback while the critical section is still held,
                 // and disposed after it, which frees the connection for the next command.
-                using (var reader = relationCommd.ExecuteReader(commandParamObj))
+                using (var reader = relationCommand.ExecuteReader(commandParamObj))
                 {
                     if (reader != null && readerAction != null)
                         readerAction(reader.DbDataReader);
@@ -149,7 +149,7 @@ namespace NORNEZA.Infrastructure.EF
             using (concurrencyDetector.EnterCriticalSection())
             {
                 IReadOnlyDictionary<string, object> paramValues = null;
-                var relationCommd = GetRelationComman(sql, parameters, out paramValues);
+                var relationCommand = GetRelationCommand(sql, parameters, out paramValues);
 
                 var commandParamObj = new RelationalCommandParameterObject(
                        this.Database.GetService<IRelationalConnection>(),
@@ -158,13 +158,13 @@ namespace NORNEZA.Infrastructure.EF
                        this,
                        null);
 
-                var result = relationCommd.ExecuteNonQuery(commandParamObj);
+                var result = relationCommand.ExecuteNonQuery(commandParamObj);
 
                 return result;
             }
         }
 
-        private IRelationalCommand GetRelationComman(string sql, object[] parameters, out IReadOnlyDictionary<string, object> paramValues)
+        private IRelationalCommand GetRelationCommand(string sql, object[] parameters, out IReadOnlyDictionary<string, object> paramValues)
         {
             paramValues = null;
             IRelationalCommand command = null;
@@ -197,7 +197,7 @@ namespace NORNEZA.Infrastructure.EF
             using (concurrencyDetector.EnterCriticalSection())
             {
                 IReadOnlyDictionary<string, object> paramValues = null;
-                var command = GetRelationComman(sql, parameters, out paramValues);
+                var command = GetRelationCommand(sql, parameters, out paramValues);
 
                 var commandParamObj = new RelationalCommandParameterObject(
                        this.Database.GetService<IRelationalConnection>(),
@@ -752,9 +752,9 @@ namespace NORNEZA.Infrastructure.EF
             var errorMessage = ex.Errors[0]?.Message;
             // Only the text before the first colon is shown, so a procedure can put its
             // user-facing message first.
-            string customInfomation = errorMessage?.Split(":")?.First();
+            string customInformation = errorMessage?.Split(":")?.First();
 
-            return $@"自定义错误：{customInfomation}";
+            return $@"自定义错误：{customInformation}";
         }
         private readonly Regex UniqueConstraintRegex_Table =
     new Regex("'dbo.(\\w*)'", RegexOptions.Compiled);
@@ -848,7 +848,7 @@ namespace NORNEZA.Infrastructure.EF
             // Nesting counter. Every BeginTransaction raises it, but only the first call opens a
             // database transaction. For example, two Begin calls followed by one Commit leave the
             // transaction open, and the second Commit writes it.
-            _TranscationLocker++;
+            _transactionLocker++;
             if (_dbContextTransaction != null)
                 return;
             _dbContextTransaction = Database.BeginTransaction();
@@ -861,10 +861,10 @@ namespace NORNEZA.Infrastructure.EF
 
             // The counter is lowered only while a transaction is open, so a Commit with nothing
             // open never pushes it below zero.
-            this._TranscationLocker--;
+            this._transactionLocker--;
             // Only the outermost Commit, the one that brings the counter back to zero, commits and
             // disposes the transaction. After that the next BeginTransaction starts a new one.
-            if (_TranscationLocker == 0)
+            if (_transactionLocker == 0)
             {
                 _dbContextTransaction.Commit();
                 _dbContextTransaction.Dispose();
@@ -878,7 +878,7 @@ namespace NORNEZA.Infrastructure.EF
                 return;
             // A rollback at any depth ends the whole transaction and resets the counter to zero.
             // Any later Commit from an outer caller then finds no transaction and returns.
-            this._TranscationLocker = 0;
+            this._transactionLocker = 0;
             _dbContextTransaction.Rollback();
             _dbContextTransaction.Dispose();
             _dbContextTransaction = null;
@@ -1526,13 +1526,13 @@ namespace NORNEZA.Infrastructure.EF
                     if (fk == null) continue;
                     table.ForeignKeys.Add(fk);
                 }
-                var navigaits = item.GetNavigations().ToList();
-                foreach (var navigait in navigaits)
+                var navigations = item.GetNavigations().ToList();
+                foreach (var navigation in navigations)
                 {
-                    if (navigait.ForeignKey == null)
+                    if (navigation.ForeignKey == null)
                         continue;
 
-                    var fk = CreateEFModelForeignKey(navigait.ForeignKey);
+                    var fk = CreateEFModelForeignKey(navigation.ForeignKey);
                     if (fk == null) continue;
                     table.AllForeignKeys.Add(fk);
                 }

@@ -20,7 +20,7 @@ namespace NORNEZA.Infrastructure.EF
     /// </summary>
     public partial class Repository : IRepository, IDependInject
     {
-        private void GetRroupRules(Type type, BaseFilter filter, MethodInfo getEntities , List<dynamic> navLists , FilterGroup filterGroup) {
+        private void GetGroupRules(Type type, BaseFilter filter, MethodInfo getEntities , List<dynamic> navLists , FilterGroup filterGroup) {
             // Adds the group to the shared filter and leaves it there, so the rules build up
             // across repeated calls with the same filter.
             filter.FilterGroup.Groups.Add(filterGroup);

@@ -15,7 +15,7 @@ namespace NORNEZA.Infrastructure.EF
         /// databases. In the multiple-database case the pages of each database are merged and
         /// re-sorted so that one globally ordered page and a summed total come back.
         /// </summary>
-        private PagedResultDto<T> MutilDbOrderPaged<T>(BasePageFilter pageFilter,
+        private PagedResultDto<T> MultiDbOrderPaged<T>(BasePageFilter pageFilter,
             int pageSize, int startIndex,
             Action<IOrderable<T>> orderBy,
             bool isTracking,
@@ -93,8 +93,8 @@ namespace NORNEZA.Infrastructure.EF
                         var tp = typeof(T);
                         // Only the first order entry drives the window boundaries and the re-sort;
                         // later entries are not used when merging.
-                        var oRder = realOrders.FirstOrDefault();
-                        var orderPro = tp.GetProperty(oRder.Key);
+                        var order = realOrders.FirstOrDefault();
+                        var orderPro = tp.GetProperty(order.Key);
                         var pt = orderPro.PropertyType;
                         // Nullable sort properties are reduced to their underlying type so a
                         // nullable DateTime still takes the microsecond formatting below.
@@ -103,7 +103,7 @@ namespace NORNEZA.Infrastructure.EF
                             pt = Nullable.GetUnderlyingType(pt);
                         }
 
-                        List<T> temOrderList = new List<T>();
+                        List<T> tempOrderList = new List<T>();
                         foreach (var conn in connStrs)
                         {
                             using (EfDbContext uow = new EfDbContext(conn))
@@ -120,7 +120,7 @@ namespace NORNEZA.Infrastructure.EF
                                     // second pass can index the results by the same position j.
                                     dTemRes.Add(j, temResult.Items.ToList());
                                     dTemResCount.Add(j, temResult.Items.Count());
-                                    temOrderList.AddRange(temResult.Items);
+                                    tempOrderList.AddRange(temResult.Items);
                                 }
                                 else
                                 {
@@ -132,32 +132,32 @@ namespace NORNEZA.Infrastructure.EF
                             j++;
                         }
 
-                        if (temOrderList.Count > 0)
+                        if (tempOrderList.Count > 0)
                         {
                             //对所有数据作一次排序
-                            temOrderList = ReOrderBy(realOrders, temOrderList);
+                            tempOrderList = ReOrderBy(realOrders, tempOrderList);
                             // The boundary filter is combined with And, so a missing filter
                             // becomes an always-true predicate first.
                             if (exp == null) exp = t => true;
                             var fRules = new FilterRule();
-                            fRules.Field = oRder.Key;
+                            fRules.Field = order.Key;
                             // DateTime values are written with microsecond precision so the
                             // boundary comparison does not drop rows that differ only in fractions
                             // of a second.
                             if (pt.Name == "DateTime")
                             {
-                                fRules.Value = ((DateTime)orderPro.GetValue(temOrderList.FirstOrDefault()))
+                                fRules.Value = ((DateTime)orderPro.GetValue(tempOrderList.FirstOrDefault()))
                                     .ToString("yyyy-MM-dd HH:mm:ss.ffffff");
                             }
                             else
                             {
-                                fRules.Value = orderPro.GetValue(temOrderList.FirstOrDefault()).ToString();
+                                fRules.Value = orderPro.GetValue(tempOrderList.FirstOrDefault()).ToString();
                             }
 
                             // The first merged row is the extreme value over all databases; rows
                             // on the far side of it, ordered after it, are the only ones that can
                             // reach the page.
-                            if (oRder.Value.ToString() == "DESC")
+                            if (order.Value.ToString() == "DESC")
                             {
                                 fRules.Operate = FilterOperate.LessThanOrEqual;
                             }
@@ -173,7 +173,7 @@ namespace NORNEZA.Infrastructure.EF
                         // Resets the position so the second pass meets the databases in the same
                         // order as the first.
                         j = 0;
-                        temOrderList.Clear();
+                        tempOrderList.Clear();
                         // Begins as the number of rows assumed to precede the fetched window in
                         // every database, then shrinks by each database's extra rows so the final
                         // skip lands on the global start index.
@@ -189,7 +189,7 @@ namespace NORNEZA.Infrastructure.EF
                                 if (dTemRes[j].Count > 0)
                                 {
                                     var fRules = new FilterRule();
-                                    fRules.Field = oRder.Key;
+                                    fRules.Field = order.Key;
                                     if (pt.Name == "DateTime")
                                     {
                                         fRules.Value = ((DateTime)orderPro.GetValue(dTemRes[j].LastOrDefault()))
@@ -203,7 +203,7 @@ namespace NORNEZA.Infrastructure.EF
                                     // Bounds this database by the last row it returned in the
                                     // first pass, so the second read covers from the global
                                     // boundary up to that row.
-                                    if (oRder.Value.ToString() == "DESC")
+                                    if (order.Value.ToString() == "DESC")
                                     {
                                         fRules.Operate = FilterOperate.GreaterThanOrEqual;
                                     }
@@ -223,7 +223,7 @@ namespace NORNEZA.Infrastructure.EF
                                     // Rows carry their source database, as in the one-pass branch.
                                     string dbConn = TenantInfoMiddleware.EnDbConn(conn);
                                     temResult.ForEach(i => i.DbConn = dbConn);
-                                    temOrderList.AddRange(temResult);
+                                    tempOrderList.AddRange(temResult);
                                 }
 
                                 // Rows returned here beyond those seen in the first pass sit
@@ -236,11 +236,11 @@ namespace NORNEZA.Infrastructure.EF
                         }
 
                         //再次重排序
-                        temOrderList = ReOrderBy(realOrders, temOrderList);
+                        tempOrderList = ReOrderBy(realOrders, tempOrderList);
                         // Skip only the part of the start index not already covered by rows left
                         // out of the merged list. Example: start 30, whereCount 27 skips 3 merged
                         // rows.
-                        entities = temOrderList.Skip(tempStartIndex - whereCount).Take(tempPageSize).ToList();
+                        entities = tempOrderList.Skip(tempStartIndex - whereCount).Take(tempPageSize).ToList();
                     }
                 }
                 else if (pageFilter.IsSpecifyDb)

@@ -19,7 +19,7 @@ namespace NORNEZA.Infrastructure.EF
         /// "A.B" first fills A on every item and then B on every loaded A. It does nothing when
         /// realPaths is null or empty.
         /// </summary>
-        private void NavigationDeal<T>(string[] realPaths, IEnumerable<T> list, string[] selecedFields,
+        private void NavigationDeal<T>(string[] realPaths, IEnumerable<T> list, string[] selectedFields,
             string[] dataRules, List<Guid> orgRules, Guid? orgId, bool isIgnoreOrgRule, bool isIgnoreDataRule,
             bool isNoTranking, bool isMultipleDb, bool isSpecifyDb, string specifyDbConn) where T : MesEntityBase, new()
         {
@@ -33,7 +33,7 @@ namespace NORNEZA.Infrastructure.EF
                 nt["."] = list;
                 // This records dotted prefixes such as "A." that have already been queried and
                 // assigned, so a shared prefix across several paths is loaded only once.
-                var doepath = new List<string>();
+                var donePaths = new List<string>();
                 foreach (var path in realPaths)
                 {
                     var prepath = path.Split('.').ToArray();
@@ -51,11 +51,11 @@ namespace NORNEZA.Infrastructure.EF
                             break;
                         PropertyInfo tempPropertyInfo = null;
                         PropertyInfo tempForeignPropertyInfo = null;
-                        var tmepProperties = tempType.GetProperties();
-                        var nForeingKeyType = tempType;
-                        EFModelForeignKey nForeingKey = null;
+                        var tempProperties = tempType.GetProperties();
+                        var nForeignKeyType = tempType;
+                        EFModelForeignKey nForeignKey = null;
                         var manTyped = false;
-                        foreach (var temppro in tmepProperties)
+                        foreach (var temppro in tempProperties)
                         {
                             if (temppro.Name != subpath) continue;
 
@@ -65,7 +65,7 @@ namespace NORNEZA.Infrastructure.EF
 
                             // The foreign key is looked up by the owning type's name and the
                             // navigation property name, not by the target type.
-                            nForeingKey = UnitOfWork.GetModelForeignKey(nForeingKeyType.Name, subpath);
+                            nForeignKey = UnitOfWork.GetModelForeignKey(nForeignKeyType.Name, subpath);
                             if (typeof(IEnumerable).IsAssignableFrom(tempType))
                             {
                                 //导航到集合
@@ -75,19 +75,19 @@ namespace NORNEZA.Infrastructure.EF
                                 // foreign field is then read from the child type.
                                 var tempmodelname = tempType.GenericTypeArguments[0].FullName;
                                 tempType = ReflectHelper.FindTypeInCurrentDomain(tempmodelname);
-                                tempForeignPropertyInfo = tempType.GetProperty(nForeingKey.ForeignFieldName);
+                                tempForeignPropertyInfo = tempType.GetProperty(nForeignKey.ForeignFieldName);
                             }
                             else
                             {
                                 //导航到字段
-                                tempForeignPropertyInfo = nForeingKeyType.GetProperty(nForeingKey.ForeignFieldName);
+                                tempForeignPropertyInfo = nForeignKeyType.GetProperty(nForeignKey.ForeignFieldName);
                                 // When the owning type has no property named by the foreign field,
                                 // the owner's ID is used as the source value. manTyped then makes
                                 // the query and the matching use the foreign field on the target
                                 // side.
                                 if (tempForeignPropertyInfo == null)
                                 {
-                                    tempForeignPropertyInfo = nForeingKeyType.GetProperty("ID");
+                                    tempForeignPropertyInfo = nForeignKeyType.GetProperty("ID");
                                     manTyped = true;
                                 }
                             }
@@ -100,15 +100,15 @@ namespace NORNEZA.Infrastructure.EF
                         if (tempForeignPropertyInfo == null || tempPropertyInfo == null) throw new Exception("导航属性" +
                             path + "中的" + subpath + "属性异常，请确认");
 
-                        // The cache key advances before the doepath check, so a prefix that was
+                        // The cache key advances before the donePaths check, so a prefix that was
                         // already loaded still moves the walk down to the cached child records.
                         parentPath = parentPath + "/" + tempPropertyInfo.Name;
 
 
-                        if (doepath.Contains(currentsubpath)) continue;
+                        if (donePaths.Contains(currentsubpath)) continue;
                         var selectedFieldTemp = new List<string>();
                         //配置导航属性中需要选择的字段
-                        foreach (var item in selecedFields)
+                        foreach (var item in selectedFields)
                         {
                             // This keeps only the selected fields under the current prefix,
                             // reduced to their first segment. For the prefix "A.", "A.Name" gives
@@ -144,7 +144,7 @@ namespace NORNEZA.Infrastructure.EF
                         // read item.ID. These fields are added after filter.SelectField is
                         // assigned, but they go into the same list, so the filter still sees them.
                         if (!selectedFieldTemp.Contains("ID")) selectedFieldTemp.Add("ID");
-                        if (manTyped) selectedFieldTemp.Add(nForeingKey.ForeignFieldName);
+                        if (manTyped) selectedFieldTemp.Add(nForeignKey.ForeignFieldName);
 
                         // This hook is optional. If a method named AppendSelectedField exists, it
                         // can add type-specific fields for tempType.
@@ -192,7 +192,7 @@ namespace NORNEZA.Infrastructure.EF
                                 // For many-to-one, the parent's foreign field value (or its ID
                                 // when manTyped) is collected, and the targets are looked up by ID
                                 // or by the foreign field.
-                                var tempListValue = nForeingKeyType.GetProperty(tempForeignPropertyInfo.Name).GetValue(model);
+                                var tempListValue = nForeignKeyType.GetProperty(tempForeignPropertyInfo.Name).GetValue(model);
                                 if (tempListValue != null)
                                 {
                                     var value = Convert.ToString(tempListValue);
@@ -202,7 +202,7 @@ namespace NORNEZA.Infrastructure.EF
                                         searchitem.Field = "ID";
                                         if (manTyped)
                                         {
-                                            searchitem.Field = nForeingKey.ForeignFieldName;
+                                            searchitem.Field = nForeignKey.ForeignFieldName;
                                         }
 
                                         searchitem.Operate = FilterOperate.Equal;
@@ -215,7 +215,7 @@ namespace NORNEZA.Infrastructure.EF
                         }
 
                         // If no parent gives a usable key, this path stops here. The prefix is not
-                        // added to doepath, and its cache entry stays unset.
+                        // added to donePaths, and its cache entry stays unset.
                         if (!isFind)
                             break;
 
@@ -231,26 +231,26 @@ namespace NORNEZA.Infrastructure.EF
                         {
                             var limit = 1000; //最大tag支持查询数
                             var lindex = 0;
-                            var fltergroup = new FilterGroup();
+                            var filterGroup = new FilterGroup();
                             // The rules are combined with OR, so a batch matches any of its keys.
-                            fltergroup.IsAnd = false;
+                            filterGroup.IsAnd = false;
                             foreach (var rule in rules) //最大tag支持查询数
                             {
                                 lindex = lindex + 1;
-                                fltergroup.Rules.Add(rule);
+                                filterGroup.Rules.Add(rule);
                                 // Keys are sent in batches of at most 1000. For example, 2500 keys
                                 // give queries of 1000, 1000 and 500, and all results are gathered
                                 // into items.
                                 if (lindex >= limit)
                                 {
-                                    GetRroupRules(tempType, filter, MethodInfo, items, fltergroup);
-                                    fltergroup.Rules.Clear();
+                                    GetGroupRules(tempType, filter, MethodInfo, items, filterGroup);
+                                    filterGroup.Rules.Clear();
                                     lindex = 0;
                                 }
                             }
 
-                            if (fltergroup.Rules.Count > 0)
-                                GetRroupRules(tempType, filter, MethodInfo, items, fltergroup);
+                            if (filterGroup.Rules.Count > 0)
+                                GetGroupRules(tempType, filter, MethodInfo, items, filterGroup);
 
                             // The cache stores the flat result for the whole level, not the
                             // results per parent. Deeper levels query from this list.
@@ -312,7 +312,7 @@ namespace NORNEZA.Infrastructure.EF
                                         else
                                         {
                                             var tempItemValue = item.GetType()
-                                                .GetProperty(nForeingKey.ForeignFieldName).GetValue(item);
+                                                .GetProperty(nForeignKey.ForeignFieldName).GetValue(item);
 
                                             if (tempItemValue != null && tempItemValue.ToString() == tempText)
                                             {
@@ -331,7 +331,7 @@ namespace NORNEZA.Infrastructure.EF
 
                         // The prefix is marked as done only after a successful assignment. Any
                         // earlier break leaves it eligible to run again for a later path.
-                        doepath.Add(currentsubpath);
+                        donePaths.Add(currentsubpath);
                     }
                 }
             }

@@ -45,7 +45,7 @@ namespace NORNEZA.Infrastructure.EF
             Expression<Func<T, bool>> treeExpression = DoGetEntityExp<T>(expression, filter, paths, null,
                 out allExpression, out allpaths, out allfilterorders, false);
             List<T> DataList = null;
-            List<TreeNode<T>> aa = new List<TreeNode<T>>();
+            List<TreeNode<T>> nodes = new List<TreeNode<T>>();
             if (filter != null)
             {
                 if (filter.IsMultipleDb)
@@ -66,7 +66,7 @@ namespace NORNEZA.Infrastructure.EF
                                 a.ForEach(t => {
                                     t.Node.DbConn= connValue;
                                 });
-                                aa.AddRange(a);
+                                nodes.AddRange(a);
                             }
                         }
                     }
@@ -79,18 +79,18 @@ namespace NORNEZA.Infrastructure.EF
                         var a = ctx.GetTreeOrderEntities<T>(treeExpression, filter, allExpression, out DataList, isTracking, allpaths);
                         if (a != null && a.Any())
                         {
-                            aa.AddRange(a);
+                            nodes.AddRange(a);
                         }
                     }
                 }
                 else
                 {
-                    aa = UnitOfWork.GetTreeOrderEntities<T>(treeExpression, filter, allExpression, out DataList, isTracking, allpaths).ToList();
+                    nodes = UnitOfWork.GetTreeOrderEntities<T>(treeExpression, filter, allExpression, out DataList, isTracking, allpaths).ToList();
                 }
             }
             else
             {
-                aa = UnitOfWork.GetTreeOrderEntities<T>(treeExpression, filter, allExpression, out DataList, isTracking, allpaths).ToList();
+                nodes = UnitOfWork.GetTreeOrderEntities<T>(treeExpression, filter, allExpression, out DataList, isTracking, allpaths).ToList();
             }
             if (filter != null && filter.SelectField.Any())
             {
@@ -99,7 +99,7 @@ namespace NORNEZA.Infrastructure.EF
                            filter.IgnoreOrgRule, filter.IgnoreDataRule, isTracking, filter.IsMultipleDb, filter.IsSpecifyDb, filter.SpecifyDbConn);
             }
 
-            return aa;
+            return nodes;
             #endregion
         }
 
@@ -134,17 +134,17 @@ namespace NORNEZA.Infrastructure.EF
                 //取得下级数据
                 foreach (var item in data)
                 {
-                    TreeNode<T> aa = new TreeNode<T>();
-                    parentNode.Children.Add(aa);
-                    aa.Node = item;
-                    aa.Level = parentNode.Level + 1;
-                    aa.IsLeaf = item.IS_LEAF;
-                    aa.Children = new List<TreeNode<T>>();
+                    TreeNode<T> childNode = new TreeNode<T>();
+                    parentNode.Children.Add(childNode);
+                    childNode.Node = item;
+                    childNode.Level = parentNode.Level + 1;
+                    childNode.IsLeaf = item.IS_LEAF;
+                    childNode.Children = new List<TreeNode<T>>();
                     if (childList.Any(i => i.PARENT_ID == item.ID))
                     {
                         //不是最后一级
-                        aa.IsLeaf = false;
-                        InitTreeNode(dataLists, aa);
+                        childNode.IsLeaf = false;
+                        InitTreeNode(dataLists, childNode);
                     }
                 }
             }
@@ -447,7 +447,7 @@ namespace NORNEZA.Infrastructure.EF
 
                 #region 取得数据
 
-                result = MutilDbOrderPaged<T>(pageFilter, pageSize, startIndex, orderBy, isTracking, allpaths, allfilterorders, pageexpression, realpageSize, realstartIndex, SelectField);
+                result = MultiDbOrderPaged<T>(pageFilter, pageSize, startIndex, orderBy, isTracking, allpaths, allfilterorders, pageexpression, realpageSize, realstartIndex, SelectField);
 
                 #endregion
 

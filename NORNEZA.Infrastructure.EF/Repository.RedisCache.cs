@@ -114,7 +114,7 @@ namespace NORNEZA.Infrastructure.EF
         }
 
 
-        private void SetRedis<T>(T entity, RedisHanddle handdle) where T : MesEntityBase, new()
+        private void SetRedis<T>(T entity, RedisHanddle handle) where T : MesEntityBase, new()
         {
             if (ConfigurationManager.IsRedis == false)
             {
@@ -144,14 +144,14 @@ namespace NORNEZA.Infrastructure.EF
                         // Entity key form is "{TypeName}_<property value>_<ORG_ID>", for example
                         // "{Foo}_42_<org>".
                         var key = classKey + "_" + defVal + "_" + entity.ORG_ID.ToString();
-                        if (handdle == RedisHanddle.Add || handdle == RedisHanddle.Update)
+                        if (handle == RedisHanddle.Add || handle == RedisHanddle.Update)
                         {
                             // Insert, Update and any other handle besides Delete overwrite the
                             // cached entity. The .Wait() keeps the write finished before the list
                             // caches are cleared below.
                             CsRedisManager.StringSetAsync(key, entity).Wait();
                         }
-                        else if (handdle == RedisHanddle.Delete)
+                        else if (handle == RedisHanddle.Delete)
                         {
                             CsRedisManager.KeyDeleteAsync(key).Wait();
                         }
@@ -214,11 +214,11 @@ namespace NORNEZA.Infrastructure.EF
         /// 去除有效缓存缓存key
         /// </summary>
         /// <typeparam name="T"></typeparam>
-        /// <param name="entitys"></param>
-        private void DelRedis<T>(IEnumerable<T> entitys) where T : MesEntityBase, new()
+        /// <param name="entities"></param>
+        private void DelRedis<T>(IEnumerable<T> entities) where T : MesEntityBase, new()
         {
             // Null or empty input returns here, so the first element read below always exists.
-            if (ConfigurationManager.IsRedis == false || entitys == null || entitys.Any() == false) return;
+            if (ConfigurationManager.IsRedis == false || entities == null || entities.Any() == false) return;
             try
             {
                 RedisClass redisClass = CsRedisHelper<T>.GetRedisClass();
@@ -234,19 +234,19 @@ namespace NORNEZA.Infrastructure.EF
                     var keyParams = redisClass.DicKeys.Distinct();
                     // Only the key properties are projected, so the delete keys are built from a
                     // lightweight dynamic row per entity.
-                    var groupParam = DynamicSelect(keyParams.Select(i => i.Key).ToArray(), entitys.AsQueryable());
+                    var groupParam = DynamicSelect(keyParams.Select(i => i.Key).ToArray(), entities.AsQueryable());
                     var delarr = new List<string>();
                     var firstData = groupParam.FirstOrDefault();
-                    var type_t = firstData.GetType();
+                    var entityType = firstData.GetType();
                     // The organisation comes from the first entity only. Every key, including the
                     // list keys, uses that ORG_ID, so a batch is expected to belong to one
                     // organisation.
-                    var orgid = entitys.FirstOrDefault().ORG_ID?.ToString();
+                    var orgid = entities.FirstOrDefault().ORG_ID?.ToString();
                     foreach (var item in groupParam)
                     {
                         foreach (var item2 in keyParams)
                         {
-                            delarr.Add(classKey + "_" + type_t.GetProperty(item2.Key).GetValue(item) + "_" + orgid);
+                            delarr.Add(classKey + "_" + entityType.GetProperty(item2.Key).GetValue(item) + "_" + orgid);
                         }
                     }
                     // All entity keys go out in one DEL call. Keys that are not cached are simply

@@ -117,13 +117,13 @@ namespace NORNEZA.Infrastructure.EF
                         Type type = typeof(T);  //类型随着继续循环会发生改变，所以最初的类型必须保存 type是最外层的类型
 
                         List<string> hasDealNavPath = new List<string>();  //已经处理的属性
-                        string curentPath = ".";
+                        string currentPath = ".";
                         bool isIEnumerable = false;  //是否为集合类型
                         foreach (var spath in splitPaths)
                         {
-                            object curentList = hasDataList[curentPath];  //已经从redis缓存中获取出数据了，继续做处理
+                            object currentList = hasDataList[currentPath];  //已经从redis缓存中获取出数据了，继续做处理
 
-                            if (curentList == null)  //如果当前数据为null,那么就不用赋值了，继续运行
+                            if (currentList == null)  //如果当前数据为null,那么就不用赋值了，继续运行
                             {
                                 break;
                             }
@@ -156,9 +156,9 @@ namespace NORNEZA.Infrastructure.EF
                                         {
                                             isIEnumerable = true;
 
-                                            string generTypeFullName = type.GenericTypeArguments[0].FullName;
+                                            string genericTypeFullName = type.GenericTypeArguments[0].FullName;
 
-                                            type = ReflectHelper.FindTypeInCurrentDomain(generTypeFullName);
+                                            type = ReflectHelper.FindTypeInCurrentDomain(genericTypeFullName);
 
                                             idProp = type.GetProperty(foreignKey.ForeignFieldName);
 
@@ -189,10 +189,10 @@ namespace NORNEZA.Infrastructure.EF
 
                                     List<object> navList = new List<object>();  //创建一个实例列表 存储所有符合的实例
 
-                                    curentPath = curentPath + "/" + navProp.Name;
+                                    currentPath = currentPath + "/" + navProp.Name;
                                     //导航属性赋值
-                                    hasDataList[curentPath] = navList;
-                                    foreach (var t in (IEnumerable<dynamic>)curentList)  //遍历之前的数据
+                                    hasDataList[currentPath] = navList;
+                                    foreach (var t in (IEnumerable<dynamic>)currentList)  //遍历之前的数据
                                     {
                                         if (!isIEnumerable)  //如果是单个属性
                                         {

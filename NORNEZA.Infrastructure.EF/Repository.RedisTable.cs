@@ -68,14 +68,14 @@ namespace NORNEZA.Infrastructure.EF
                     string[] splitPaths = path.Split('.').ToArray();
                     Type type = typeof(T);
                     List<string> hasDealNavPath = new List<string>();
-                    string curentPath = ".";
+                    string currentPath = ".";
                     bool isICollection = false;
                     foreach (string spath in splitPaths)
                     {
-                        dynamic curentList = hasDataList[curentPath];
+                        dynamic currentList = hasDataList[currentPath];
                         // Nothing was loaded at the current level, so deeper segments of this path
                         // are skipped.
-                        if (curentList == null)
+                        if (currentList == null)
                         {
                             break;
                         }
@@ -99,8 +99,8 @@ namespace NORNEZA.Infrastructure.EF
                                     if (typeof(IEnumerable).IsAssignableFrom(type))
                                     {
                                         isICollection = true;
-                                        var generTypeFullName = type.GenericTypeArguments[0].FullName;
-                                        type = generTypeFullName.FindTypeInCurrentDomain();
+                                        var genericTypeFullName = type.GenericTypeArguments[0].FullName;
+                                        type = genericTypeFullName.FindTypeInCurrentDomain();
                                         // For a list link, the key is on the element type and
                                         // points back to the owner's ID.
                                         idProp = type.GetProperty(foreignKey.ForeignFieldName);
@@ -127,9 +127,9 @@ namespace NORNEZA.Infrastructure.EF
                                 List<object> navList = new List<object>();
                                 // Moves the current level down so that the next segment works on
                                 // the records linked here.
-                                curentPath = curentPath + "/" + navProp.Name;
-                                hasDataList[curentPath] = navList;
-                                foreach (dynamic t in curentList)
+                                currentPath = currentPath + "/" + navProp.Name;
+                                hasDataList[currentPath] = navList;
+                                foreach (dynamic t in currentList)
                                 {
                                     if (!isICollection)
                                     {

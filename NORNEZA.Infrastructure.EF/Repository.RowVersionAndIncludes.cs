@@ -37,7 +37,7 @@ namespace NORNEZA.Infrastructure.EF
 
             //先校验是否含有行版本,如果没有则不进行人工版本校验
             bool hasVersion = false;
-            List<T> exsits = new List<T>();
+            List<T> existing = new List<T>();
             foreach (T item in entities)
             {
                 // Only the first element is inspected, so every entity in the batch is treated as
@@ -52,26 +52,26 @@ namespace NORNEZA.Infrastructure.EF
             var ids = entities.Select(t => t.ID).ToList();
             // All stored rows are fetched in one query by ID, not one query per entity, untracked so
             // the caller's entities can still be attached for the update.
-            exsits = UnitOfWork.GetEntities<T>(t => ids.Contains(t.ID), null, false).ToList();
+            existing = UnitOfWork.GetEntities<T>(t => ids.Contains(t.ID), null, false).ToList();
 
             //判断行版本号是否一致,如果不一致,则表明数据表被人修改过
             foreach (T item in entities)
             {
                 // IDs are matched by their string form, so the existing row is found whatever type
                 // ID has.
-                var exsit = exsits.Where(t1 => t1.ID.ToString() == item.ID.ToString()).FirstOrDefault();
+                var exist = existing.Where(t1 => t1.ID.ToString() == item.ID.ToString()).FirstOrDefault();
 
                 // Entities with no stored row are new inserts; they skip the version check and
                 // keep their version unchanged.
-                if (exsit != null)
+                if (exist != null)
                 {
                     var entity = item as IRowVersion;
-                    var exsitVersion = exsit as IRowVersion;
+                    var existVersion = exist as IRowVersion;
 
                     // The incoming version must equal the stored one. For example, stored 3 and
                     // incoming 3 passes and becomes 4, while incoming 2 throws and nothing further
                     // in the batch is incremented.
-                    if (entity.ROW_VERSION != exsitVersion.ROW_VERSION)
+                    if (entity.ROW_VERSION != existVersion.ROW_VERSION)
                         throw new RowVersionException("当前数据已发生修改，请先执行查询操作");
 
                     //自增1
@@ -85,14 +85,14 @@ namespace NORNEZA.Infrastructure.EF
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="entities"></param>
-        private void CheckRowVersion<T>(IEnumerable<T> entities, EfDbContext contex) where T : MesEntityBase, new()
+        private void CheckRowVersion<T>(IEnumerable<T> entities, EfDbContext context) where T : MesEntityBase, new()
         {
             if (entities == null || !entities.Any())
                 return;
 
             //先校验是否含有行版本,如果没有则不进行人工版本校验
             bool hasVersion = false;
-            List<T> exsits = new List<T>();
+            List<T> existing = new List<T>();
             foreach (T item in entities)
             {
                 // Only the first element decides whether the batch is versioned, as in the
@@ -107,21 +107,21 @@ namespace NORNEZA.Infrastructure.EF
             var ids = entities.Select(t => t.ID).ToList();
             // Stored rows are read through the given context, untracked so the caller's entities
             // can still be attached to it for the update.
-            exsits = contex.GetEntities<T>(t1 => ids.Contains(t1.ID), null, false).ToList();
+            existing = context.GetEntities<T>(t1 => ids.Contains(t1.ID), null, false).ToList();
 
             //判断行版本号是否一致,如果不一致,则表明数据表被人修改过
             foreach (T item in entities)
             {
-                var exsit = exsits.Where(t1 => t1.ID.ToString() == item.ID.ToString()).FirstOrDefault();
+                var exist = existing.Where(t1 => t1.ID.ToString() == item.ID.ToString()).FirstOrDefault();
 
-                if (exsit != null)
+                if (exist != null)
                 {
                     var entity = item as IRowVersion;
-                    var exsitVersion = exsit as IRowVersion;
+                    var existVersion = exist as IRowVersion;
 
                     // A mismatch stops the whole batch. Entities checked before it have already
                     // been incremented in memory.
-                    if (entity.ROW_VERSION != exsitVersion.ROW_VERSION)
+                    if (entity.ROW_VERSION != existVersion.ROW_VERSION)
                         throw new RowVersionException("当前数据已发生修改，请先执行查询操作");
 
                     //自增1

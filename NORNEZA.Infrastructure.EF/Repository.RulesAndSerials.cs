@@ -198,7 +198,7 @@ namespace NORNEZA.Infrastructure.EF
 
             var ids = pfParams.Select(t => t.ID).ToList();
 
-            var exits = UnitOfWork.GetEntities<T_PF_PARAM>(t => ids.Contains(t.ID)).ToList();
+            var existing = UnitOfWork.GetEntities<T_PF_PARAM>(t => ids.Contains(t.ID)).ToList();
 
             var updates = new List<T_PF_PARAM>();
 
@@ -208,7 +208,7 @@ namespace NORNEZA.Infrastructure.EF
 
             foreach (var item in pfParams)
             {
-                var old = exits.FirstOrDefault(t => t.ID == item.ID);
+                var old = existing.FirstOrDefault(t => t.ID == item.ID);
 
                 if (old != null)
                 {
@@ -347,7 +347,7 @@ namespace NORNEZA.Infrastructure.EF
         /// 执行更新编码流水码使用状态List<UpdateCodeSerialInfo>
         /// </summary>
         /// <param name="updateSerialInfos">更新编码流水码使用状态值列表</param>
-        private void ExcuteUpdateSerialInfos(List<UpdateCodeSerialInfo> updateSerialInfos)
+        private void ExecuteUpdateSerialInfos(List<UpdateCodeSerialInfo> updateSerialInfos)
         {
             if (updateSerialInfos != null && updateSerialInfos.Any())
             {
@@ -366,11 +366,11 @@ namespace NORNEZA.Infrastructure.EF
                 foreach (var item in updateSerialInfos)
                 {
                     // One serial can match several code types, and each matching row is updated.
-                    var exits = codeSerials.Where(t => item.CodeTypes.Contains(t.CODE_TYPE) && t.SERIAL == item.Serial).ToList();
+                    var existing = codeSerials.Where(t => item.CodeTypes.Contains(t.CODE_TYPE) && t.SERIAL == item.Serial).ToList();
 
-                    if (exits != null && exits.Any())
+                    if (existing != null && existing.Any())
                     {
-                        exits.ForEach(t =>
+                        existing.ForEach(t =>
                         {
                             // Claiming a serial that already has status 2 throws when the rule
                             // checks state. No update is then queued, but rows changed earlier in
@@ -386,7 +386,7 @@ namespace NORNEZA.Infrastructure.EF
                             t.MODIFY_TIME = nowTime;
                         });
 
-                        updates.AddRange(exits);
+                        updates.AddRange(existing);
                     }
                 }
 

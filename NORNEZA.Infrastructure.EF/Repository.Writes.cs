@@ -276,7 +276,7 @@ namespace NORNEZA.Infrastructure.EF
             #region 更新简码编码规则流水码并获取编码规则
             List<UpdateCodeSerialInfo> codeInfos = new List<UpdateCodeSerialInfo>();
             // Mode 0 marks the serials as taken for new records; codeInfos collects the changes
-            // and ExcuteUpdateSerialInfos applies them in the same unit of work.
+            // and ExecuteUpdateSerialInfos applies them in the same unit of work.
             this.UpdateSerialUsedStatus<T>(entities, 0, codeInfos);
             #endregion
             #region 流水参数生成
@@ -302,7 +302,7 @@ namespace NORNEZA.Infrastructure.EF
 
             SaveSysParams(paramList);
 
-            ExcuteUpdateSerialInfos(codeInfos);
+            ExecuteUpdateSerialInfos(codeInfos);
             if (isSave)
             {
                 UnitOfWork.SaveChanges();
@@ -359,7 +359,7 @@ namespace NORNEZA.Infrastructure.EF
             UnitOfWork.DeleteEntities(entities);
 
             SaveSysParams(paramList);
-            ExcuteUpdateSerialInfos(codeInfos);
+            ExecuteUpdateSerialInfos(codeInfos);
 
             DelRedis(entities);
 
@@ -500,7 +500,7 @@ namespace NORNEZA.Infrastructure.EF
             UnitOfWork.DeleteEntities(deleted);
 
             SaveSysParams(paramList);
-            ExcuteUpdateSerialInfos(codeInfos);
+            ExecuteUpdateSerialInfos(codeInfos);
 
             if (isSave) UnitOfWork.SaveChanges();
         }
@@ -608,7 +608,7 @@ namespace NORNEZA.Infrastructure.EF
             //处理 redis
             this.DelRedis<T>(entities);
             SaveSysParams(paramList);
-            ExcuteUpdateSerialInfos(codeInfos);
+            ExecuteUpdateSerialInfos(codeInfos);
             try
             {
                 if (isSave)

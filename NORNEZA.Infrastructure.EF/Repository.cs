@@ -103,7 +103,7 @@ namespace NORNEZA.Infrastructure.EF
             // sub-second part.
             DateTime stamp = DateTime.Parse(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             // Serial-number usage is only collected here into updateSerialInfos. It is written by
-            // ExcuteUpdateSerialInfos after the add, so a failure in CheckUnique or in the add
+            // ExecuteUpdateSerialInfos after the add, so a failure in CheckUnique or in the add
             // leaves serials unchanged.
             UpdateSerialUsedStatus(entities, 0, updateSerialInfos);
 
@@ -120,7 +120,7 @@ namespace NORNEZA.Infrastructure.EF
             var result = UnitOfWork.AddEntity(entity);
 
             SaveSysParams(sysParams);
-            ExcuteUpdateSerialInfos(updateSerialInfos);
+            ExecuteUpdateSerialInfos(updateSerialInfos);
 
             // When isSave is false, nothing is written until the caller saves the unit of work.
             // The cache is still updated below, so it can run ahead of the database.
