@@ -162,7 +162,7 @@ namespace NORNEZA.Infrastructure.EF
         {
             byte[] array = new byte[1];
             array = System.Text.Encoding.ASCII.GetBytes(chr.ToString().ToUpper());
-            int i = (int)(array[0] - 64); //A的ASCII值是65,作差
+            int i = array[0] - 64; //A的ASCII值是65,作差
 
             return Convert.ToString(i);
         }

@@ -158,9 +158,7 @@ namespace NORNEZA.Infrastructure.EF
                        this,
                        null);
 
-                var result = relationCommand.ExecuteNonQuery(commandParamObj);
-
-                return result;
+                return relationCommand.ExecuteNonQuery(commandParamObj);
             }
         }
 
@@ -839,8 +837,7 @@ namespace NORNEZA.Infrastructure.EF
 
             #endregion
 
-            var save = await base.SaveChangesAsync(cancellationToken);
-            return save;
+            return await base.SaveChangesAsync(cancellationToken);
         }
 
         public void BeginTransaction()
@@ -1432,8 +1429,7 @@ namespace NORNEZA.Infrastructure.EF
 
                 if (property != null)
                 {
-                    var val = property.GetValue(entity, null).ToString();
-                    return val;
+                    return property.GetValue(entity, null).ToString();
                 }
                 return string.Empty;
             }

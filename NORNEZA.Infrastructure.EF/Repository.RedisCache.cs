@@ -207,8 +207,7 @@ namespace NORNEZA.Infrastructure.EF
             // empty array gives "New()".
             strselect = strselect.Trim(',');
             strselect += ")";
-            var result = (queryTable.Select(strselect)).ToDynamicList<object>();
-            return result;
+            return (queryTable.Select(strselect)).ToDynamicList<object>();
         }
         /// <summary>
         /// 去除有效缓存缓存key

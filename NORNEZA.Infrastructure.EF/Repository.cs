@@ -174,8 +174,7 @@ namespace NORNEZA.Infrastructure.EF
         /// <returns></returns>
         public T GetEntity_noneBase<T>(Expression<Func<T, bool>> expressions) where T : class
         {
-            var data = UnitOfWork.GetEntity(expressions);
-            return data;
+            return UnitOfWork.GetEntity(expressions);
         }
 
         /// <summary>
@@ -623,7 +622,7 @@ namespace NORNEZA.Infrastructure.EF
 
                 bool hasRedis = false;
                 // Cache invalidation is skipped for types that have no cache configuration.
-                RedisClass obj = CsRedisHelper<T>.GetRedisClass() as RedisClass;
+                RedisClass obj = CsRedisHelper<T>.GetRedisClass();
                 if (obj != null)
                 {
                     hasRedis = true;

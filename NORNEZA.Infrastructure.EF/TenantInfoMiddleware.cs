@@ -55,8 +55,7 @@ namespace NORNEZA.Infrastructure.EF
             if (CsRedisManager.KeyExists(key))
             {
                 var tconn = CsRedisManager.StringGet(key); //用户的连接串
-                var conn = tconn == "null" ? null : EncryptHelper.AesDecrypt(tconn, con_key);
-                return conn;
+                return tconn == "null" ? null : EncryptHelper.AesDecrypt(tconn, con_key);
             }
             else
             {
@@ -71,8 +70,7 @@ namespace NORNEZA.Infrastructure.EF
                 }
                 else
                 {
-                    string conn = ConfigurationManager.ConnectionStrings["default"];
-                    return conn;
+                    return ConfigurationManager.ConnectionStrings["default"];
                 }
                 
 
@@ -82,7 +80,7 @@ namespace NORNEZA.Infrastructure.EF
         {
             string con_key = ConfigurationManager.AppSettings["ConnDataKey"];
             if (string.IsNullOrEmpty(con_key)) throw new Exception("未配置连接串密钥AppSettings:ConnDataKey");
-            return EncryptHelper.AesDecrypt(conn, con_key); ;
+            return EncryptHelper.AesDecrypt(conn, con_key);
         }
         public static string EnDbConn(string conn)
         {

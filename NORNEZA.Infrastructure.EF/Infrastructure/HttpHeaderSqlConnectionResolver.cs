@@ -22,11 +22,10 @@ namespace NORNEZA.Infrastructure.EF.Infrastructure
         /// </summary>
         public string GetConnection()
         {
-            string result = string.Empty;
             if (!string.IsNullOrEmpty(tenantInfo?.Conn))
                 return tenantInfo?.Conn;
             
-            return result;
+            return string.Empty;
         }
     }
 }
