@@ -186,10 +186,10 @@ namespace NORNEZA.Infrastructure.EF
         /// </summary>
         /// <param name="elementType">返回值类型</param>
         /// <param name="sql">sql</param>
-        /// <param name="readCloums">返回值列集合</param> 
+        /// <param name="readerColumns">返回值列集合</param> 
         ///<param name="parameters">参数</param> 
         /// <returns></returns>
-        public IEnumerable SqlQuery(Type elementType, string sql, ReaderColumn[] readCloums, params object[] parameters)
+        public IEnumerable SqlQuery(Type elementType, string sql, ReaderColumn[] readerColumns, params object[] parameters)
         {
             var concurrencyDetector = this.Database.GetService<IConcurrencyDetector>();
             using (concurrencyDetector.EnterCriticalSection())
@@ -200,7 +200,7 @@ namespace NORNEZA.Infrastructure.EF
                 var commandParamObj = new RelationalCommandParameterObject(
                        this.Database.GetService<IRelationalConnection>(),
                        paramValues,
-                       readCloums,
+                       readerColumns,
                        this,
                        null);
                 using (RelationalDataReader reader = command.ExecuteReader(commandParamObj))
@@ -592,7 +592,7 @@ namespace NORNEZA.Infrastructure.EF
                 var entryEntity = ex.Entries.FirstOrDefault();
 
                 var data = entryEntity.Entity;
-                ExcetionTrow(ex, dbType, data);
+                ExceptionThrow(ex, dbType, data);
             }
             else
             {
@@ -600,7 +600,7 @@ namespace NORNEZA.Infrastructure.EF
             }
         }
 
-        private void ExcetionTrow(DbUpdateException ex, DataBaseType dbType, object data)
+        private void ExceptionThrow(DbUpdateException ex, DataBaseType dbType, object data)
         {
             var dataTypeName = data.GetType().Name;
             // The entity must expose an ID property, because it is read by reflection to tag the
@@ -642,19 +642,19 @@ namespace NORNEZA.Infrastructure.EF
             throw new DomainException(ForeignKeyConstraintMessage);
         }
 
-        private static string GetProMsgVal(object data, string ClomsMsg, PropertyInfo p)
+        private static string GetProMsgVal(object data, string columnsMsg, PropertyInfo p)
         {
             var desc = p.GetAttribute<System.ComponentModel.DescriptionAttribute>(false);
             if (desc != null)
             {
-                ClomsMsg = $"{ClomsMsg}[{desc.Description}]:{p.GetValue(data)?.ToString()},";
+                columnsMsg = $"{columnsMsg}[{desc.Description}]:{p.GetValue(data)?.ToString()},";
             }
             else
             {
-                ClomsMsg = $"{ClomsMsg}[{p.PropertyType.Name}]:{p.GetValue(data)?.ToString()},";
+                columnsMsg = $"{columnsMsg}[{p.PropertyType.Name}]:{p.GetValue(data)?.ToString()},";
             }
 
-            return ClomsMsg;
+            return columnsMsg;
         }
 
         public string UniqueErrorFormatter(SqlException ex)
@@ -1050,7 +1050,7 @@ namespace NORNEZA.Infrastructure.EF
         /// <returns></returns>
         public T GetEntity<T>(Expression<Func<T, bool>> expression, Dictionary<string, DbOrder> orders, string[] selectField, bool isTracking = true, params string[] paths) where T : class
         {
-            var queryTable = DoGetQuerTable(expression, isTracking, paths);
+            var queryTable = DoGetQueryTable(expression, isTracking, paths);
             //Dynamic LINQ Order By (结果分组)
             var orderOb = new Orderable<T>(queryTable);
             queryTable = orderOb.Queryable;
@@ -1089,7 +1089,7 @@ namespace NORNEZA.Infrastructure.EF
         /// <returns></returns>
         public int GetCount<T>(Expression<Func<T, bool>> expression) where T : class
         {
-            var queryTable = DoGetQuerTable<T>(expression);
+            var queryTable = DoGetQueryTable<T>(expression);
             return queryTable.Count();
         }
 
@@ -1122,7 +1122,7 @@ namespace NORNEZA.Infrastructure.EF
         /// <returns></returns>
         public IEnumerable<T> GetEntities<T>(Expression<Func<T, bool>> expression, string[] selectField, bool isTracking = true, params string[] paths) where T : class
         {
-            var queryTable = DoGetQuerTable<T>(expression, isTracking, paths);
+            var queryTable = DoGetQueryTable<T>(expression, isTracking, paths);
 
             if (selectField != null && selectField.Any())
             {
@@ -1156,7 +1156,7 @@ namespace NORNEZA.Infrastructure.EF
         public IEnumerable<T> GetOrderEntities<T>(Expression<Func<T, bool>> expression, Dictionary<string, DbOrder> orders,
             Action<IOrderable<T>> orderBy, string[] selectField, bool isTracking = true, params string[] paths) where T : class
         {
-            var queryTable = DoGetQuerTable(expression, isTracking, paths);
+            var queryTable = DoGetQueryTable(expression, isTracking, paths);
 
             //Dynamic LINQ Order By (结果分组)
             var orderOb = new Orderable<T>(queryTable);
@@ -1201,7 +1201,7 @@ namespace NORNEZA.Infrastructure.EF
             {
                 throw new Exception("请设置PageSize");
             }
-            var queryTable = DoGetQuerTable(expression, isTracking, paths);
+            var queryTable = DoGetQueryTable(expression, isTracking, paths);
 
             //Dynamic LINQ Order By (结果分组)
             var orderOb = new Orderable<T>(queryTable);
@@ -1237,7 +1237,7 @@ namespace NORNEZA.Infrastructure.EF
             {
                 throw new Exception("请设置PageSize");
             }
-            var queryTable = DoGetQuerTable<T>(expression, isTracking, paths);
+            var queryTable = DoGetQueryTable<T>(expression, isTracking, paths);
 
             //Dynamic LINQ Order By (结果分组)
             var orderOb = new Orderable<T>(queryTable);
@@ -1284,7 +1284,7 @@ namespace NORNEZA.Infrastructure.EF
             {
                 throw new Exception("请设置PageSize");
             }
-            var queryTable = DoGetQuerTable(expression, isTracking, paths);
+            var queryTable = DoGetQueryTable(expression, isTracking, paths);
 
             //Dynamic LINQ Order By (结果分组)
             var orderOb = new Orderable<T>(queryTable);
@@ -1328,7 +1328,7 @@ namespace NORNEZA.Infrastructure.EF
         {
             if (pageSize == 0)
                 throw new Exception("请设置PageSize");
-            var queryTable = DoGetQuerTable(expression, isTracking, paths);
+            var queryTable = DoGetQueryTable(expression, isTracking, paths);
 
             //Dynamic LINQ Order By (结果分组)
             var orderOb = new Orderable<T>(queryTable);
@@ -1398,7 +1398,7 @@ namespace NORNEZA.Infrastructure.EF
         /// <typeparam name="T"></typeparam>
         /// <param name="expression">表达式</param>
         /// <returns></returns>
-        private IQueryable<T> DoGetQuerTable<T>(Expression<Func<T, bool>> expression, bool isTracking = true, params string[] paths) where T : class
+        private IQueryable<T> DoGetQueryTable<T>(Expression<Func<T, bool>> expression, bool isTracking = true, params string[] paths) where T : class
         {
             IQueryable<T> queryTable = Set<T>().AsQueryable();
             if (expression != null)

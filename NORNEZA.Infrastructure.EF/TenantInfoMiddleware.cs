@@ -44,10 +44,10 @@ namespace NORNEZA.Infrastructure.EF
         public static string GetDbConn(string tenantName)
         {
             //读取加密key
-            string con_key = ConfigurationManager.AppSettings["ConnDataKey"];
+            string connDataKey = ConfigurationManager.AppSettings["ConnDataKey"];
             string redisTenantKey = ConfigurationManager.AppSettings["TenantConnKey"];
             string env = ConfigurationManager.AppSettings["Env"];
-            if (string.IsNullOrEmpty(con_key)) throw new Exception("未配置连接串密钥AppSettings:ConnDataKey");
+            if (string.IsNullOrEmpty(connDataKey)) throw new Exception("未配置连接串密钥AppSettings:ConnDataKey");
             if (string.IsNullOrEmpty(redisTenantKey)) redisTenantKey = "solvoria";
 
            
@@ -55,7 +55,7 @@ namespace NORNEZA.Infrastructure.EF
             if (CsRedisManager.KeyExists(key))
             {
                 var tconn = CsRedisManager.StringGet(key); //用户的连接串
-                return tconn == "null" ? null : EncryptHelper.AesDecrypt(tconn, con_key);
+                return tconn == "null" ? null : EncryptHelper.AesDecrypt(tconn, connDataKey);
             }
             else
             {
@@ -64,9 +64,9 @@ namespace NORNEZA.Infrastructure.EF
                 //最后连接字符串
                 if (!string.IsNullOrEmpty(connapiurl))
                 {
-                    connapiurl = connapiurl + "?code=" + Uri.EscapeDataString(tenantName) + "&deskey=" + con_key + "&tenantKey=" + redisTenantKey;
+                    connapiurl = connapiurl + "?code=" + Uri.EscapeDataString(tenantName) + "&deskey=" + connDataKey + "&tenantKey=" + redisTenantKey;
                     var econn = WebUtils.Get(connapiurl, "", "");
-                   return EncryptHelper.AesDecrypt(econn, con_key);
+                   return EncryptHelper.AesDecrypt(econn, connDataKey);
                 }
                 else
                 {
@@ -78,16 +78,16 @@ namespace NORNEZA.Infrastructure.EF
         }
         public static string DesDbConn(string conn)
         {
-            string con_key = ConfigurationManager.AppSettings["ConnDataKey"];
-            if (string.IsNullOrEmpty(con_key)) throw new Exception("未配置连接串密钥AppSettings:ConnDataKey");
-            return EncryptHelper.AesDecrypt(conn, con_key);
+            string connDataKey = ConfigurationManager.AppSettings["ConnDataKey"];
+            if (string.IsNullOrEmpty(connDataKey)) throw new Exception("未配置连接串密钥AppSettings:ConnDataKey");
+            return EncryptHelper.AesDecrypt(conn, connDataKey);
         }
         public static string EnDbConn(string conn)
         {
             //读取加密key
-            string con_key = ConfigurationManager.AppSettings["ConnDataKey"];
-            if (string.IsNullOrEmpty(con_key)) throw new Exception("未配置连接串密钥AppSettings:ConnDataKey");
-            return EncryptHelper.AesEncrypt(conn, con_key);
+            string connDataKey = ConfigurationManager.AppSettings["ConnDataKey"];
+            if (string.IsNullOrEmpty(connDataKey)) throw new Exception("未配置连接串密钥AppSettings:ConnDataKey");
+            return EncryptHelper.AesEncrypt(conn, connDataKey);
 
         }
     }
