@@ -17,7 +17,6 @@ namespace NORNEZA.Infrastructure.EF.Extensions
         /// </summary>
         public static Expression<Func<TSource, TResult>> CreateSelecter<TSource, TResult>(List<string> columns)
         {
-            Expression<Func<TSource, TResult>> expr = null;
             //先创建个参数表达式
             var param = Expression.Parameter(typeof(TSource), "rec");
 
@@ -35,9 +34,7 @@ namespace NORNEZA.Infrastructure.EF.Extensions
 
             Expression memberInitExpression = Expression.MemberInit(newExpression, memberBindings.ToArray());
 
-            expr = Expression.Lambda<Func<TSource, TResult>>(memberInitExpression, param);
-
-            return expr;
+            return Expression.Lambda<Func<TSource, TResult>>(memberInitExpression, param);
         }
 
         /// <summary>
@@ -46,11 +43,11 @@ namespace NORNEZA.Infrastructure.EF.Extensions
         /// </summary>
         private static MemberAssignment GetPropertyLambdaExpression(ParameterExpression param, string field)
         {
-            var sds = field.Split('.');
+            var segments = field.Split('.');
             Expression property = param;
             var propertyType = param.Type;
 
-            foreach (var pty in sds)
+            foreach (var pty in segments)
             {
                 var propertyInfo = propertyType.GetProperty(pty);
                 if (propertyInfo != null)
